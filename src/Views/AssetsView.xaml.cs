@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CynoVo.Views
+{
+    public partial class AssetsView : UserControl
+    {
+        public AssetsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

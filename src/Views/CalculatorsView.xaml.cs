@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CynoVo.Views
+{
+    public partial class CalculatorsView : UserControl
+    {
+        public CalculatorsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+using System.Windows.Controls;
+using CynoVo.Services;
+
+namespace CynoVo.Views
+{
+    public partial class CardsView : UserControl
+    {
+        public CardsView() => InitializeComponent();
+    }
+}

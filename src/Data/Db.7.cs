@@ -175,7 +175,7 @@ SELECT Id FROM BalanceSnapshots WHERE AccountId = $acct AND AsOf = $asof;";
             Scope = r.GetString(r.GetOrdinal("Scope")),
             Source = r.GetString(r.GetOrdinal("Source")),
             TargetKind = System.Enum.TryParse<AllocationTarget>(
-                r.GetString(r.GetOrdinal("TargetKind")), out var tk) ? tk : AllocationTarget.Bill,
+                r.GetString(r.GetOrdinal("TargetKind")), out var tk) ? tk : AllocationTarget.Savings,
             Target = r.GetString(r.GetOrdinal("Target")),
             Mode = System.Enum.TryParse<AllocationMode>(
                 r.GetString(r.GetOrdinal("Mode")), out var md) ? md : AllocationMode.Amount,
@@ -310,7 +310,7 @@ SELECT Id FROM AlertRules WHERE Scope = $scope AND Kind = $kind;";
             Scope = r.GetString(r.GetOrdinal("Scope")),
             Kind = r.GetString(r.GetOrdinal("Kind")),
             Severity = Enum.TryParse<AlertSeverity>(r.GetString(r.GetOrdinal("Severity")), out var s)
-                ? s : AlertSeverity.Info,
+                ? s : AlertSeverity.Notice,
             AlertKey = r.GetString(r.GetOrdinal("AlertKey")),
             Title = r.GetString(r.GetOrdinal("Title")),
             Body = r.GetString(r.GetOrdinal("Body")),

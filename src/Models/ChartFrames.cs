@@ -21,7 +21,7 @@ public static class ChartFrames
         : new ChartFrame(
             Labels: slices.Select(s => s.Label).ToList(),
             Series: new[] { new ChartSeries("", slices[0].ColorHex, slices.Select(s => s.Value).ToList()) },
-            LabelFormat: format);
+            ValueFormat: format);
 
     /// <summary>
     /// One coloured line over the points themselves, in order, labelled 1 to n.
@@ -31,7 +31,7 @@ public static class ChartFrames
         : new ChartFrame(
             Labels: Enumerable.Range(1, trend.Count).Select(i => i.ToString()).ToList(),
             Series: new[] { new ChartSeries("", colorHex, trend) },
-            LabelFormat: format);
+            ValueFormat: format);
 
     /// <summary>
     /// The richest chart the data has: its own frame when that has a series, otherwise its

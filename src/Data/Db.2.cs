@@ -1,3 +1,4 @@
+using CynoVo.Models.Sync;
 using Microsoft.Data.Sqlite;
 
 namespace CynoVo.Data;

@@ -1,3 +1,5 @@
+using CynoVo.Models.Sync;
+
 namespace CynoVo.Data;
 
 using Microsoft.Data.Sqlite;

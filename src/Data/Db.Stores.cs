@@ -617,4 +617,19 @@ ON CONFLICT (Token, DocType) DO UPDATE SET Count = Count + 1;";
         }
         return stats;
     }
+
+    // ---- connection log ---------------------------------------------------------------------
+
+    public void AddConnectionEvent(string connector, string host, string outcome, string detail)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "INSERT INTO ConnectionEvents (At, Connector, Host, Outcome, Detail) VALUES ($at, $c, $h, $o, $d);";
+        cmd.Parameters.AddWithValue("$at", Iso(DateTime.Now));
+        cmd.Parameters.AddWithValue("$c", connector);
+        cmd.Parameters.AddWithValue("$h", host);
+        cmd.Parameters.AddWithValue("$o", outcome);
+        cmd.Parameters.AddWithValue("$d", detail);
+        cmd.ExecuteNonQuery();
+    }
 }

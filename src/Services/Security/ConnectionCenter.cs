@@ -1,0 +1,54 @@
+using CynoVo.Data;
+
+namespace CynoVo.Services.Security;
+
+/// <summary>What a request to the outside world is for; each is logged and can be refused on its own.</summary>
+public enum Connector
+{
+    Account, Feedback, SyncSend, SyncReceive, BooksSend, BooksReceive, Plaid, Maps, ProductImages, WatchdogSend,
+}
+
+/// <summary>A request <see cref="ConnectionCenter"/> refused before it was sent.</summary>
+public sealed class ConnectionBlockedException : Exception
+{
+    public Connector Connector { get; }
+
+    public ConnectionBlockedException(Connector connector, string message) : base(message) => Connector = connector;
+}
+
+/// <summary>
+/// The record of every attempt to reach the outside world, allowed or refused, kept in the local
+/// ConnectionEvents table, and the Works Offline switch (the WorksOffline setting) that refuses them all.
+/// </summary>
+public static class ConnectionCenter
+{
+    public const string WorksOfflineSetting = "WorksOffline";
+
+    private static Db? _db;
+
+    /// <summary>Logs to, and reads the switch from, this database from now on.</summary>
+    public static void Attach(Db db) => _db = db;
+
+    /// <summary>Whether requests for this connector may be sent now.</summary>
+    public static bool IsAllowed(Connector connector)
+    {
+        try { return _db?.GetSetting(WorksOfflineSetting, "0") != "1"; }
+        catch { return true; }
+    }
+
+    /// <summary>Refuses, and logs the refusal, when the connector may not reach <paramref name="host"/>.</summary>
+    public static void Demand(Connector connector, string host)
+    {
+        if (IsAllowed(connector)) return;
+        Note(connector.ToString(), host, "Blocked", "Works Offline is on");
+        throw new ConnectionBlockedException(connector,
+            "CynoVo is set to work offline, so nothing was sent. Turn Works Offline off in Settings to connect.");
+    }
+
+    /// <summary>Adds one line to the connection log; a log that cannot be written never stops the request.</summary>
+    public static void Note(string connector, string host, string outcome, string detail)
+    {
+        try { _db?.AddConnectionEvent(connector, host, outcome, detail); }
+        catch { }
+    }
+}

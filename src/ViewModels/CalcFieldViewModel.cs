@@ -67,9 +67,9 @@ public sealed partial class CalcFieldViewModel : ObservableObject
     public bool IsChoice => Spec.IsChoice;
     public bool IsDate => Spec.IsDate;
 
-    public double SliderMin => (double)Spec.SliderMin;
-    public double SliderMax => (double)Spec.SliderMax;
-    public double SliderStep => (double)Spec.SliderStep;
+    public double SliderMin => (double)Spec.Minimum;
+    public double SliderMax => (double)Spec.Maximum;
+    public double SliderStep => (double)Spec.Step;
 
     /// <summary>The trailing glyph a percentage carries so “2.7" reads as what it is.</summary>
     public string Suffix => Spec.Kind == FieldKind.Percent ? "%" : "";
@@ -104,7 +104,7 @@ public sealed partial class CalcFieldViewModel : ObservableObject
 
         // The thumb is dragged freehand; what it lands on is snapped to the
         // spec's increment and written to text.
-        var step = Spec.SliderStep > 0m ? Spec.SliderStep : 1m;
+        var step = Spec.Step > 0m ? Spec.Step : 1m;
         // Example: 2.73 with a step of 0.25 is 10.92 steps, which rounds to 11 and gives 2.75. A
         // zero or negative step counts as 1.
         var landed = Math.Round((decimal)value / step, MidpointRounding.AwayFromZero) * step;

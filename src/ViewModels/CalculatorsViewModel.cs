@@ -318,7 +318,7 @@ namespace CynoVo.ViewModels
             ComparisonTitle = "Against \"" + baseline.Name + "\"";
             // Only one scenario, labelled "Now", is compared, so only the first comparison is
             // used.
-            var comparison = CalculatorCatalog.Compare(Selected.Kind, baseline.Inputs, ("Now", current)).FirstOrDefault();
+            var comparison = CalculatorCatalog.Compare(Selected.Kind, baseline.Inputs, new[] { ("Now", current) }).FirstOrDefault();
             if (comparison is null) return;
 
             foreach (var delta in comparison.Deltas)

@@ -1,6 +1,6 @@
 namespace CynoVo.Services.Calculators;
 
-/// <param name="SliderStep">
+/// <param name="Step">
 /// When the field has a slider range, this is the resolution of that slider's integer
 /// track: the number of steps is (max - min) / step. A wide numeric field sets a coarser
 /// step matched to its range.
@@ -11,14 +11,14 @@ public sealed record FieldSpec(
     string Label,
     FieldKind Kind = FieldKind.Money,
     string Hint = "",
-    decimal SliderMin = 0,
-    decimal SliderMax = 0,
-    decimal SliderStep = 1,
+    decimal Minimum = 0,
+    decimal Maximum = 0,
+    decimal Step = 1,
     IReadOnlyList<FieldChoice>? Choices = null)
 {
-    /// <summary>True when the field has a slider range (<see cref="SliderMin"/>
-    /// to <see cref="SliderMax"/>) instead of being type-in only.</summary>
-    public bool HasSlider => SliderMax > SliderMin;
+    /// <summary>True when the field has a slider range (<see cref="Minimum"/>
+    /// to <see cref="Maximum"/>) instead of being type-in only.</summary>
+    public bool HasSlider => Maximum > Minimum;
 
     public bool IsToggle => Kind == FieldKind.Toggle;
     public bool IsChoice => Kind == FieldKind.Choice;
@@ -55,6 +55,9 @@ public sealed record CalculatorForm(
     IReadOnlyList<FieldGroup> Groups,
     IReadOnlyList<RowSpec> Rows)
 {
+    /// <summary>A form of field groups only, with no row tables.</summary>
+    public CalculatorForm(IReadOnlyList<FieldGroup> groups) : this(groups, Array.Empty<RowSpec>()) { }
+
     /// <summary>Shared form with no field groups and no rows.</summary>
     public static readonly CalculatorForm Empty = new(Array.Empty<FieldGroup>(), Array.Empty<RowSpec>());
 

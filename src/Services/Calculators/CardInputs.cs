@@ -54,11 +54,11 @@ public sealed record CardInputs(
     public static CardInputs From(ScenarioInputs i) => new(
         Balance: i.Money(KeyBalance),
         AprPercent: i.Percent(KeyApr),
-        MinimumPercent: i.Percent(KeyMinPercent, defaultValue: 1m),
-        MinimumIncludesInterest: i.Bool(KeyMinPlusInterest, defaultValue: true),
+        MinimumPercent: i.Percent(KeyMinPercent, fallback: 1m),
+        MinimumIncludesInterest: i.Bool(KeyMinPlusInterest, fallback: true),
         // £25 is a fair description of what most cards put under a small balance; a card with a lower floor
         // says so.
-        MinimumFloor: i.Money(KeyMinFloor, defaultValue: 25m),
+        MinimumFloor: i.Money(KeyMinFloor, fallback: 25m),
         ExtraMonthly: i.Money(KeyExtra),
         FixedPayment: i.Money(KeyFixed),
         NewMonthlyCharges: i.Money(KeyNewCharges),

@@ -275,7 +275,7 @@ public static class CardPayoffCalculator
                 new CalcBreakdownRow("Balance today", what.Balance),
                 new CalcBreakdownRow("Interest", run.TotalInterest),
                 new CalcBreakdownRow("New spending over the run", Money.Round(what.NewMonthlyCharges * run.PayoffMonths)),
-                new CalcBreakdownRow("Total paid", run.TotalPaid, note: "", emphasise: true)
+                new CalcBreakdownRow("Total paid", run.TotalPaid, IsSubtotal: true)
             }),
             new("Minimum payments only", new[]
             {

@@ -125,16 +125,16 @@ public static class DividendCalculator
             totalIn = Money.Round(totalIn + Money.Round(gross - tax) + invested);
 
             rows.Add(new CalcMonth(
-                Month: month,
+                Index: month,
                 On: start.AddMonths(month),
                 Opening: openingValue,
-                Interest: Money.Round(Money.Round(gross - tax) + invested),
-                Tax: 0m,                      // reported once, in TotalTax
-                AfterTax: Money.Round(gross - tax),
-                Deposit: invested,
+                In: Money.Round(Money.Round(gross - tax) + invested),
+                Out: 0m,                      // tax is reported once, in TotalTax
+                Interest: Money.Round(gross - tax),
+                Principal: invested,
                 Closing: value,
                 CumulativeIn: totalIn,
-                CumulativeTax: 0m,
+                CumulativeOut: 0m,
                 CumulativeInterest: Money.Round(totalDividends - totalTax)));
         }
 
@@ -300,7 +300,7 @@ public static class DividendCalculator
                         "Change in price",
                         Money.Round(run.FinalValue - costBasis - run.TotalReinvested),
                         Format: FigureFormat.Money),
-                    new CalcBreakdownRow("Value at the end", run.FinalValue, Emphasis: true, Format: FigureFormat.Money),
+                    new CalcBreakdownRow("Value at the end", run.FinalValue, IsSubtotal: true, Format: FigureFormat.Money),
                 }),
             new(
                 Title: "The dividend itself",
@@ -352,9 +352,9 @@ public static class DividendCalculator
             Issues: issues,
             Summary: summary,
             Breakdowns: breakdowns,
-            Months: run.Months,
+            Timeline: run.Months,
             Series: series,
-            Impact: Impact);
+            Assumptions: Impact);
     }
 
     // ------------------------------------------------------------------

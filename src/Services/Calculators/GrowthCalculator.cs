@@ -381,7 +381,7 @@ public static class GrowthCalculator
                 new CalcBreakdownRow("Started with", what.StartingBalance),
                 new CalcBreakdownRow("Paid in over the years", run.TotalContributed),
                 new CalcBreakdownRow("Growth", run.TotalGrowth),
-                new CalcBreakdownRow("Final balance", run.FinalBalance, Emphasis: true),
+                new CalcBreakdownRow("Final balance", run.FinalBalance, IsSubtotal: true),
             ]),
 
             new("The contributions",
@@ -579,7 +579,7 @@ public static class GrowthCalculator
                 new CalcBreakdownRow("Already saved", what.CurrentSavings),
                 new CalcBreakdownRow("You put in", run.TotalContributed),
                 new CalcBreakdownRow("Interest does the rest", run.TotalGrowth),
-                new CalcBreakdownRow("Goal", what.GoalAmount, Emphasis: true),
+                new CalcBreakdownRow("Goal", what.GoalAmount, IsSubtotal: true),
             ]),
         ];
         return new CalcResult(

@@ -297,7 +297,7 @@ public static class LoanCalculator
             new("Deposit", Money.AtLeastZero(what.DownPayment)),
             new("Trade-in", Money.AtLeastZero(what.TradeInValue)),
             new("Still owed on the trade-in", -Money.AtLeastZero(what.TradeInPayoff)),
-            new("Amount financed", financed, Total: true)
+            new("Amount financed", financed, IsSubtotal: true)
         };
 
         var breakdowns = new List<CalcBreakdown>

@@ -1,5 +1,3 @@
-using CynoVo.Helpers;
-
 namespace CynoVo.Services.Calculators;
 
 /// <summary>
@@ -192,9 +190,9 @@ public static class PortfolioScenarioCalculator
         // the series.
         var months = primary.Trajectory.Select((p, i) => new CalcMonth(
             i, p.On, i == 0 ? value : primary.Trajectory[i - 1].Value,
-            Deposit: Money.AtLeastZero(what.MonthlyDeposit),
-            Withdrawal: Money.AtLeastZero(what.MonthlyWithdrawal),
-            Dividend: 0, Interest: 0, Value: p.Value, Tax: 0, Net: 0)).ToList();
+            In: Money.AtLeastZero(what.MonthlyDeposit),
+            Out: Money.AtLeastZero(what.MonthlyWithdrawal),
+            Interest: 0, Principal: 0, Closing: p.Value, CumulativeIn: 0, CumulativeOut: 0, CumulativeInterest: 0)).ToList();
 
         return new CalcResult("portfolio", blockers, summary, breakdowns, months, series,
             "Each scenario applies the price change you entered to the holdings you entered, at once — it is a "

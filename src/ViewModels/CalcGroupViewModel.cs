@@ -21,15 +21,12 @@ public sealed class CalcGroupViewModel
 /// in a working and a headline in a result are not the same thing and do not
 /// carry the same weight on screen.
 /// </summary>
-public sealed record BreakdownLine(string Label, string Value, string Note, bool IsSubtotal)
+public sealed partial record BreakdownLine(string Label, string Value, string Note, bool IsSubtotal)
 {
     /// <summary>
     /// A note of only whitespace counts as no note.
     /// </summary>
     public bool HasNote => !string.IsNullOrWhiteSpace(Note);
-
-    /// <summary>Subtotal lines are the ones the rest of the screen hangs off, so they carry the eye.</summary>
-    public System.Windows.FontWeight Weight => IsSubtotal ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
 }
 
 /// <summary>

@@ -35,6 +35,11 @@ public class GeoService
     private readonly Db _db;
     public GeoService(Db db) { _db = db; }
 
+    /// <summary>The geocoder's and the area search's addresses: the GeocoderUrl and OverpassUrl settings,
+    /// by default the public hosts.</summary>
+    string Nominatim => _db.GetSetting("GeocoderUrl", "https://nominatim.openstreetmap.org").TrimEnd('/');
+    string Overpass => _db.GetSetting("OverpassUrl", "https://overpass-api.de").TrimEnd('/');
+
     /// <summary>
     /// Static, so the one-request-per-interval spacing holds across every GeoService instance, not
     /// per instance.
@@ -46,7 +51,7 @@ public class GeoService
         // format=json gives us a simple array with lat/lon/display_name.
         // No viewbox constraint — that was straight-jacketing "home stop" searches
         // into exact name matches inside a bounding box and failing.
-        var url = "https://nominatim.openstreetmap.org/search?format=json&limit=1&q=" + Uri.EscapeDataString(query);
+        var url = Nominatim + "/search?format=json&limit=1&q=" + Uri.EscapeDataString(query);
         // The cache key is lowercased so "Harmons" and "harmons" share one entry, while the URL
         // keeps the text as typed.
         return Parse(await FetchCachedAsync("geo:" + query.ToLowerInvariant(), url));
@@ -66,7 +71,7 @@ public class GeoService
         var dLon = radiusMiles / (69.0 * Math.Max(0.2, Math.Cos(center.Lat * Math.PI / 180.0)));
         // viewbox = left,top,right,bottom = minLon,maxLat,maxLon,minLat (Nominatim wants lon,lat order)
         var viewbox = FormattableString.Invariant($"{center.Lon - dLon},{center.Lat + dLat},{center.Lon + dLon},{center.Lat - dLat}");
-        var near = "https://nominatim.openstreetmap.org/search?format=json&limit=20&bounded=1" +
+        var near = Nominatim + "/search?format=json&limit=20&bounded=1" +
                    "&viewbox=" + viewbox + "&q=" + Uri.EscapeDataString(query);
         // The center is rounded to 0.01 degree (about 0.7 mile of latitude), so nearby centers
         // reuse one cached answer.
@@ -76,7 +81,7 @@ public class GeoService
         if (best is not null) return best;
 
         // wider — same limit, no bounded=1
-        var widerUrl = "https://nominatim.openstreetmap.org/search?format=json&limit=20" +
+        var widerUrl = Nominatim + "/search?format=json&limit=20" +
                        "&viewbox=" + viewbox + "&q=" + Uri.EscapeDataString(query);
         var widerKey = $"wide20:{query.ToLowerInvariant()}:{center.Lat:0.00},{center.Lon:0.00}";
         best = Nearest(ParseAll(await FetchCachedAsync(widerKey, widerUrl)), center);
@@ -120,7 +125,7 @@ public class GeoService
             $"nwr[\"brand\"~\"{safe}\",i]{around};" +
             ");out center 40;";
 
-        var url = "https://overpass-api.de/api/interpreter?data=" + Uri.EscapeDataString(query);
+        var url = Overpass + "/api/interpreter?data=" + Uri.EscapeDataString(query);
         // The radius is rounded to whole miles in the key, so 4.6 and 5.4 share an entry.
         var cacheKey = $"brand:{name.ToLowerInvariant()}:{center.Lat:0.00},{center.Lon:0.00}:{radiusMiles:0}";
         var results = new List<GeoPoint>();
@@ -179,7 +184,7 @@ public class GeoService
         // number of categories costs a single request.
         foreach (var cat in categories) { q.Append($"node{cat.OverpassClause}{around};"); q.Append($"way{cat.OverpassClause}{around};"); }
         var query = $"[out:json][timeout:25];({q});out center 160;";
-        var url = "https://overpass-api.de/api/interpreter?data=" + Uri.EscapeDataString(query);
+        var url = Overpass + "/api/interpreter?data=" + Uri.EscapeDataString(query);
         // The key uses the first word of each category name, in the order given. Reordering the
         // same categories makes a new cache entry.
         var catCache = string.Join("+", categories.Select(c => c.Name.Split(' ')[0]));

@@ -46,7 +46,8 @@ public class ProductImageService
             var json = _db.GetCache(key, TimeSpan.FromDays(30));
             if (json is null)
             {
-                var url = "https://world.openfoodfacts.org/cgi/search.pl?action=process&json=1&page_size=5"
+                // The ProductSearchUrl setting, by default the public host.
+                var url = _db.GetSetting("ProductSearchUrl", "https://world.openfoodfacts.org").TrimEnd('/') + "/cgi/search.pl?action=process&json=1&page_size=5"
                     + "&fields=product_name,brands,image_front_small_url&search_simple=1&search_terms="
                     + Uri.EscapeDataString(term);
                 json = await Http.GetStringAsync(url);

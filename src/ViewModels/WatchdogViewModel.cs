@@ -32,7 +32,7 @@ public partial class WatchdogViewModel : ObservableObject
     [ObservableProperty] private string _lastRunLine = "";
 
     /// <summary>The states to pick from, as "code — name".</summary>
-    public string[] States { get; } = WatchdogStates.All.Select(s => $"{s.code} — {s.name}").ToArray();
+    public string[] States { get; } = WatchdogStates.All.Select(s => $"{s.Code} — {s.Name}").ToArray();
 
     public WatchdogViewModel(Db db)
     {
@@ -67,7 +67,7 @@ public partial class WatchdogViewModel : ObservableObject
     public bool IsSignedIn => _auth?.User is not null;
 
     /// <summary>The exact wording shown with the switch.</summary>
-    public string ConsentWording => ConsentLedger.Wording["price-watchdog"].wording;
+    public string ConsentWording => ConsentLedger.Wording["price-watchdog"].Wording;
 
     public void Refresh()
     {
@@ -83,7 +83,7 @@ public partial class WatchdogViewModel : ObservableObject
             var area = WatchdogMembership.Area(_db)!;
             var joined = WatchdogMembership.JoinedAt(_db);
             // A state code missing from the list shows the stored code itself.
-            var state = WatchdogStates.All.FirstOrDefault(s => s.code == area.State).name ?? area.State;
+            var state = WatchdogStates.All.FirstOrDefault(s => s.Code == area.State).Name ?? area.State;
             MembershipLine =
                 $"Member since {joined?.ToLocalTime():MMM d, yyyy}. Your area: ZIP {area.Zip3}xx, {state}.";
             var counts = _db.CountWatchdogSent();

@@ -93,7 +93,7 @@ public static class DataErasure
                     // Revoked at Plaid AND removed from this account. A row taken off the account list can no
                     // longer be disconnected from this computer, and the token would be left with Plaid with
                     // nothing pointing at it — the exact orphan this method exists to avoid.
-                    await sync.UnlinkServerItemAsync(item, banks, forget: false, ct);
+                    await sync.UnlinkServerItemAsync(item, banks, deleteEntries: false, ct);
                     revoked++;
                 }
                 catch (Exception ex)

@@ -17,6 +17,9 @@ public sealed class StubHost : IAsyncDisposable
         Url = app.Urls.First().TrimEnd('/');
     }
 
+    /// <summary>A stand-in's store, kept in the app's properties under its type's name.</summary>
+    public T Store<T>() => (T)((IApplicationBuilder)_app).Properties[typeof(T).Name]!;
+
     public static async Task<StubHost> StartAsync()
     {
         var app = StubServer.Build([], "http://127.0.0.1:0");

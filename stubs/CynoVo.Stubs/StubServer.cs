@@ -13,6 +13,7 @@ public static class StubServer
         if (url != null) builder.WebHost.UseUrls(url);
         var app = builder.Build();
         app.MapMaps();
+        app.MapBackend();
         return app;
     }
 }

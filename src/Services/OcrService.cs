@@ -1,9 +1,10 @@
+using System.IO;
 using System.Text;
 using Tesseract;
 
 namespace CynoVo.Services;
 
-public class OcrService
+public partial class OcrService
 {
     public string ExtractText(string filePath)
     {

@@ -1,6 +1,6 @@
-using System.Windows.Media.Imaging;
 using Docnet.Core;
 using Docnet.Core.Models;
+using SkiaSharp;
 
 namespace CynoVo.Services;
 
@@ -38,14 +38,10 @@ public static class PdfRasterizer
                 }
             }
 
-            // 96 DPI with a stride of four bytes per pixel matches the BGRA layout returned by
-            // GetImage.
-            var src = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, bgra, w * 4);
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(src));
-            using var ms = new MemoryStream();
-            encoder.Save(ms);
-            pages.Add(ms.ToArray());
+            // The BGRA layout returned by GetImage, four bytes per pixel, encoded as PNG.
+            using var image = SKImage.FromPixelCopy(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul), bgra, w * 4);
+            using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+            pages.Add(png.ToArray());
         }
         return pages;
     }

@@ -12,6 +12,7 @@ public static class StubServer
         builder.Logging.ClearProviders();
         if (url != null) builder.WebHost.UseUrls(url);
         var app = builder.Build();
+        app.MapSheets();
         return app;
     }
 }

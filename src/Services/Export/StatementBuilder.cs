@@ -96,7 +96,7 @@ public static class StatementBuilder
                 // End.AddDays(1) is passed as the upper bound so that movements on the End date
                 // itself fall inside the range. Sources are grouped case-insensitively, so "ACME"
                 // and "Acme" become one line. Groups that net to zero are dropped.
-                foreach (var (source, amount, count) in WidgetDataService.Movements(db, scope, request.Start, request.End.AddDays(1))
+                foreach (var (source, amount, count) in LedgerReader.Movements(db, scope, request.Start, request.End.AddDays(1))
                     .Where(m => m.IsIncome)
                     .GroupBy(m => string.IsNullOrWhiteSpace(m.Merchant) ? "Unknown source" : m.Merchant, StringComparer.OrdinalIgnoreCase)
                     .Select(g => (Key: g.Key, Sum: g.Sum(m => m.Amount), Count: g.Count()))
@@ -110,7 +110,7 @@ public static class StatementBuilder
                 // two of your own accounts carries both categories on its
                 // two rows, and grouping by category twice would count it
                 // twice.
-                foreach (var (cat, amount, count) in WidgetDataService.Movements(db, scope, request.Start, request.End.AddDays(1))
+                foreach (var (cat, amount, count) in LedgerReader.Movements(db, scope, request.Start, request.End.AddDays(1))
                     .Where(m => !m.IsIncome)
                     .GroupBy(m => string.IsNullOrWhiteSpace(m.Category) ? "Uncategorised" : m.Category, StringComparer.OrdinalIgnoreCase)
                     .Select(g => (Key: g.Key, Sum: g.Sum(m => m.Amount), Count: g.Count()))
@@ -120,9 +120,9 @@ public static class StatementBuilder
                 yield break;
 
             case "balances":
-                // activeOnly is false, so closed accounts still appear with whatever balance they
+                // includeClosed is true, so closed accounts still appear with whatever balance they
                 // last held.
-                foreach (var a in db.GetAccounts(activeOnly: false).Where(a => a.Scope == scope && a.IsDepository).OrderByDescending(a => a.Balance))
+                foreach (var a in db.GetAccounts(includeClosed: true).Where(a => a.Scope == scope && a.IsDepository).OrderByDescending(a => a.Balance))
                     yield return new StatementLine(Label(a.Name + " · " + a.Institution + (a.Last4?.Length > 0 ? " ····" + a.Last4 : "")),
                         a.Balance, "as last synced or entered");
                 yield break;
@@ -130,7 +130,7 @@ public static class StatementBuilder
             case "debts":
                 // Debts are listed largest balance first, as stored. The sign is applied at the
                 // section level, not per line.
-                foreach (var a in db.GetAccounts(activeOnly: false).Where(a => a.Scope == scope && a.IsDebt).OrderByDescending(a => a.Balance))
+                foreach (var a in db.GetAccounts(includeClosed: true).Where(a => a.Scope == scope && a.IsDebt).OrderByDescending(a => a.Balance))
                     yield return new StatementLine(Label(a.Name + " · " + a.Institution + (a.Last4?.Length > 0 ? " ····" + a.Last4 : "")),
                         a.Balance, "owed, as last synced or entered");
                 yield break;

@@ -7,7 +7,7 @@ using Docnet.Core.Models;
 
 namespace CynoVo.Services.Import
 {
-    public static class PdfText
+    public static partial class PdfText
     {
         /// <summary>
         /// A page counts as having a text layer only when it averages at least this many letters

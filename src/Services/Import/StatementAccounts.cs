@@ -23,7 +23,7 @@ public static class StatementAccounts
         "Investment Brokerage" => AccountKind.Investment,
         "Credit card" => AccountKind.CreditCard,
         "Loan" => AccountKind.Loan,
-        "Bank" => SaysSavings(statement.RawText) ? AccountKind.Savings : AccountKind.Bank,
+        "Bank" => SaysSavings(statement.RawText) ? AccountKind.Savings : AccountKind.Checking,
         _ => null,
     };
 

@@ -203,13 +203,13 @@ public static class StatementReader
             string sourceKey = "file:" + Hash($"{baseKey}#{ordinal}");
 
             parsed.Add(new ParsedRow(
-                Date: date.Value,
+                PostedAt: date.Value,
                 Description: description,
                 Amount: amount.Value,
                 Category: map.Category >= 0 ? Clean(table.Cell(r, map.Category)) : "",
-                SourceKey: sourceKey,
-                Confidence: confidence,
-                Note: note));
+                SourceRef: sourceKey,
+                DirectionConfidence: confidence,
+                DirectionReason: note));
         }
 
         return new StatementRead(map, parsed, rejected);

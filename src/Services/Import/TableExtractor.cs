@@ -20,6 +20,9 @@ public sealed class TableData
     /// <summary>The plain text, when the source was text.</summary>
     public string Text { get; init; }
 
+    /// <summary>How the text's lines were read, when the rows came from text by pattern.</summary>
+    public LinePatternScan? Scan { get; init; }
+
     /// <summary>
     /// Rows can be ragged, so the width is the longest row.
     /// </summary>

@@ -5,7 +5,7 @@ namespace CynoVo.Services.Security;
 /// <summary>What a request to the outside world is for; each is logged and can be refused on its own.</summary>
 public enum Connector
 {
-    Account, Feedback, SyncSend, SyncReceive, BooksSend, BooksReceive, Plaid, Maps, ProductImages, WatchdogSend,
+    Account, Feedback, SyncSend, SyncReceive, BooksSend, BooksReceive, Plaid, Maps, ProductImages, WatchdogSend, Sheets,
 }
 
 /// <summary>A request <see cref="ConnectionCenter"/> refused before it was sent.</summary>
@@ -34,6 +34,13 @@ public static class ConnectionCenter
     {
         try { return _db?.GetSetting(WorksOfflineSetting, "0") != "1"; }
         catch { return true; }
+    }
+
+    /// <summary>A setting of the attached database, such as a host address; the fallback without one.</summary>
+    public static string Setting(string key, string fallback)
+    {
+        try { return _db?.GetSetting(key, fallback) ?? fallback; }
+        catch { return fallback; }
     }
 
     /// <summary>Refuses, and logs the refusal, when the connector may not reach <paramref name="host"/>.</summary>

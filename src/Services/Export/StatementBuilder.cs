@@ -96,7 +96,7 @@ public static class StatementBuilder
                 // End.AddDays(1) is passed as the upper bound so that movements on the End date
                 // itself fall inside the range. Sources are grouped case-insensitively, so "ACME"
                 // and "Acme" become one line. Groups that net to zero are dropped.
-                foreach (var (source, amount, count) in LedgerReader.Movements(db, scope, request.Start, request.End.AddDays(1))
+                foreach (var (source, amount, count) in WidgetDataService.Movements(db, scope, request.Start, request.End.AddDays(1))
                     .Where(m => m.IsIncome)
                     .GroupBy(m => string.IsNullOrWhiteSpace(m.Merchant) ? "Unknown source" : m.Merchant, StringComparer.OrdinalIgnoreCase)
                     .Select(g => (Key: g.Key, Sum: g.Sum(m => m.Amount), Count: g.Count()))
@@ -110,7 +110,7 @@ public static class StatementBuilder
                 // two of your own accounts carries both categories on its
                 // two rows, and grouping by category twice would count it
                 // twice.
-                foreach (var (cat, amount, count) in LedgerReader.Movements(db, scope, request.Start, request.End.AddDays(1))
+                foreach (var (cat, amount, count) in WidgetDataService.Movements(db, scope, request.Start, request.End.AddDays(1))
                     .Where(m => !m.IsIncome)
                     .GroupBy(m => string.IsNullOrWhiteSpace(m.Category) ? "Uncategorised" : m.Category, StringComparer.OrdinalIgnoreCase)
                     .Select(g => (Key: g.Key, Sum: g.Sum(m => m.Amount), Count: g.Count()))

@@ -158,6 +158,9 @@ public class DocumentTests : IDisposable
         var pdf = PdfText.Extract(Out("pdf"));
         Assert.Contains("Subtotal - Credit & loans", pdf);
         Assert.Contains("Car loan", pdf);
+        var scanned = new OcrService().Extract(Out("pdf"), 1);   // a PDF with no text layer would be rendered and read so
+        Assert.Contains("Car loan", scanned.Text);
+        Assert.Null(scanned.TruncationNote);
 
         foreach (var ext in new[] { "csv", "html", "xlsx" })
         {

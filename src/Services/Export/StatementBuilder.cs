@@ -120,9 +120,9 @@ public static class StatementBuilder
                 yield break;
 
             case "balances":
-                // activeOnly is false, so closed accounts still appear with whatever balance they
+                // includeClosed is true, so closed accounts still appear with whatever balance they
                 // last held.
-                foreach (var a in db.GetAccounts(activeOnly: false).Where(a => a.Scope == scope && a.IsDepository).OrderByDescending(a => a.Balance))
+                foreach (var a in db.GetAccounts(includeClosed: true).Where(a => a.Scope == scope && a.IsDepository).OrderByDescending(a => a.Balance))
                     yield return new StatementLine(Label(a.Name + " · " + a.Institution + (a.Last4?.Length > 0 ? " ····" + a.Last4 : "")),
                         a.Balance, "as last synced or entered");
                 yield break;
@@ -130,7 +130,7 @@ public static class StatementBuilder
             case "debts":
                 // Debts are listed largest balance first, as stored. The sign is applied at the
                 // section level, not per line.
-                foreach (var a in db.GetAccounts(activeOnly: false).Where(a => a.Scope == scope && a.IsDebt).OrderByDescending(a => a.Balance))
+                foreach (var a in db.GetAccounts(includeClosed: true).Where(a => a.Scope == scope && a.IsDebt).OrderByDescending(a => a.Balance))
                     yield return new StatementLine(Label(a.Name + " · " + a.Institution + (a.Last4?.Length > 0 ? " ····" + a.Last4 : "")),
                         a.Balance, "owed, as last synced or entered");
                 yield break;

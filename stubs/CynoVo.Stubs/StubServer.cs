@@ -15,6 +15,7 @@ public static class StubServer
         app.MapMaps();
         app.MapBackend();
         app.MapSheets();
+        app.MapBackendBanks();
         return app;
     }
 }

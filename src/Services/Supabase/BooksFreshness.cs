@@ -1,6 +1,5 @@
 using System.Linq;
 using CynoVo.Data;
-using CynoVo.Services.Os;
 
 namespace CynoVo.Services.Supabase;
 

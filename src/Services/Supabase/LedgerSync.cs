@@ -1637,7 +1637,7 @@ public partial class LedgerSync
                 var result = _db.ApplyIncoming(row.Table, row.Uuid, row.UpdatedAt, values, Claimed, noParent);
                 // Any other result is neither counted nor added to AppliedKeys, so the push does
                 // not filter that row out.
-                if (result is Db.ApplyResult.Inserted or Db.ApplyResult.Updated or Db.ApplyResult.Claimed or Db.ApplyResult.Matched)
+                if (result is Db.ApplyResult.Inserted or Db.ApplyResult.Updated or Db.ApplyResult.Adopted or Db.ApplyResult.Merged)
                 {
                     Applied++;
                     AppliedKeys.Add(AppliedKey(row.Table, row.Uuid, row.UpdatedAt));

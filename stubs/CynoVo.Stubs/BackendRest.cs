@@ -3,7 +3,8 @@
 // with count embeds, order and limit; written by insert, upsert (on_conflict with
 // resolution=merge-duplicates), patch and delete; and functions under /rest/v1/rpc/{name}. A row
 // with a user_id belongs to that user: only they may write it, and, outside the shared-read
-// schemas, read it. Tables get id, created_at and updated_at when a row comes without them. See Backend.cs.
+// schemas, read it. Tables get id, created_at and updated_at when a row comes without them, and a
+// table's rule in BackendStore.WriteRules may change or refuse each row written. See Backend.cs.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -28,14 +29,16 @@ public static class BackendRest
                 var touched = req.Method switch
                 {
                     "GET" => Read(store, schema, table, caller, req.Query),
-                    "POST" => Insert(store, name, table, rows, caller, body!, prefer, req.Query["on_conflict"].ToString()),
+                    "POST" => Insert(store, req, name, table, rows, caller, body!, prefer, req.Query["on_conflict"].ToString()),
                     _ => Matching(rows, req.Query, r => Owns(caller, r)).ToList(),
                 };
                 if (req.Method == "PATCH")
                     foreach (var row in touched)
                     {
-                        foreach (var (key, value) in body!.AsObject()) row[key] = value?.DeepClone();
-                        if (body!["updated_at"] is null) row["updated_at"] = BackendStore.Now();
+                        var patch = (JsonObject)body!.DeepClone();
+                        store.WriteRules.GetValueOrDefault(name)?.Invoke(req, caller, patch, row);
+                        foreach (var (key, value) in patch) row[key] = value?.DeepClone();
+                        if (patch["updated_at"] is null) row["updated_at"] = BackendStore.Now();
                     }
                 if (req.Method == "DELETE") rows.RemoveAll(touched.Contains);
                 if (req.Method == "GET") return Results.Json(new JsonArray(touched.Select(r => (JsonNode)r).ToArray()));
@@ -139,7 +142,7 @@ public static class BackendRest
         return shown;
     }
 
-    private static List<JsonObject> Insert(BackendStore store, string name, string table, List<JsonObject> rows, Caller caller,
+    private static List<JsonObject> Insert(BackendStore store, HttpRequest req, string name, string table, List<JsonObject> rows, Caller caller,
         JsonNode body, string prefer, string onConflict)
     {
         var incoming = body is JsonArray many ? many.Select(n => n!.AsObject()) : [body.AsObject()];
@@ -158,11 +161,13 @@ public static class BackendRest
                 if (prefer.Contains("resolution=ignore-duplicates")) continue;
                 if (!prefer.Contains("resolution=merge-duplicates") || !Owns(caller, existing))
                     throw BackendRefusal.Rest(409, "23505", $"duplicate key value violates unique constraint \"{table}_key\"");
+                store.WriteRules.GetValueOrDefault(name)?.Invoke(req, caller, row, existing);
                 foreach (var (k, v) in row) existing[k] = v?.DeepClone();
                 if (row["updated_at"] is null) existing["updated_at"] = BackendStore.Now();
                 written.Add(existing);
                 continue;
             }
+            store.WriteRules.GetValueOrDefault(name)?.Invoke(req, caller, row, null);
             row["id"] ??= Guid.NewGuid().ToString();
             row["created_at"] ??= BackendStore.Now();
             row["updated_at"] ??= BackendStore.Now();

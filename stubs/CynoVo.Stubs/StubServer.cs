@@ -14,6 +14,7 @@ public static class StubServer
         var app = builder.Build();
         app.MapMaps();
         app.MapBackend();
+        app.MapBackendSync();
         return app;
     }
 }

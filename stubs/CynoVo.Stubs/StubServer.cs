@@ -16,6 +16,7 @@ public static class StubServer
         app.MapBackend();
         app.MapSheets();
         app.MapBackendBanks();
+        app.MapBackendSync();
         return app;
     }
 }

@@ -124,7 +124,7 @@ namespace CynoVo.Services
             var floor = rule.Threshold;
 
             foreach (var account in db.GetAccounts(false)
-                         .Where(a => a.Kind is AccountKind.Cash or AccountKind.Bank or AccountKind.Credit)
+                         .Where(a => a.IsDepository || a.Kind == AccountKind.CreditCard)
                          .Where(a => a.Scope.Equals(scope, System.StringComparison.OrdinalIgnoreCase))
                          .Where(a => a.Balance < floor))
             {
@@ -134,7 +134,7 @@ namespace CynoVo.Services
                 {
                     Scope = scope,
                     Kind = rule.Kind,
-                    Severity = account.Balance <= 0 ? AlertSeverity.Urgent : AlertSeverity.Watch,
+                    Severity = account.Balance <= 0 ? AlertSeverity.Urgent : AlertSeverity.Warning,
                     AlertKey = StateKey(rule.Kind, account.Id.ToString(), now),   // one alert per account per month
                     Title = $"{account.Name} is down to {account.Balance:C0}",
                     Body = $"That is below the {floor:C0} you asked to be warned at. " +
@@ -175,7 +175,7 @@ namespace CynoVo.Services
                 // A budgeted category with no spending this month is skipped.
                 if (!totals.TryGetValue(b.Category, out var spent)) continue;
                 // For example, with a limit of 500 and the default 0.9, warning starts at 450.
-                // Spending exactly 500 is still "nearly spent" (Notice); 520 is "20 over" (Watch).
+                // Spending exactly 500 is still "nearly spent" (Notice); 520 is "20 over" (Warning).
                 if (spent < b.MonthlyLimit * ratio) continue;
 
                 var over = spent > b.MonthlyLimit;
@@ -183,7 +183,7 @@ namespace CynoVo.Services
                 {
                     Scope = scope,
                     Kind = rule.Kind,
-                    Severity = over ? AlertSeverity.Watch : AlertSeverity.Notice,
+                    Severity = over ? AlertSeverity.Warning : AlertSeverity.Notice,
                     AlertKey = StateKey(rule.Kind, b.Category, now),   // one alert per category per month: the figure moves, the category does not
                     Title = over
                         ? $"{b.Category} is {spent - b.MonthlyLimit:C0} over budget"
@@ -213,7 +213,7 @@ namespace CynoVo.Services
             {
                 Scope = scope,
                 Kind = rule.Kind,
-                Severity = item.IsAutoPay || item.DaysAway > 1 ? AlertSeverity.Notice : AlertSeverity.Watch,
+                Severity = item.IsAutoPay || item.DaysAway > 1 ? AlertSeverity.Notice : AlertSeverity.Warning,
                 AlertKey = EventKey(rule.Kind, item.MatchKey.Length > 0 ? item.MatchKey : item.Name, item.On),
                 Title = item.Name + " is due " + item.WhenDisplay,
                 Body = item.AmountDisplay + (item.IsAutoPay ? ", on autopay." : ".") +
@@ -248,7 +248,7 @@ namespace CynoVo.Services
             // Merchant keys shorter than 3 characters after normalising are dropped, along with
             // their charges.
             var purchases = entries
-                .Where(e => e.Amount < 0 && e.Kind is MoneyKind.Purchase or MoneyKind.Expense)
+                .Where(e => e.Amount < 0 && e.Kind is MoneyKind.Expense)
                 .Select(e => new { Entry = e, Key = SubscriptionDetector.NormalizeMerchant(string.IsNullOrWhiteSpace(e.Merchant) ? e.Description : e.Merchant), Size = System.Math.Abs(e.Amount) })
                 .Where(x => x.Key.Length >= 3)
                 .ToList();
@@ -375,7 +375,7 @@ namespace CynoVo.Services
                     // keeps the same alert; a move into another month replaces it.
                     Scope = scope,
                     Kind = rule.Kind,
-                    Severity = away <= 14 ? AlertSeverity.Urgent : AlertSeverity.Watch,
+                    Severity = away <= 14 ? AlertSeverity.Urgent : AlertSeverity.Warning,
                     AlertKey = $"{rule.Kind}:{shortfallOn:yyyy-MM}",     // one per gap, so closing it clears it
                     Title = $"You run short on {shortfallOn:ddd d MMM}",
                     Body = $"On the bills, paydays and everyday spending on record, the balance goes below zero " +

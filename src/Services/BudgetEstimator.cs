@@ -212,8 +212,8 @@ public static class BudgetEstimator
         foreach ((string category, decimal amount) in committedByCategory.OrderByDescending(kv => kv.Value))
             allowances.Add(new CategoryAllowance(
                 category, amount, byCategory.GetValueOrDefault(category) / months,
-                Committed: true,
-                Note: "Fixed by your recurring charges — this one is already decided."));
+                IsCommitted: true,
+                Basis: "Fixed by your recurring charges — this one is already decided."));
 
         decimal nonEssentialTotal = byCategory
             .Where(kv => !EssentialCategories.Contains(kv.Key))
@@ -229,8 +229,8 @@ public static class BudgetEstimator
             if (EssentialCategories.Contains(category))
             {
                 allowances.Add(new CategoryAllowance(
-                    category, monthlyAmount, monthlyAmount, Committed: false,
-                    Note: "A need — budgeted at what it actually costs you."));
+                    category, monthlyAmount, monthlyAmount, IsCommitted: false,
+                    Basis: "A need — budgeted at what it actually costs you."));
                 continue;
             }
 
@@ -239,8 +239,8 @@ public static class BudgetEstimator
             // non-essential spending the share is zero, not a division by zero.
             decimal share = nonEssentialTotal > 0 ? monthlyAmount / nonEssentialTotal : 0;
             allowances.Add(new CategoryAllowance(
-                category, leisure * share, monthlyAmount, Committed: false,
-                Note: "A want — your share of the leisure budget, in proportion to how you already spend."));
+                category, leisure * share, monthlyAmount, IsCommitted: false,
+                Basis: "A want — your share of the leisure budget, in proportion to how you already spend."));
         }
 
         // Needs at least two months of history and some income. One without the other still yields

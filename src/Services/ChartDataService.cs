@@ -187,14 +187,13 @@ public static class ChartDataService
             // The window is half-open: start is included, end is excluded.
             if (instance.At < start || instance.At >= end) continue;
 
-            // Balance records and transfer legs are not spending or income, so they are left out.
+            // Transfer legs are not spending or income, so they are left out (balances are kept on
+            // the statement, never as ledger rows).
             if (instance.Canonical.Record is LedgerEntry ledgerEntry)
             {
                 // A ledger entry in a transfer group is one leg of a move between accounts, so it
                 // is skipped.
                 if (ledgerEntry.TransferGroup != null) continue;
-                if (ledgerEntry.Kind is MoneyKind.Opening or MoneyKind.ClosingBalance or MoneyKind.RunningBalance)
-                    continue;
             }
 
             var receipt = instance.Evidence.Select(e => e.Record).OfType<Receipt>().FirstOrDefault();

@@ -113,5 +113,5 @@ public static class EvidenceFold
         || b == EvidenceOrigin.Scan && IsInstitutional(a);
 
     private static bool IsInstitutional(EvidenceOrigin? origin)
-        => origin is EvidenceOrigin.InstitutionalTax or EvidenceOrigin.InstitutionalStatement;
+        => origin is EvidenceOrigin.Statement or EvidenceOrigin.Bank;
 }

@@ -135,7 +135,7 @@ public static class NetWorthHistory
     }
 
     private static bool IsDebt(AccountKind k)
-        => k == AccountKind.DebtCard || k == AccountKind.DebtLoan;
+        => k is AccountKind.CreditCard or AccountKind.Loan;
 
     /// <summary>
     /// The last day of every month from the month of <paramref name="from"/>

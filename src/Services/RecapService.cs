@@ -182,7 +182,7 @@ public static class RecapService
             // Receipts and incomes were already totalled from their own tables above, so their
             // ledger mirrors are skipped to avoid counting them twice.
             if (row.SourceKind is LedgerSource.Receipt or LedgerSource.Income) continue;
-            if (coupled.Contains($"{LedgerSource.Ledger}:{row.Id}")) continue;
+            if (coupled.Contains($"Ledger:{row.Id}")) continue;
 
             // A split row counts as one transaction however many shares fall in scope. Its own
             // Scope is never checked, because the continue below skips the scope test.

@@ -90,7 +90,7 @@ public static class RecurringDetector
             // The bank takes money out; anything coming in cannot be a cost.
             .Where(e => e.Amount < 0)
             // A refund or chargeback is not a price we will pay again.
-            .Where(e => e.Kind is MoneyKind.Expense or MoneyKind.Saving or MoneyKind.Investment)
+            .Where(e => e.Kind is MoneyKind.Expense or MoneyKind.Savings)
             .Where(e => scope == "All" || e.Scope.Equals(scope, StringComparison.OrdinalIgnoreCase))
             .Select(e =>
             {

@@ -1,5 +1,4 @@
 using CynoVo.Data;
-using CynoVo.Import;
 using CynoVo.Models;
 
 namespace CynoVo.Services;

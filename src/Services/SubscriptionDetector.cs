@@ -55,7 +55,7 @@ public static class SubscriptionDetector
         // than three letters after cleanup are dropped as too generic to group on.
         var expenses = entries
             .Where(e => e.Amount < 0)
-            .Where(e => e.Kind == MoneyKind.Expense || e.Kind == MoneyKind.None)
+            .Where(e => e.Kind == MoneyKind.Expense || e.Kind == MoneyKind.Unknown)
             .Where(e => scope == "All" || e.Scope.Equals(scope, StringComparison.OrdinalIgnoreCase))
             .Select(e => (
                 Key: NormalizeMerchant(string.IsNullOrWhiteSpace(e.Merchant) ? e.Description : e.Merchant),
@@ -204,14 +204,14 @@ public static class SubscriptionDetector
         return new Subscription(
             Merchant: Tidy(merchant),
             Cadence: cadence,
-            Amount: median,
+            TypicalAmount: median,
             AnnualCost: annual,
-            FirstCharged: charges[0].At,
-            LastCharged: last,
+            FirstSeen: charges[0].At,
+            LastSeen: last,
             NextExpected: next,
             ChargeCount: charges.Count,
             Confidence: Math.Round(confidence, 2),
-            PriceStep: step,
+            PriceIncrease: step,
             Charges: charges);
     }
 

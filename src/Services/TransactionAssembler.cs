@@ -132,7 +132,7 @@ public static class TransactionAssembler
                 Title: receipt.Store,
                 At: receipt.PurchasedAt,
                 Amount: -Math.Abs(receipt.Total),
-                AffectsSpending: true)
+                IsCanonical: true)
             {
                 Record = receipt,
                 ImagePath = receipt.ImagePath,
@@ -150,7 +150,7 @@ public static class TransactionAssembler
                 Title: income.Source,
                 At: income.ReceivedAt,
                 Amount: Math.Abs(income.Net),
-                AffectsSpending: true)
+                IsCanonical: true)
             {
                 Record = income,
                 ImagePath = income.ImagePath,
@@ -159,15 +159,15 @@ public static class TransactionAssembler
             };
         }
 
-        var accounts = db.GetAccountsById(includeArchived: true);
+        var accounts = db.GetAccountsById(includeClosed: true);
         // The statements, for finding the file a bank line came from. One
         // pass instead of a lookup per row.
         var statements = db.GetStatements().ToDictionary(s => s.Id);
         foreach (var entry in db.GetLedgerEntries())
         {
-            // Transfers and payments move money between the user's own accounts, so they are never
-            // purchases.
-            if (entry.SourceKind is LedgerSource.Transfer or LedgerSource.Payment)
+            // Transfers and debt payments move money between the user's own accounts, so they are
+            // never purchases.
+            if (entry.Kind is MoneyKind.Transfer or MoneyKind.Debt)
                 continue; // not a purchase
 
             var origin = EvidenceOrigins.ForLedgerSource(entry.SourceKind);
@@ -187,7 +187,7 @@ public static class TransactionAssembler
                 Title: string.IsNullOrWhiteSpace(entry.Merchant) ? entry.Description : entry.Merchant,
                 At: entry.PostedAt,
                 Amount: entry.Amount,               // already signed
-                AffectsSpending: true)
+                IsCanonical: true)
             {
                 Record = entry,
                 // A row that came from a statement reuses that statement's

@@ -123,11 +123,9 @@ public static class TransactionMatcher
                     docs.Add(new MatchDoc("Income", i.Id, i.Source, i.ReceivedAt, Math.Abs(i.Net),
                         true, i.Scope, null, HasClock(i.ReceivedAt)));
 
-        var accounts = db.GetAccountsById(includeHidden: true);
+        var accounts = db.GetAccountsById(includeClosed: true);
         foreach (var d in db.GetLedgerEntries())
         {
-            // Rows from these two ledger sources never become candidates.
-            if (d.SourceKind is LedgerSource.ChaseManagedSpending or LedgerSource.UploadedCsv) continue;
             var name = string.IsNullOrWhiteSpace(d.Merchant) ? d.Description : d.Merchant;
             if (!settings.AllowsEntity(name)) continue;
             // A ledger row's card comes from its account, hidden accounts included, so a hidden

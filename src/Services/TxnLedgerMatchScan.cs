@@ -10,7 +10,7 @@ using System.Linq;
 public sealed record MatchDoc(string Kind, long Id, string Entity, DateTime At, decimal Amount, bool IsMoneyIn, string Scope, string? CardLast4, bool HasTime)
 {
 	/// <summary>A real ledger entry the user keyed is a direct statement, not an inference.</summary>
-	public EvidenceOrigin Origin { get; init; } = Kind == "Ledger" ? EvidenceOrigin.Stated : EvidenceOrigin.Refunded;
+	public EvidenceOrigin Origin { get; init; } = Kind == "Ledger" ? EvidenceOrigin.Manual : EvidenceOrigin.Scan;
 	/// <summary>
 	/// Kind prefixes Id so equal Ids from different kinds stay apart: a ledger entry with Id 42
 	/// keys as "Ledger:42", distinct from any other Kind's 42.

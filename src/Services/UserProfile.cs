@@ -101,6 +101,10 @@ public sealed partial class UserProfile
     /// <summary>When the guided setup was completed, if it has been.</summary>
     [JsonPropertyName("completed_at")] public DateTime? CompletedAt { get; set; }
 
+    /// <summary>Has the guided setup been completed?</summary>
+    [JsonIgnore]
+    public bool IsComplete => CompletedAt.HasValue;
+
     /// <summary>
     /// Someone who chose "skip" is asked not to resume it on every launch. Closing the window without
     /// skipping is NOT dismissal — a person can legitimately come back to finish.

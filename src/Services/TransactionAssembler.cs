@@ -165,11 +165,6 @@ public static class TransactionAssembler
         var statements = db.GetStatements().ToDictionary(s => s.Id);
         foreach (var entry in db.GetLedgerEntries())
         {
-            // Transfers and debt payments move money between the user's own accounts, so they are
-            // never purchases.
-            if (entry.Kind is MoneyKind.Transfer or MoneyKind.Debt)
-                continue; // not a purchase
-
             var origin = EvidenceOrigins.ForLedgerSource(entry.SourceKind);
             // Archived accounts are included so old rows still show their account name.
             var account = entry.AccountId is { } id && accounts.TryGetValue(id, out var found) ? found : null;

@@ -89,14 +89,4 @@ public class LedgerServicesTests : IDisposable
         Assert.Equal(0, TransactionMatcher.Run(Db).Proposed);
         Assert.Equal("Office Depot", Assert.Single(TransactionAssembler.Build(Db, "Business")).Title);
     }
-
-    [Fact]
-    public void Transfers_and_debt_payments_are_not_purchases()
-    {
-        Entry(null, -500m, Today, "TO SAVINGS", MoneyKind.Transfer);
-        Entry(null, -300m, Today, "LOAN PAYMENT", MoneyKind.Debt);
-        Entry(null, -25m, Today, "BOOKSHOP", MoneyKind.Expense);
-
-        Assert.Equal("BOOKSHOP", Assert.Single(TransactionAssembler.Build(Db)).Title);
-    }
 }

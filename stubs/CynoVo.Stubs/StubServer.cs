@@ -12,6 +12,8 @@ public static class StubServer
         builder.Logging.ClearProviders();
         if (url != null) builder.WebHost.UseUrls(url);
         var app = builder.Build();
+        app.MapMaps();
+        app.MapBackend();
         return app;
     }
 }

@@ -21,7 +21,7 @@ public enum AlertSeverity { Notice, Warning, Urgent }
 public enum AllocationMode { Percent, Amount }
 
 /// <summary>Where a paycheck allocation sends its money.</summary>
-public enum AllocationTarget { Savings, Goal, Debt }
+public enum AllocationTarget { Savings, Goal, Debt, Category }
 
 /// <summary>Whether a custom-day bill's days come round again, and how.</summary>
 public enum CustomRepeat { Never, Monthly, Yearly }

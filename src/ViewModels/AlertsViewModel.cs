@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Windows.Media;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -9,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace CynoVo.ViewModels;
 
 /// <summary>One alert, shaped for display.</summary>
-public sealed class AlertRow
+public sealed partial class AlertRow
 {
     public required Alert Alert { get; init; }
 
@@ -55,16 +54,6 @@ public sealed class AlertRow
         "cash.shortfall" => "⚠",
         _ => "•",
     };
-
-    /// <summary>
-    /// Any severity other than Urgent or Warning falls through to green.
-    /// </summary>
-    public Brush AccentBrush => new SolidColorBrush((Color)ColorConverter.ConvertFromString(Alert.Severity switch
-    {
-        AlertSeverity.Urgent => "#F87171",
-        AlertSeverity.Warning => "#FFB703",
-        _ => "#4ADE80",
-    }));
 
     public string SeverityLabel => Alert.Severity switch
     {

@@ -4,10 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CynoVo.Services;
 using CynoVo.Models;
-using WpfPanel = System.Windows.Controls.Panel;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
@@ -15,7 +11,7 @@ using SkiaSharp;
 
 namespace CynoVo.ViewModels;
 
-public class BudgetRow: ObservableObject
+public partial class BudgetRow: ObservableObject
 {
     public long Id { get; init; }
     public string Category { get; init; } = "";
@@ -48,24 +44,6 @@ public class BudgetRow: ObservableObject
     /// </summary>
     public string RemainingText => (Remaining >= 0 ? Remaining : -Remaining).ToString("C0") + (Remaining >= 0 ? " left" : " over");
     public string RolloverText => Rollover ? "↻ rolls over" : "";
-
-    public Brush BarBrush
-    {
-        get
-        {
-            if (IsOver)
-            {
-                return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F87171"));
-            }
-
-            // Over-limit red is already handled. From 85% spent the bar turns amber, e.g. 213 of
-            // 250 is 0.852. A zero or negative limit that isn't exceeded also counts as full, so
-            // it is amber.
-            double fraction = EffectiveLimit > 0m ? (double)(Spent / EffectiveLimit) : 1.0;
-            string hex = fraction >= 0.85 ? "#FFB703" : "#4ADE80";
-            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-        }
-    }
 }
 
 /// <summary>One budget suggestion, shaped as a grid row: the suggested figure, what the category ran

@@ -1,6 +1,6 @@
 using System.Linq;
 using CynoVo.Services;
-using CynoVo.Services.BillsCalendar;
+using static CynoVo.Services.BillsCalendar;
 
 namespace CynoVo.ViewModels;
 

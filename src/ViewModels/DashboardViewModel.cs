@@ -219,12 +219,10 @@ public partial class DashboardViewModel : ObservableObject
         {
             if (tx.At < start || tx.At >= end) continue;
 
-            // Transfers and card payments, reimbursements and bad-debt recoveries are left out, so
-            // they never count as income or spending.
+            // Transfers and card or loan payments (debt) are left out, so they never count as
+            // income or spending.
             if (tx.Canonical.Record is LedgerEntry ledger
-                && (ledger.TransferGroup != null
-                    || ledger.Kind is MoneyKind.CreditCardPayment or MoneyKind.ExpenseReimbursement
-                        or MoneyKind.BadDebtRecovery))
+                && (ledger.TransferGroup != null || ledger.Kind is MoneyKind.Debt))
                 continue;
 
             var receipt = tx.Evidence.Select(e => e.Record).OfType<Receipt>().FirstOrDefault();

@@ -1,4 +1,3 @@
-using System.Windows.Media;
 using CynoVo.Services;
 
 namespace CynoVo.ViewModels;
@@ -6,7 +5,7 @@ namespace CynoVo.ViewModels;
 /// <summary>
 /// One row in the bills calendar's due list.
 /// </summary>
-public sealed class DueRow
+public sealed partial class DueRow
 {
     /// <summary>The underlying item.</summary>
     public required DueItem Item { get; init; }
@@ -42,10 +41,4 @@ public sealed class DueRow
         : Item.IsAutoPay
             ? "on autopay"
             : Item.IsEstimated ? "found in your history" : "";
-
-    /// <summary>The row's leading accent — soon bills warmer.</summary>
-    public Brush Accent => new SolidColorBrush(
-        (Color)ColorConverter.ConvertFromString(
-            Item.IsIncome ? "#4ADE80"
-            : Item.DaysAway <= 2 ? "#FFB703" : "#94A3B8"));
 }

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Windows;
-using System.Windows.Media;
 using CynoVo.Models;
 using CynoVo.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -70,12 +68,6 @@ public partial class GoalRow : ObservableObject
                 : $"{perMonth:C0}/mo to finish by {due:MMM yyyy}";
         }
     }
-
-    /// <summary>
-    /// Three tiers: reached, at least 66 percent, and below. Each read builds a new brush.
-    /// </summary>
-    public Brush BarBrush => new SolidColorBrush((Color)ColorConverter.ConvertFromString(
-        Reached ? "#4ADE80" : Percent >= 66 ? "#4CC9F0" : "#7C6CFF"));
 
     public bool HasCheckpoints => Checkpoints.Count > 0;
 

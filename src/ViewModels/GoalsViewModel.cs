@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -400,16 +399,5 @@ public partial class GoalsViewModel : ObservableObject
         FormStatus = saved == 0
             ? $"Cleared where \"{row.Name}\" is held."
             : $"\"{row.Name}\" is held in {saved} place(s). {GoalPlanner.DescribeAccess(cleaned)}";
-    }
-
-    [RelayCommand]
-    private void DeleteGoal(GoalRow? row)
-    {
-        if (row is null) return;
-        // Deleting goes ahead only on an explicit Yes in the confirmation box.
-        if (MessageBox.Show($"Delete the goal \"{row.Name}\"?", "Delete goal",
-                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        _db.DeleteGoal(row.Goal.Id);
-        Refresh();
     }
 }

@@ -57,10 +57,10 @@ public partial class WidgetTileViewModel : ObservableObject
     public bool IsSplit => Tile.Visual == VisualType.Split;
     public bool IsRanking => Tile.Visual == VisualType.Ranking;
     /// <summary>
-    /// Relies on enum order: TreeMap and every VisualType declared after it count as library
+    /// Relies on enum order: Columns and every VisualType declared after it count as library
     /// charts.
     /// </summary>
-    public bool IsLibraryChart => Tile.Visual >= VisualType.TreeMap;
+    public bool IsLibraryChart => Tile.Visual >= VisualType.Columns;
 
     /// <summary>
     /// Shows at most the first six slices.

@@ -48,7 +48,7 @@ public partial class DashboardView : UserControl
         if (vm is null) return;
         // Always opens for the current week with day -1, with no category preselected.
         var win = new PlannerEntryWindow(vm.Db, vm.ScopeFilter,
-            WidgetDataService.StartOfWeek(System.DateTime.Today), day: -1,
+            WidgetDataService.StartOfWeek(System.DateTime.Today), day: -1, category: null,
             existingCategories: SheetCategories(vm)) { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() == true) vm.Refresh();
     }

@@ -20,7 +20,7 @@ public partial class PlannerEntryWindow : Window
     /// into the week.
     /// </summary>
     public PlannerEntryWindow(Db db, string scope, DateTime weekStart, int day, string? category,
-        IEnumerable<string> knownCategories)
+        IEnumerable<string> existingCategories)
     {
         InitializeComponent();
         _db = db;
@@ -34,7 +34,7 @@ public partial class PlannerEntryWindow : Window
         DayBox.SelectedIndex = day is >= 0 and <= 6 ? day : Math.Clamp((DateTime.Today - weekStart).Days, 0, 6);
 
         // "Income" is never offered as a category here, and Save rejects it as well.
-        foreach (var c in knownCategories.Concat(Categorizer.Categories)
+        foreach (var c in existingCategories.Concat(Categorizer.Categories)
                      .Where(c => !string.IsNullOrWhiteSpace(c) && c != "Income")
                      .Distinct(StringComparer.OrdinalIgnoreCase))
             CategoryBox.Items.Add(c);

@@ -7,6 +7,7 @@ using Xunit;
 namespace CynoVo.Tests;
 
 /// <summary>Errands, gas and shopping: the places services against the stand-in map and product hosts.</summary>
+[Collection("AppPaths")]
 public class PlacesTests : IDisposable
 {
     private readonly TempDb _t = new();

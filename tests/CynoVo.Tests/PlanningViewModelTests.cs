@@ -1,0 +1,118 @@
+using CynoVo.Data;
+using CynoVo.Models;
+using CynoVo.Services;
+using CynoVo.ViewModels;
+using Xunit;
+
+namespace CynoVo.Tests;
+
+/// <summary>Budgets, bills, goals, alerts and the plan, through their view models on a real Db.</summary>
+[Collection("AppPaths")]
+public class PlanningViewModelTests : IDisposable
+{
+    private readonly TempDb _t = new();
+    private Db Db => _t.Db;
+    private static readonly DateTime Today = DateTime.Today;
+    public void Dispose() => _t.Dispose();
+
+    [Fact]
+    public void A_plan_is_chosen_in_the_sandbox_profile_and_refused_in_the_live_one()
+    {
+        var root = AppPaths.Root;
+        try
+        {
+            AppPaths.UseProfile(root, isLive: false);
+            var plan = new PlanViewModel(Db);
+            Assert.Equal("Free trial", plan.PlanName);
+            plan.ChooseCommand.Execute(plan.Tiers.Single(t => t.Tier == PlanTier.Basic));
+            Assert.Equal(("Basic", PlanTier.Basic), (plan.PlanName, Entitlements.Current(Db).Tier));
+            plan.ResetPlanCommand.Execute(null);
+
+            AppPaths.UseProfile(root, isLive: true);
+            plan.ChooseCommand.Execute(plan.Tiers.Single(t => t.Tier == PlanTier.Basic));
+            Assert.Equal(("Free trial", PlanTier.Trial), (plan.PlanName, Entitlements.Current(Db).Tier));
+            Assert.Contains("once checkout is wired up", plan.Status);
+        }
+        finally { AppPaths.UseProfile(root, isLive: true); }
+    }
+
+    [Fact]
+    public void A_budget_suggestion_is_accepted_and_a_paycheck_slice_goes_to_a_category()
+    {
+        var month = new DateTime(Today.Year, Today.Month, 1);
+        foreach (var (back, amount) in new[] { (1, 400m), (2, 420m), (3, 380m) })
+            Db.InsertLedgerEntry(MoneyServicesTests.Row(month.AddMonths(-back).AddDays(4), -amount, "GROCER", "Groceries"));
+        Db.InsertLedgerEntry(MoneyServicesTests.Row(Today, -50m, "GROCER", "Groceries"));
+        Db.UpsertPaydaySchedule(new PaydaySchedule { Source = "Acme", Cadence = PayCadence.BiWeekly, AnchorDate = Today.AddDays(2) });
+
+        var budget = new BudgetViewModel(Db, "Personal");
+        budget.AcceptSuggestionCommand.Execute(Assert.Single(budget.Suggestions));
+        var row = Assert.Single(budget.Budgets);
+        Assert.Equal(("Groceries", 440m, 50m), (row.Category, row.Limit, row.Spent));
+        Assert.Empty(budget.Suggestions);
+
+        budget.NewTargetKind = "Category";
+        budget.NewTarget = "Groceries";
+        budget.NewAllocationValue = "$75";
+        budget.AddAllocationCommand.Execute(null);
+        var slice = Assert.Single(budget.Allocations);
+        Assert.Equal(("Groceries", "🧾", AllocationTarget.Category), (slice.Label, slice.Icon, slice.Allocation.TargetKind));
+    }
+
+    [Fact]
+    public void A_bill_added_is_due_on_its_calendar_day()
+    {
+        var bills = new BillsViewModel(Db, "Personal");
+        bills.NewName = "Phone";
+        bills.NewAmount = "40";
+        bills.NewDue = Today.ToString("yyyy-MM-dd");
+        bills.AddBillCommand.Execute(null);
+
+        Assert.Equal("Phone", Assert.Single(bills.Bills).Name);
+        Assert.Equal(("Phone", Today), (bills.Upcoming[0].Name, bills.Upcoming[0].Item.On));
+        var cell = bills.Cells.Single(c => c.Day.Date == Today);
+        Assert.Equal($"−{40m:C0}", cell.DueText);
+    }
+
+    [Fact]
+    public void A_goal_takes_a_contribution_reaches_a_checkpoint_and_says_where_it_is_held()
+    {
+        var goals = new GoalsViewModel(Db, "Personal");
+        goals.NewName = "Trip";
+        goals.NewTarget = "1000";
+        goals.NewSaved = "100";
+        goals.AddGoalCommand.Execute(null);
+        goals.AddCheckpointsCommand.Execute(goals.Goals[0]);
+
+        goals.Goals[0].ContributeText = "250";
+        goals.ContributeCommand.Execute(goals.Goals[0]);
+        var goal = Assert.Single(goals.Goals);
+        Assert.Equal(350m, goal.Saved);
+        Assert.Equal([100m, 250m], Db.GetGoalContributions(goal.Goal.Id).Select(c => c.Amount));
+        Assert.Equal([true, false, false, false], goal.Checkpoints.Select(c => c.Reached));
+
+        goals.EditFundsCommand.Execute(goal);
+        goal.Locations[0].Name = "Ally";
+        goals.SaveFundsCommand.Execute(goal);
+        Assert.Equal("Ally", Assert.Single(Db.GetFundLocations(goal.Goal.Id)).Name);
+    }
+
+    [Fact]
+    public void An_alert_is_raised_and_dismissed_and_a_rule_switched_off_raises_nothing()
+    {
+        Db.InsertAccount(new Account { Name = "Checking", Kind = AccountKind.Checking, Balance = 50m });
+        var alerts = new AlertsViewModel(Db);
+        var row = Assert.Single(alerts.Rows);
+        Assert.Equal($"Checking is down to {50m:C0}", row.Title);
+        alerts.DismissCommand.Execute(row);
+        Assert.Empty(alerts.Rows);
+        alerts.ShowDismissed = true;
+        Assert.Single(alerts.Rows);
+
+        Db.InsertAccount(new Account { Name = "Till", Kind = AccountKind.Cash, Balance = 20m, Scope = "Business" });
+        var settings = new AlertSettingsViewModel(Db);
+        settings.BusinessRules.Single(r => r.Label == AlertKinds.Label(AlertKinds.LowBalance)).IsEnabled = false;
+        settings.CheckNowCommand.Execute(null);
+        Assert.StartsWith("0 new", settings.Status);
+    }
+}

@@ -417,10 +417,13 @@ namespace CynoVo.ViewModels
                 if (seq != _routeSeq || IsRouting) return;
                 // The upgrade runs off the fire-and-forget path, so the render is marshalled to
                 // the UI thread; RenderRoute touches observable collections bound to the view.
-                App.Current?.Dispatcher.Invoke(() => RenderRoute(route, located, waypoints, home, false));
+                OnUiThread(() => RenderRoute(route, located, waypoints, home, false));
                 return;
             }
         }
+
+        /// <summary>Runs on the UI thread (ErrandsViewModel.Wpf.cs); without WPF there is no UI to paint.</summary>
+        partial void OnUiThread(Action render);
 
         private void SendMap(GeoPoint home, List<(GeoPoint Pt, string Name)> stops, List<MapLeg> legs)
         {

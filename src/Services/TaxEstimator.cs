@@ -110,7 +110,7 @@ public static class TaxEstimator
     }
 
     /// <summary>The saved profile, or the default when none is saved or it cannot be read.</summary>
-    private static TaxProfile LoadProfile(Db db)
+    internal static TaxProfile LoadProfile(Db db)
     {
         var json = db.GetSetting(ProfileSetting, "");
         if (string.IsNullOrWhiteSpace(json)) return TaxProfile.Default;

@@ -63,7 +63,7 @@ public sealed class BankLink
     [JsonPropertyName("excluded")] public List<string> Excluded { get; set; } = new();
 
     [JsonIgnore]
-    public LinkedItem AsItem => new(ItemId, AccessToken, Institution);
+    public LinkedItem AsItem => new(ItemId, Institution);
 }
 
 /// <summary>Reads and writes <see cref="BankVaultData"/> through the settings table.</summary>

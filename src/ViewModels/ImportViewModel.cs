@@ -1,14 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
 using CynoVo.Services.Import;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 
 namespace CynoVo.ViewModels;
 
@@ -121,28 +119,6 @@ public partial class ImportViewModel : ObservableObject
         catch
         {
             // The queue keeps its own line on screen whatever happens here.
-        }
-    }
-
-    [RelayCommand(AllowConcurrentExecutions = false)]
-    private async Task PickFilesAsync()
-    {
-        const string images = "*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff";
-        const string tabular = "*.csv;*.tsv;*.txt;*.xlsx;*.xlsm;*.xls;*.htm;*.html";
-        var dialog = new OpenFileDialog
-        {
-            Title = "Choose documents, statements or exports",
-            Multiselect = true,
-            Filter = $"Everything importable ({images};*.pdf;{tabular})|{images};*.pdf;{tabular}"
-                + $"|Scans and photos ({images})|{images}"
-                + $"|PDF (*.pdf)|*.pdf"
-                + $"|Spreadsheets and tables ({tabular})|{tabular}"
-                + $"|All files (*.*)|*.*",
-        };
-
-        if (dialog.ShowDialog() == true)
-        {
-            await AddFilesAsync(dialog.FileNames);
         }
     }
 
@@ -1309,7 +1285,7 @@ public partial class ImportViewModel : ObservableObject
             // recorded as the spender's rather than inferred.
             if (row.IsMoneyIn != row.Row.Amount > 0m)
             {
-                entry.Kind = row.IsMoneyIn ? MoneyKind.Income : MoneyKind.Spending;
+                entry.Kind = row.IsMoneyIn ? MoneyKind.Income : MoneyKind.Expense;
                 entry.KindSource = "user";
                 entry.KindConfidence = 1d;
                 entry.KindReason = "You set this yourself while importing.";

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using CynoVo.Data;
 using CynoVo.Services.Export;
 
@@ -180,25 +179,21 @@ namespace CynoVo.ViewModels
                 Format.Html => ("HTML — formal document, print to PDF from any browser|*.html", "html"),
                 _ => ("PDF document|*.pdf", "pdf"),
             };
-            var dialog = new SaveFileDialog
-            {
-                Filter = filter,
-                FileName = $"{Sanitise(document.Title)} {DateTime.Today:yyyy-MM-dd}.{ext}",
-            };
-            // ShowDialog returns null or false on cancel, and both leave the status untouched.
-            if (dialog.ShowDialog() != true) return;
+            var fileName = AskSavePath(filter, $"{Sanitise(document.Title)} {DateTime.Today:yyyy-MM-dd}.{ext}");
+            // Null on cancel, which leaves the status untouched.
+            if (fileName == null) return;
 
             try
             {
                 switch (fmt)
                 {
-                    case Format.Csv: StatementWriters.WriteCsv(document, dialog.FileName); break;
-                    case Format.Xlsx: StatementXlsx.Write(document, dialog.FileName); break;
-                    case Format.Html: StatementWriters.WriteHtml(document, dialog.FileName); break;
-                    default: StatementPdf.Write(document, dialog.FileName); break;
+                    case Format.Csv: StatementWriters.WriteCsv(document, fileName); break;
+                    case Format.Xlsx: StatementXlsx.Write(document, fileName); break;
+                    case Format.Html: StatementWriters.WriteHtml(document, fileName); break;
+                    default: StatementPdf.Write(document, fileName); break;
                 }
                 // C0 rounds the bottom line to whole currency units in the current culture.
-                Status = $"Written: {dialog.FileName} — {document.Sections.Count} section" +
+                Status = $"Written: {fileName} — {document.Sections.Count} section" +
                          $"{(document.Sections.Count == 1 ? "" : "s")}, {document.BottomLineLabel.ToLowerInvariant()} " +
                          $"{document.BottomLine:C0}.";
             }
@@ -228,6 +223,10 @@ namespace CynoVo.ViewModels
             }
             catch (Exception ex) { Status = "Could not open the preview: " + ex.Message; }
         }
+
+        /// <summary>Asks where to save; the path picked, or null when cancelled. The box itself is in
+        /// ExportStatementViewModel.Wpf.cs.</summary>
+        private partial string? AskSavePath(string filter, string fileName);
 
         private static string Sanitise(string name)
             => new(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c).ToArray());

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -117,8 +116,7 @@ public partial class IncomeDetailViewModel : ObservableObject
     [RelayCommand]
     private void Delete()
     {
-        if (MessageBox.Show("Delete this income entry?", "Delete income",
-                MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!Confirm("Delete this income entry?", "Delete income", warning: true)) return;
         _db.DeleteIncome(_income.Id);
         _goBack();
     }
@@ -136,9 +134,9 @@ public partial class IncomeDetailViewModel : ObservableObject
             ? $"\n\nThe {_income.TaxTotal:C} of withholding will be kept as a note rather than a tax figure — " +
               "a receipt's tax field is sales tax, which is not the same thing."
             : "";
-        if (MessageBox.Show("Move this document from Income to Receipts?\n\n" +
+        if (!Confirm("Move this document from Income to Receipts?\n\n" +
                 "The image, tags, custom fields and amounts come with it, and the scanner learns from the correction." + taxNote,
-                "Change division", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+                "Change division", warning: false)) return;
         try
         {
             // If Save throws, nothing is moved. If the move throws, the edits stay saved and the
@@ -156,6 +154,9 @@ public partial class IncomeDetailViewModel : ObservableObject
 
     [RelayCommand]
     private void Back() => _goBack();
+
+    /// <summary>Asks yes or no before a command acts; the box itself is in IncomeDetailViewModel.Wpf.cs.</summary>
+    private partial bool Confirm(string message, string caption, bool warning);
 
     private static decimal? ParseMoney(string s)
         => decimal.TryParse(s.Replace("$", "").Replace(",", ""), out var v) ? v : null;

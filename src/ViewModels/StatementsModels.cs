@@ -1,6 +1,5 @@
 using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -198,16 +197,11 @@ public partial class SubscriptionsViewModel : ObservableObject
 }
 
 // ---- Tags (manage the tag vocabulary) ---------------------------------------
-public class PickerNode
+public partial class PickerNode
 {
     public string Display { get; init; } = "";
     public TagDef? Def { get; init; }
     public int Depth { get; init; }
-
-    /// <summary>
-    /// Indents 16 px per level, so depth 2 gives a 32 px left margin.
-    /// </summary>
-    public Thickness Indent => new(Depth * 16, 0, 0, 0);
 
     public override string ToString() => Display;
 }

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CynoVo.Data;
 using CynoVo.Models;
+using CynoVo.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -247,14 +248,13 @@ public partial class TransactionDetailViewModel : ObservableObject
         // A single-document transaction has nothing to separate, so no prompt is shown.
         if (!Instance.IsCoupled) return;
 
-        var answer = System.Windows.MessageBox.Show(
+        var answer = Confirm(
             $"Separate this {card.OriginLabel.ToLowerInvariant()} from the transaction?\n\n" +
             "The document itself is kept. It goes back to standing on its own, and its amount " +
             "starts counting again on its own.",
             "Not the same transaction",
-            System.Windows.MessageBoxButton.YesNo,
-            System.Windows.MessageBoxImage.Question);
-        if (answer != System.Windows.MessageBoxResult.Yes) return;
+            warning: false);
+        if (!answer) return;
 
         // Removes the links keyed by this card's kind and id. Nothing else is written in this
         // method.
@@ -263,4 +263,7 @@ public partial class TransactionDetailViewModel : ObservableObject
         // views after the split.
         _changed();
     }
+
+    /// <summary>Asks yes or no before a command acts; the box itself is in TransactionDetailViewModel.Wpf.cs.</summary>
+    private partial bool Confirm(string message, string caption, bool warning);
 }

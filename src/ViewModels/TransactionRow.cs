@@ -36,14 +36,6 @@ public partial class TransactionRow : ObservableObject
     public bool HasCategory => !string.IsNullOrWhiteSpace(Instance.Category);
     public string Title => Instance.Title;
 
-    // The brand lookup is done once per row and then cached.
-    private MerchantMark? _mark;
-    /// <summary>
-    /// Looked up on first read and kept for the row's lifetime, so a later change to the title does
-    /// not refresh the mark.
-    /// </summary>
-    public MerchantMark Mark => _mark ??= MerchantLogos.For(Title);
-
     public DateTime When => Instance.At;
     public decimal Amount => Instance.Amount;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.ObjectModel;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -293,7 +292,7 @@ public partial class TransactionsViewModel : ObservableObject
 
         // These kinds are neither Expense nor Income, so the totals leave them out.
         int payments = Rows.Count(r => r.Entry is { Kind:
-            MoneyKind.CreditPayment or MoneyKind.Transfer or MoneyKind.Savings });
+            MoneyKind.Debt or MoneyKind.Transfer or MoneyKind.Savings });
         if (payments > 0)
             exclusions.Add($"{payments} row(s) are debt payments, saving or transfers between your own accounts — " +
                 "left out of the totals above on purpose.");
@@ -386,13 +385,13 @@ public partial class TransactionsViewModel : ObservableObject
         // Counted only for the warning; the move itself discards the line items.
         var lines = selected.Select(r => r.Record).OfType<Receipt>().Sum(r => r.Items.Count);
 
-        var confirm = MessageBox.Show(
+        var confirm = Confirm(
             $"Move {selected.Count} record(s) to the other division?\n\n" +
             "Receipts become income and income becomes receipts. " +
             "Images, tags, custom fields and amounts come with them." +
             (lines > 0 ? $"\n\n{lines} line item(s) on the selected receipts will be discarded." : ""),
-            "Change division", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (confirm != MessageBoxResult.Yes) return;
+            "Change division", warning: false);
+        if (!confirm) return;
 
         foreach (var row in selected)
         {
@@ -421,10 +420,10 @@ public partial class TransactionsViewModel : ObservableObject
               "than one, and every document behind them goes."
             : "";
 
-        var confirm = MessageBox.Show(
+        var confirm = Confirm(
             $"Delete {selected.Count} selected transaction(s)?{warning}",
-            "Bulk delete", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (confirm != MessageBoxResult.Yes) return;
+            "Bulk delete", warning: true);
+        if (!confirm) return;
         // Every record behind a row goes, not only the one it shows, which is why the warning
         // counts documents.
         foreach (var row in selected.SelectMany(r => r.Records))
@@ -439,4 +438,7 @@ public partial class TransactionsViewModel : ObservableObject
         CloseDetail();
         Refresh();
     }
+
+    /// <summary>Asks yes or no before a bulk command acts; the box itself is in TransactionsViewModel.Wpf.cs.</summary>
+    private partial bool Confirm(string message, string caption, bool warning);
 }

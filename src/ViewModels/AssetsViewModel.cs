@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -345,9 +344,9 @@ public partial class AssetsViewModel : ObservableObject
     private void DeleteHolding(HoldingRow row)
     {
         if (row is null) return;
-        if (MessageBox.Show(
+        if (!Confirm(
                 "Remove ALL transactions for " + row.Symbol + "? This clears its full buy/sell history.",
-                "Remove holding", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                "Remove holding", true))
             return;
 
         // This matches the raw stored symbol ignoring case but not spacing. A stored symbol with
@@ -576,4 +575,7 @@ public partial class AssetsViewModel : ObservableObject
         Labeler = v => v.ToString("C0"),
         SeparatorsPaint = new SolidColorPaint(GridLine) { StrokeThickness = 1 }
     };
+
+    /// <summary>Asks before a change that cannot be undone; the WPF half shows the box.</summary>
+    private partial bool Confirm(string message, string caption, bool warning);
 }

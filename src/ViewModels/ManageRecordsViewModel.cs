@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Windows;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services;
@@ -89,12 +88,12 @@ public partial class ManageRecordsViewModel : ObservableObject
         { DocStatus = "Type or pick the name to rename them to first."; return; }
         var ticked = Docs.Where(d => d.Selected).ToList();
         if (ticked.Count == 0) { DocStatus = "Tick the documents to rename first."; return; }
-        if (MessageBox.Show(
+        if (!Confirm(
                 $"Rename the entity on {ticked.Count} document(s) to “{name}”?\n\n" +
                 "This sets the store on receipts, the payer on income records and the " +
                 "institution on statements. The scanner learns the new name for each " +
                 "document's letterhead.",
-                "Rename entity", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+                "Rename entity", false))
             return;
 
         // All three lists read once, rather than one query per ticked document.
@@ -165,13 +164,12 @@ public partial class ManageRecordsViewModel : ObservableObject
         // Read once before the prompt, so the category confirmed is the one applied.
         var category = BulkStatementCategory;
         var fillsAssets = StatementCategories.FeedsAssets(category);
-        if (MessageBox.Show(
+        if (!Confirm(
                 $"Mark {ticked.Count} statement(s) as “{category}”?\n\n" +
                 (fillsAssets
                     ? "Their trade lines will be read and sent to Assets, and your holdings recomputed."
                     : "Any trades they previously contributed to Assets will be withdrawn."),
-                "Classify statements",
-                MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+                "Classify statements", false))
             return;
 
         var statements = _db.GetStatements().ToDictionary(s => s.Id);
@@ -397,9 +395,9 @@ public partial class ManageRecordsViewModel : ObservableObject
     [RelayCommand]
     private void Delete(DefRow row)
     {
-        if (MessageBox.Show(
+        if (!Confirm(
                 $"Delete \"{row.Name}\"{(IsHierarchical ? " and everything nested under it" : "")}? Documents already labeled with it will lose that label.",
-                "Delete", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+                "Delete", true)) return;
         if (Kind == "DocTypes") _db.DeleteDocType(row.Id);
         else _db.DeleteDef(Table, row.Id);
         Reload();
@@ -519,10 +517,9 @@ public partial class ManageRecordsViewModel : ObservableObject
     [RelayCommand]
     private void DeleteDoc(DocumentRow row)
     {
-        if (MessageBox.Show(
+        if (!Confirm(
                 "Delete \"" + row.Title + "\" permanently (including its line items)?",
-                "Delete document", MessageBoxButton.OKCancel,
-                MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+                "Delete document", true)) return;
         // As in OpenByKind, any kind that isn't a receipt or a statement is treated as income.
         switch (row.Kind)
         {
@@ -546,12 +543,11 @@ public partial class ManageRecordsViewModel : ObservableObject
                         DocumentDivision.Label(target) + " first.";
             return;
         }
-        if (MessageBox.Show(
+        if (!Confirm(
                 $"Move {ticked.Count} document(s) to {DocumentDivision.Label(target)}?\n\n" +
                 "Images, tags, custom fields and amounts come with them, and the scanner " +
                 "learns from each move.",
-                "Change division", MessageBoxButton.OKCancel, MessageBoxImage.Question)
-            != MessageBoxResult.OK) return;
+                "Change division", false)) return;
 
         int moved = 0, failed = 0;
         foreach (var row in ticked)
@@ -606,4 +602,7 @@ public partial class ManageRecordsViewModel : ObservableObject
             $" — {receiptStats.ItemPatterns} item pattern(s) and {receiptStats.Aliases} header signature(s) learned. " +
             "Future scans of these vendors will parse more accurately.";
     }
+
+    /// <summary>Asks before a change that cannot be undone; the WPF half shows the box.</summary>
+    private partial bool Confirm(string message, string caption, bool warning);
 }

@@ -1,6 +1,5 @@
 using System.Windows;
 using CynoVo.Data;
-using CynoVo.Helpers;
 using CynoVo.Services;
 using CynoVo.ViewModels;
 

@@ -11,3 +11,5 @@ public partial class ExportStatementViewModel
     internal string? SaveTo { get; set; }
     private partial string? AskSavePath(string filter, string fileName) => SaveTo;
 }
+public partial class ManageRecordsViewModel { private partial bool Confirm(string message, string caption, bool warning) => true; }
+public partial class AssetsViewModel { private partial bool Confirm(string message, string caption, bool warning) => true; }

@@ -1,0 +1,65 @@
+using CynoVo.Models;
+using CynoVo.Services;
+using CynoVo.ViewModels;
+using Xunit;
+
+namespace CynoVo.Tests;
+
+/// <summary>The start's view model: every page reachable by the keys the code routes to, and the details the lists open.</summary>
+[Collection("AppPaths")]
+public class MainViewModelTests : IDisposable
+{
+    private readonly TempDb _t = new();
+    public void Dispose() => _t.Dispose();
+
+    [Fact]
+    public void Every_route_the_code_names_opens_its_page()
+    {
+        var main = new MainViewModel(_t.Db);
+        Assert.Same(main.Dashboard, main.Current);
+
+        string[] routes = ["PerTx", "BizTx", "PerBudget", "BizBudget", "PerBills", "BizBills", "PerGoals", "PerAssets", "BizOverview", "Subscriptions"];
+        foreach (var route in routes)
+        {
+            main.NavigateCommand.Execute(route);
+            Assert.Equal(route, main.SelectedPage!.Key);
+            Assert.Same(main.SelectedPage.Page, main.Current);
+        }
+        main.Navigate("NoSuchPage");
+        Assert.Equal("Subscriptions", main.SelectedPage!.Key);
+    }
+
+    [Fact]
+    public void Lists_open_their_details_and_the_detail_goes_back()
+    {
+        var db = _t.Db;
+        db.InsertIncome(new Income { Source = "Acme", Net = 1500m, ReceivedAt = DateTime.Today });
+        db.InsertReceipt(new Receipt { Store = "Corner Shop", Total = 8m, PurchasedAt = DateTime.Today,
+            Items = { new ReceiptItem { Name = "MILK", LineTotal = 8m } } });
+        var main = new MainViewModel(db);
+
+        main.Income.Refresh();
+        main.Income.OpenCommand.Execute(main.Income.Tiles.Single());
+        var detail = Assert.IsType<IncomeDetailViewModel>(main.Current);
+        detail.BackCommand.Execute(null);
+        Assert.Equal("Income", main.SelectedPage!.Key);
+
+        main.Receipts.Refresh();
+        main.Receipts.OpenCommand.Execute(main.Receipts.Tiles.Single());
+        var receipt = Assert.IsType<TransactionDetailViewModel>(main.Current);
+        Assert.Contains(receipt.Instance.Evidence, e => e.Record is Receipt { Store: "Corner Shop" });
+    }
+
+    [Fact]
+    public void The_alerts_badge_counts_unread_alerts_and_nothing_is_flushed_while_signed_out()
+    {
+        _t.Db.InsertAccount(new Account { Name = "Everyday", Kind = AccountKind.Checking, Balance = 20m });
+        var main = new MainViewModel(_t.Db);
+        main.Alerts.Refresh();
+        Assert.True(main.AlertCount > 0);
+        Assert.Equal(main.AlertCount.ToString(), main.Pages.Single(p => p.Key == "Alerts").Badge);
+
+        _t.Db.InsertReceipt(new Receipt { Store = "Shop", Total = 1m });
+        Assert.False(main.WantsBooksCloseFlush());
+    }
+}

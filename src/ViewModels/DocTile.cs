@@ -1,3 +1,4 @@
+using CynoVo.Services;
 using CynoVo.Models;
 
 namespace CynoVo.ViewModels;
@@ -30,7 +31,7 @@ public sealed class DocTile
         Kind = "Income", Id = i.Id, Record = i,
         Title = i.Source, Subtitle = i.ReceivedAt.ToString("MMM d, yyyy"), Detail = i.DocType,
         When = i.ReceivedAt, Amount = i.Net, AmountText = i.Net.ToString("C"),
-        Scope = i.Scope, ImagePath = i.ImagePath, AddedText = $"added {i.CreatedAt:MMM d, yyyy}",
+        Scope = i.Scope, ImagePath = AppPaths.ResolveImage(i.ImagePath), AddedText = $"added {i.CreatedAt:MMM d, yyyy}",
         SearchText = Words(i.Source, i.DocType, i.Tags, i.Scope, i.Net.ToString("0.00"), i.ReceivedAt.ToString("MMM d yyyy")),
     };
 
@@ -40,7 +41,7 @@ public sealed class DocTile
         Title = r.Store, Subtitle = r.PurchasedAt.ToString("MMM d, yyyy"),
         Detail = r.Items.Count > 0 ? $"{r.Items.Count} item(s)" : r.Category,
         When = r.PurchasedAt, Amount = r.Total, AmountText = r.Total.ToString("C"),
-        Scope = r.Scope, ImagePath = r.ImagePath, AddedText = $"added {r.CreatedAt:MMM d, yyyy}",
+        Scope = r.Scope, ImagePath = AppPaths.ResolveImage(r.ImagePath), AddedText = $"added {r.CreatedAt:MMM d, yyyy}",
         SearchText = Words([r.Store, r.Category, r.Tags, r.Scope, r.PaymentMethod, r.Total.ToString("0.00"),
             r.PurchasedAt.ToString("MMM d yyyy"), .. r.Items.Select(x => x.Name)]),
     };
@@ -51,7 +52,7 @@ public sealed class DocTile
         Title = s.Institution, Subtitle = s.PeriodDisplay, Detail = $"{s.Kind} · {s.ContentsSummary}",
         When = s.PeriodEnd ?? s.StatementDate, Amount = s.HeadlineValue ?? 0m,
         AmountText = s.HeadlineValue is { } v ? $"{s.HeadlineLabel} {v:C}" : "",
-        Scope = s.Scope, ImagePath = s.ImagePath, AddedText = $"added {s.CreatedAt:MMM d, yyyy}",
+        Scope = s.Scope, ImagePath = AppPaths.ResolveImage(s.ImagePath), AddedText = $"added {s.CreatedAt:MMM d, yyyy}",
         SearchText = Words(s.Institution, s.Kind, s.EffectiveCategory, s.AccountLabel, s.AccountLast4, s.Tags, s.Scope, s.PeriodDisplay),
         NeedsReview = string.IsNullOrWhiteSpace(s.Institution) || s.Institution == "Unknown institution",
     };

@@ -5,7 +5,7 @@ namespace CynoVo.Data;
 
 /// <summary>
 /// Settings, caches and the smaller stores: definitions and document tags, cards, widget tiles,
-/// planner entries, paydays, gas stations, errand stops, merchant rules and classifier tokens.
+/// planner entries, paydays, gas stations, errand stops, shopping items, merchant rules and classifier tokens.
 /// </summary>
 public partial class Db
 {
@@ -475,6 +475,46 @@ SELECT $id;";
     }
 
     public void DeleteErrandStop(long id) => Exec("DELETE FROM ErrandStops WHERE Id = $id;", id);
+
+    // ---- shopping items ------------------------------------------------------------------
+
+    /// <summary>The shopping list, in the order the items were added.</summary>
+    public List<ShoppingItem> GetShoppingItems()
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT * FROM ShoppingItems ORDER BY Id;";
+        using var r = cmd.ExecuteReader();
+        var list = new List<ShoppingItem>();
+        while (r.Read()) list.Add(new ShoppingItem
+        {
+            Id = r.GetInt64(r.GetOrdinal("Id")),
+            Name = r.GetString(r.GetOrdinal("Name")),
+            Quantity = (decimal)r.GetDouble(r.GetOrdinal("Quantity")),
+            Done = r.GetInt64(r.GetOrdinal("Done")) != 0,
+            CreatedAt = ParseIso(r.GetString(r.GetOrdinal("CreatedAt"))),
+        });
+        return list;
+    }
+
+    public long SaveShoppingItem(ShoppingItem s)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = s.Id == 0
+            ? @"INSERT INTO ShoppingItems (Name, Quantity, Done, CreatedAt) VALUES ($name, $qty, $done, $at);
+SELECT last_insert_rowid();"
+            : @"UPDATE ShoppingItems SET Name = $name, Quantity = $qty, Done = $done, CreatedAt = $at WHERE Id = $id;
+SELECT $id;";
+        cmd.Parameters.AddWithValue("$name", s.Name);
+        cmd.Parameters.AddWithValue("$qty", (double)s.Quantity);
+        cmd.Parameters.AddWithValue("$done", s.Done ? 1 : 0);
+        cmd.Parameters.AddWithValue("$at", Iso(s.CreatedAt));
+        cmd.Parameters.AddWithValue("$id", s.Id);
+        return s.Id = (long)cmd.ExecuteScalar()!;
+    }
+
+    public void DeleteShoppingItem(long id) => Exec("DELETE FROM ShoppingItems WHERE Id = $id;", id);
 
     // ---- receipts: prices, duplicates, recent filings ---------------------------------------
 

@@ -97,6 +97,7 @@ public partial class MainViewModel : ObservableObject
 
             new("Errands", "Errands", "Places", new ErrandsViewModel(db)),
             new("Gas", "Gas", "Places", new GasViewModel(db)),
+            new("Shopping", "Shopping", "Places", new ShoppingViewModel(db)),
 
             new("Settings", "Settings", "Settings", Settings),
         };

@@ -18,7 +18,7 @@ public class MainViewModelTests : IDisposable
         var main = new MainViewModel(_t.Db);
         Assert.Same(main.Dashboard, main.Current);
 
-        string[] routes = ["PerTx", "BizTx", "PerBudget", "BizBudget", "PerBills", "BizBills", "PerGoals", "PerAssets", "BizOverview", "Subscriptions"];
+        string[] routes = ["PerTx", "BizTx", "PerBudget", "BizBudget", "PerBills", "BizBills", "PerGoals", "PerAssets", "BizOverview", "Shopping", "Subscriptions"];
         foreach (var route in routes)
         {
             main.NavigateCommand.Execute(route);

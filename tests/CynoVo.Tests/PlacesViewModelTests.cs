@@ -1,10 +1,14 @@
 using CynoVo.Data;
+using CynoVo.Models;
+using CynoVo.Services;
+using CynoVo.Stubs;
 using CynoVo.ViewModels;
 using Xunit;
 
 namespace CynoVo.Tests;
 
-/// <summary>The gas and errands pages, through their view models on a real Db and the stand-in map hosts.</summary>
+/// <summary>The gas, errands and shopping pages, through their view models on a real Db and the stand-in map hosts.</summary>
+[Collection("AppPaths")]
 public class PlacesViewModelTests : IDisposable
 {
     private readonly TempDb _t = new();
@@ -67,5 +71,31 @@ public class PlacesViewModelTests : IDisposable
 
         errands.ClearDoneCommand.Execute(null);
         Assert.Equal([0, 1], Db.GetErrandStops().Select(s => s.SortOrder));
+    }
+
+    [Fact]
+    public async Task A_shopping_item_shows_its_cheapest_price_and_its_products_picture()
+    {
+        var profile = Path.Combine(Path.GetTempPath(), $"cynovo-shop-{Guid.NewGuid():N}");
+        AppPaths.UseProfile(profile, isLive: false);
+        Db.InsertReceipt(new Receipt { Store = "Food Lion", PurchasedAt = new DateTime(2026, 3, 1), Total = 3.59m,
+            Items = { new ReceiptItem { Name = "MILK WHOLE 1 GAL", LineTotal = 3.59m } } });
+        Db.InsertReceipt(new Receipt { Store = "Lidl", PurchasedAt = new DateTime(2026, 3, 5), Total = 3.29m,
+            Items = { new ReceiptItem { Name = "WHOLE MILK", LineTotal = 3.29m } } });
+        await using var host = await StubHost.StartAsync();
+        Db.SetSetting("ProductSearchUrl", host.Url);
+
+        var shopping = new ShoppingViewModel(Db) { NewItem = "Whole milk" };
+        await shopping.AddCommand.ExecuteAsync(null);
+        var row = Assert.Single(shopping.Rows);
+        Assert.Equal(["Lidl", "Food Lion"], row.Offers.Select(o => o.Store));
+        Assert.Contains("3.29 at Lidl", row.BestPrice);
+        Assert.Equal("Whole Milk · Horizon Organic", row.Product);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(StubServer.DataFolder, "product.png")), File.ReadAllBytes(row.Picture!));
+
+        row.Done = true;   // saved at once
+        await shopping.ClearDoneCommand.ExecuteAsync(null);
+        Assert.Empty(Db.GetShoppingItems());
+        Directory.Delete(profile, true);
     }
 }

@@ -48,14 +48,14 @@ public static class ChartFrames
 
     /// <summary>
     /// The colour a point is drawn in: by direction when the frame asks for it and
-    /// <paramref name="allowDirection"/> permits, the series' own colour where there are several
+    /// <paramref name="diverging"/> permits, the series' own colour where there are several
     /// series, otherwise the catalogue's colour for the point.
     /// </summary>
-    public static string ColorFor(ChartFrame frame, int seriesIndex, int pointIndex, bool allowDirection = true)
+    public static string ColorFor(ChartFrame frame, int seriesIndex, int pointIndex, bool diverging = true)
     {
         // seriesIndex must index frame.Series, and nothing here clamps it.
         ChartSeries series = frame.Series[seriesIndex];
-        if (allowDirection && frame.Direction == ChartDirection.RiseAndFall)
+        if (diverging && frame.Direction == ChartDirection.RiseAndFall)
             return DirectionColor(series, pointIndex);
         // With one series, each point takes the catalogue colour for its position, so the bars
         // differ. With several, each series keeps its own colour so the series stay apart.

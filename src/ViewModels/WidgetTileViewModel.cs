@@ -81,6 +81,8 @@ public partial class WidgetTileViewModel : ObservableObject
     /// <summary>Called after the editor changes a tile's size/visual/timeframe, so bindings refresh.</summary>
     public void Changed()
     {
+        // The chart binds Tile.Visual, which is read again only when Tile is raised.
+        OnPropertyChanged(nameof(Tile));
         OnPropertyChanged(nameof(Title));
         OnPropertyChanged(nameof(TimeframeLabel));
         OnPropertyChanged(nameof(ColumnSpan));

@@ -10,5 +10,14 @@ namespace CynoVo.Views
         {
             InitializeComponent();
         }
+
+        /// <summary>The days picked on the calendar are a custom bill's due days.</summary>
+        private void CustomDays_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DataContext is not ViewModels.BillsViewModel vm) return;
+            foreach (System.DateTime day in e.RemovedItems) vm.CustomDayPicks.Remove(day);
+            foreach (System.DateTime day in e.AddedItems)
+                if (!vm.CustomDayPicks.Contains(day)) vm.CustomDayPicks.Add(day);
+        }
     }
 }

@@ -68,8 +68,8 @@ public partial class MainViewModel : ObservableObject
         Pages = new ObservableCollection<NavItem>
         {
             new("Dashboard", "Dashboard", "Overview", Dashboard),
-            new("PerOverview", PageLayouts.TitleFor("PerOverview"), "Overview", new WidgetsViewModel(db, "PerOverview")),
-            new("BizOverview", PageLayouts.TitleFor("BizOverview"), "Overview", new WidgetsViewModel(db, "BizOverview")),
+            new("PerOverview", PageLayouts.TitleFor("PerOverview"), "Overview", Widgets("PerOverview")),
+            new("BizOverview", PageLayouts.TitleFor("BizOverview"), "Overview", Widgets("BizOverview")),
             new("Alerts", "Alerts", "Overview", Alerts),
 
             new("Scan", "Import", "Documents", Import),
@@ -84,6 +84,8 @@ public partial class MainViewModel : ObservableObject
             new("PerBills", "Bills", "Personal", new BillsViewModel(db, "Personal")),
             new("PerGoals", "Goals", "Personal", new GoalsViewModel(db, "Personal")),
             new("PerAssets", "Assets", "Personal", assets[0]),
+            new("Cards", "Cards", "Personal", new CardsViewModel(db)),
+            new("Debts", "Debts", "Personal", new DebtViewModel(db, "Personal")),
 
             new("BizTx", "Transactions", "Business", BusinessTransactions),
             new("BizBudget", "Budget", "Business", new BudgetViewModel(db, "Business")),
@@ -94,6 +96,7 @@ public partial class MainViewModel : ObservableObject
             new("Export", "Export a statement", "Tools", new ExportStatementViewModel(db)),
             new("Entities", "Entities and matching", "Tools", new MatchingSettingsViewModel(db)),
             new("Calculators", "Calculators", "Tools", new CalculatorsViewModel(db)),
+            new("Education", "Learn", "Tools", new EducationViewModel(db)),
 
             new("Errands", "Errands", "Places", new ErrandsViewModel(db)),
             new("Gas", "Gas", "Places", new GasViewModel(db)),
@@ -101,7 +104,7 @@ public partial class MainViewModel : ObservableObject
             new("Settings", "Settings", "Settings", Settings),
         };
         foreach (var dashboard in db.GetDashboards("Personal").Concat(db.GetDashboards("Business")))
-            Pages.Insert(3, new NavItem(dashboard.PageKey, dashboard.Name, "Overview", new WidgetsViewModel(db, dashboard.PageKey)));
+            Pages.Insert(3, new NavItem(dashboard.PageKey, dashboard.Name, "Overview", Widgets(dashboard.PageKey)));
 
         Alerts.OnCountChanged = UpdateAlertBadge;
         UpdateAlertBadge();
@@ -109,6 +112,10 @@ public partial class MainViewModel : ObservableObject
     }
 
     public Db Db { get; }
+
+    /// <summary>A widget page, whose content tiles show the overview's cells in the page's scope.</summary>
+    private WidgetsViewModel Widgets(string pageKey) =>
+        new(Db, pageKey, new DashboardViewModel(Db, Navigate) { ScopeFilter = PageLayouts.ScopeFor(pageKey) });
 
     public ObservableCollection<NavItem> Pages { get; }
     public DashboardViewModel Dashboard { get; }

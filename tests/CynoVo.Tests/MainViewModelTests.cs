@@ -18,7 +18,8 @@ public class MainViewModelTests : IDisposable
         var main = new MainViewModel(_t.Db);
         Assert.Same(main.Dashboard, main.Current);
 
-        string[] routes = ["PerTx", "BizTx", "PerBudget", "BizBudget", "PerBills", "BizBills", "PerGoals", "PerAssets", "BizOverview", "Subscriptions"];
+        string[] routes = ["PerTx", "BizTx", "PerBudget", "BizBudget", "PerBills", "BizBills", "PerGoals", "PerAssets", "BizOverview",
+            "Cards", "Debts", "Education", .. EducationLibrary.Lessons.Select(l => l.NavPage).OfType<string>(), "Subscriptions"];
         foreach (var route in routes)
         {
             main.NavigateCommand.Execute(route);
@@ -27,6 +28,13 @@ public class MainViewModelTests : IDisposable
         }
         main.Navigate("NoSuchPage");
         Assert.Equal("Subscriptions", main.SelectedPage!.Key);
+
+        // A widget page's content tiles show the overview's cells in the page's own scope.
+        var business = (WidgetsViewModel)main.Pages.Single(p => p.Key == "BizOverview").Page;
+        business.AddSectionCommand.Execute(PageLayouts.ContentFor("BizOverview").First(c => c.Key == "overview.planner"));
+        var tile = business.Tiles.Last();
+        Assert.Equal("OverviewPlannerTemplate", tile.ContentTemplateKey);
+        Assert.True(Assert.IsType<DashboardViewModel>(tile.Host) is { ScopeFilter: "Business", ShowWeekPlanner: true });
     }
 
     [Fact]

@@ -115,4 +115,67 @@ public class PlanningViewModelTests : IDisposable
         settings.CheckNowCommand.Execute(null);
         Assert.StartsWith("0 new", settings.Status);
     }
+
+    [Fact]
+    public void A_card_shows_its_month_of_receipts_its_account_use_and_its_rates()
+    {
+        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_t.File}"))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "INSERT INTO Cards (Nickname, Bank, Network, CardType, Last4, CreditLimit, BaseRate, DiningRate, CreatedAt) " +
+                              "VALUES ('Everyday', 'Chase', 'VISA', 'Credit', '4821', 5000, 1.5, 3, '2024-01-01');";
+            cmd.ExecuteNonQuery();
+        }
+        var card = Db.GetCards().Single();
+        Db.InsertAccount(new Account { Name = "Everyday card", Kind = AccountKind.CreditCard, Balance = 1500m, CreditLimit = 5000m, CardId = card.Id });
+        Db.InsertReceipt(new Receipt { Store = "Diner", Total = 42m, PurchasedAt = Today, CardId = card.Id });
+        Db.InsertReceipt(new Receipt { Store = "Other card", Total = 9m, PurchasedAt = Today });
+
+        var row = Assert.Single(new CardsViewModel(Db).Cards);
+        Assert.Equal((42m.ToString("C"), 5000m.ToString("C0"), 30d), (row.SpendMonthDisplay, row.LimitDisplay, row.UtilizationPct));
+        Assert.Contains("3% dining", row.RatesDisplay);
+        Assert.Contains("1.5% everything else", row.RatesDisplay);
+    }
+
+    [Fact]
+    public void A_debt_plan_takes_the_extra_and_the_method_and_keeps_both()
+    {
+        Db.InsertAccount(new Account { Name = "Card", Kind = AccountKind.CreditCard, Balance = 2000m, AprPercent = 24m, MinPayment = 60m });
+        Db.InsertAccount(new Account { Name = "Loan", Kind = AccountKind.Loan, Balance = 500m, AprPercent = 6m, MinPayment = 50m });
+
+        var debts = new DebtViewModel(Db, "Personal");
+        Assert.Equal(["Card", "Loan"], debts.Debts.Select(d => d.Name));
+        debts.Extra = "lots";
+        debts.ApplyCommand.Execute(null);
+        Assert.Contains("Enter the extra", debts.Status);
+
+        debts.Extra = "$200";
+        debts.ApplyCommand.Execute(null);
+        debts.Method = DebtMethod.Snowball;
+        Assert.Same(debts.Comparison!.Snowball, debts.Plan);
+        Assert.Equal(310m, debts.Plan.MonthlyPayment);
+        Assert.True(debts.Comparison.InterestSaved > 0);
+
+        var again = new DebtViewModel(Db, "Personal");
+        Assert.Equal((DebtMethod.Snowball, "200"), (again.Method, again.Extra));
+        // Snowball clears the smallest balance first.
+        var payoffs = again.Plan.Payoffs.ToDictionary(p => p.Name, p => p.Months);
+        Assert.True(payoffs["Loan"] < payoffs["Card"]);
+    }
+
+    [Fact]
+    public void A_lesson_is_found_by_category_and_stays_marked_read()
+    {
+        var learn = new EducationViewModel(Db);
+        learn.Category = "Debt";
+        Assert.All(learn.Lessons, l => Assert.Equal("Debt", l.Category));
+        learn.Selected = learn.Lessons.First(l => l.NavPage != null);
+        learn.IsRead = true;
+
+        var again = new EducationViewModel(Db) { Category = "Debt" };
+        again.Selected = again.Lessons.First(l => l.Id == learn.Selected.Id);
+        Assert.True(again.IsRead);
+        Assert.StartsWith($"1 of {EducationLibrary.Lessons.Count} lessons read", again.Progress);
+    }
 }

@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 using LiveChartsCore;
 using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.Measure;
+using LiveChartsCore.Painting;
 using LiveChartsCore.SkiaSharpView.SKCharts;
 using SkiaSharp;
 
@@ -22,11 +23,14 @@ public sealed class SeriesChart : FrameworkElement
     public static readonly DependencyProperty XAxesProperty = Register(nameof(XAxes), typeof(IEnumerable<ICartesianAxis>));
     public static readonly DependencyProperty YAxesProperty = Register(nameof(YAxes), typeof(IEnumerable<ICartesianAxis>));
     public static readonly DependencyProperty IsPieProperty = Register(nameof(IsPie), typeof(bool), false);
+    public static readonly DependencyProperty LegendTextPaintProperty = Register(nameof(LegendTextPaint), typeof(Paint));
 
     public IEnumerable<ISeries>? Series { get => (IEnumerable<ISeries>?)GetValue(SeriesProperty); set => SetValue(SeriesProperty, value); }
     public IEnumerable<ICartesianAxis>? XAxes { get => (IEnumerable<ICartesianAxis>?)GetValue(XAxesProperty); set => SetValue(XAxesProperty, value); }
     public IEnumerable<ICartesianAxis>? YAxes { get => (IEnumerable<ICartesianAxis>?)GetValue(YAxesProperty); set => SetValue(YAxesProperty, value); }
     public bool IsPie { get => (bool)GetValue(IsPieProperty); set => SetValue(IsPieProperty, value); }
+    /// <summary>Where set, a cartesian chart shows its legend below, in this paint.</summary>
+    public Paint? LegendTextPaint { get => (Paint?)GetValue(LegendTextPaintProperty); set => SetValue(LegendTextPaintProperty, value); }
 
     private static DependencyProperty Register(string name, System.Type type, object? fallback = null) =>
         DependencyProperty.Register(name, type, typeof(SeriesChart),
@@ -39,7 +43,12 @@ public sealed class SeriesChart : FrameworkElement
 
         InMemorySkiaSharpChart chart = IsPie
             ? new SKPieChart { Series = series, LegendPosition = LegendPosition.Right }
-            : new SKCartesianChart { Series = series, XAxes = XAxes ?? [], YAxes = YAxes ?? [] };
+            : new SKCartesianChart
+            {
+                Series = series, XAxes = XAxes ?? [], YAxes = YAxes ?? [],
+                LegendPosition = LegendTextPaint == null ? LegendPosition.Hidden : LegendPosition.Bottom,
+                LegendTextPaint = LegendTextPaint,
+            };
         chart.Width = width;
         chart.Height = height;
         chart.Background = SKColors.Transparent;

@@ -28,6 +28,8 @@ public partial class SettingsViewModel : ObservableObject
         AlertSettings = new AlertSettingsViewModel(db);
         Matching = new MatchingSettingsViewModel(db);
         Consents = [new ConsentRow(db, ConsentLedger.BankConnection), new ConsentRow(db, ConsentLedger.CloudBackup)];
+        Plugs = Enum.GetValues<Connector>().Select(c => new PlugRow(db, c)).ToList();
+        _worksOffline = db.GetSetting(ConnectionCenter.WorksOfflineSetting, "0") == "1";
         _selectedPalette = db.GetSetting("UiPalette", "");
         _booksMode = LedgerSync.ParseMode(db.GetSetting(LedgerSync.ModeSetting, ""));
         _booksAutoSync = LedgerSync.LocalAutoSyncOn(db);
@@ -49,6 +51,11 @@ public partial class SettingsViewModel : ObservableObject
     public AlertSettingsViewModel AlertSettings { get; }
     public MatchingSettingsViewModel Matching { get; }
     public IReadOnlyList<ConsentRow> Consents { get; }
+
+    /// <summary>Settings ▸ Connections: every connector's plug, and Works Offline over them all.</summary>
+    public IReadOnlyList<PlugRow> Plugs { get; }
+    [ObservableProperty] private bool _worksOffline;
+    partial void OnWorksOfflineChanged(bool value) => Db.SetSetting(ConnectionCenter.WorksOfflineSetting, value ? "1" : "0");
 
     /// <summary>Feedback and Watchdog (SettingsViewModel.Wpf.cs) are built here.</summary>
     partial void BuildWpfSections();

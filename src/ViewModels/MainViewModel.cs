@@ -207,6 +207,11 @@ public partial class MainViewModel : ObservableObject
         Subscriptions.Refresh();
         RefreshTransactions();
         Dashboard.Refresh();
+        foreach (var widgets in Pages.Select(p => p.Page).OfType<WidgetsViewModel>())
+        {
+            (widgets.Host as DashboardViewModel)?.Refresh();
+            widgets.RefreshData();
+        }
         Alerts.Refresh();
     }
 

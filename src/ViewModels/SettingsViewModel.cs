@@ -134,62 +134,6 @@ public partial class SettingsViewModel : ObservableObject
         StateRateStatus = $"{name}: the tax estimates now use a state rate of {rate:0.##}%.";
     }
 
-    /// <summary>The states laid out as a tile map, west to east and north to south: code, column, row.</summary>
-    private static readonly (string State, int Col, int Row)[] StateTiles =
-    {
-        ("ME", 10, 0), ("VT", 9, 1), ("NH", 10, 1),
-        ("WA", 0, 2), ("ID", 1, 2), ("MT", 2, 2), ("ND", 3, 2), ("MN", 4, 2),
-        ("IL", 5, 2), ("WI", 6, 2), ("MI", 7, 2), ("NY", 8, 2), ("MA", 9, 2), ("RI", 10, 2),
-        ("OR", 0, 3), ("NV", 1, 3), ("WY", 2, 3), ("SD", 3, 3), ("IA", 4, 3),
-        ("IN", 5, 3), ("OH", 6, 3), ("PA", 7, 3), ("NJ", 8, 3), ("CT", 9, 3),
-        ("CA", 0, 4), ("UT", 1, 4), ("CO", 2, 4), ("NE", 3, 4), ("MO", 4, 4),
-        ("KY", 5, 4), ("WV", 6, 4), ("VA", 7, 4), ("MD", 8, 4), ("DE", 9, 4),
-        ("AZ", 1, 5), ("NM", 2, 5), ("KS", 3, 5), ("AR", 4, 5), ("TN", 5, 5),
-        ("NC", 6, 5), ("SC", 7, 5), ("DC", 8, 5),
-        ("OK", 3, 6), ("LA", 4, 6), ("MS", 5, 6), ("AL", 6, 6), ("GA", 7, 6),
-        ("HI", 0, 7), ("AK", 1, 7), ("TX", 3, 7), ("FL", 8, 7),
-    };
-
-    /// <summary>The page the settings map shows: pick a state, type its rate, and it is posted back.</summary>
-    public static string BuildMapHtml()
-    {
-        var tiles = JsonSerializer.Serialize(StateTiles.Select(t => new
-        {
-            code = t.State, col = t.Col + 1, row = t.Row + 1,
-            name = WatchdogStates.All.First(s => s.Code == t.State).Name,
-        }));
-        return @"<!DOCTYPE html><html><head><meta charset='utf-8'/><style>
-body{margin:0;padding:10px;font-family:'Segoe UI',sans-serif;background:#F9F6ED;color:#023D3E}
-#map{display:grid;grid-template-columns:repeat(11,1fr);grid-auto-rows:28px;gap:3px}
-button.s{border:0;border-radius:5px;background:#E6DDC9;color:#023D3E;font-weight:600;cursor:pointer}
-button.s.on{background:#023D3E;color:#F9F6ED}
-#pick{margin-top:10px}
-</style></head><body><div id='map'></div><div id='pick'>Pick your state on the map.</div><script>
-var tiles = " + tiles + @";
-var map = document.getElementById('map'), pick = document.getElementById('pick');
-tiles.forEach(function (t) {
-    var b = document.createElement('button');
-    b.className = 's'; b.textContent = t.code; b.title = t.name;
-    b.style.gridColumn = t.col; b.style.gridRow = t.row;
-    b.onclick = function () {
-        document.querySelectorAll('button.s').forEach(function (x) { x.classList.remove('on'); });
-        b.classList.add('on');
-        pick.innerHTML = '';
-        var label = document.createElement('b'); label.textContent = t.name + ': state income tax ';
-        var rate = document.createElement('input'); rate.type = 'number'; rate.min = 0; rate.step = 0.01; rate.style.width = '70px';
-        var use = document.createElement('button'); use.textContent = 'Use this rate';
-        use.onclick = function () {
-            var r = parseFloat(rate.value);
-            if (isNaN(r) || !(window.chrome && window.chrome.webview)) return;
-            window.chrome.webview.postMessage(JSON.stringify({ state: t.code, rate: r }));
-        };
-        pick.append(label, rate, ' % ', use);
-        rate.focus();
-    };
-    map.appendChild(b);
-});
-</script></body></html>";
-    }
 
     // ---- Books sync ------------------------------------------------------------------------
 

@@ -1012,7 +1012,7 @@ public sealed class ChartVisual : WidgetVisual
     // of the States instead: one cell per State, in a geographic grid,
     // brightness against the figure being broken down.
     // ------------------------------------------------------------------
-    private static class StateGrid
+    internal static class StateGrid
     {
         public const int Columns = 11;
         public const int Rows = 8;

@@ -62,7 +62,6 @@ public class SettingsViewModelTests : IDisposable
         settings.ApplyStateRate("""{"state":"XX","rate":9}""");
         settings.ApplyStateRate("not json");
         Assert.Equal(TaxProfile.Default with { Filing = FilingStatus.MarriedJoint, Credits = 500, StateRatePct = 4.25m }, TaxEstimator.LoadProfile(Db));
-        Assert.Contains("NC", SettingsViewModel.BuildMapHtml());
     }
 
     [Fact]

@@ -47,6 +47,9 @@ public partial class AlertSettingsViewModel : ObservableObject
         }
     }
 
+    /// <summary>After a check: the Alerts page and its badge read what it raised.</summary>
+    public Action? OnChecked { get; set; }
+
     [RelayCommand]
     private void CheckNow()
     {
@@ -57,6 +60,7 @@ public partial class AlertSettingsViewModel : ObservableObject
             // Resolved is a plain count, while Raised and Open are lists. Three raised, one
             // resolved and five open reads "3 new · 1 no longer apply · 5 open".
             Status = $"{run.Raised.Count} new · {run.Resolved} no longer apply · {run.Open.Count} open. See the Alerts page.";
+            OnChecked?.Invoke();
         }
         catch
         {

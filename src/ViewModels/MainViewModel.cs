@@ -46,7 +46,7 @@ public partial class MainViewModel : ObservableObject
         Db = db;
         _auth = new SupabaseAuth(db);
         _ledger = new LedgerSync(db, _auth);
-        BooksBanner = new BooksBannerViewModel(() => _ledger.SyncAsync(SyncReason.Manual), DismissBanner);
+        BooksBanner = new BooksBannerViewModel(() => SyncBooksAsync(SyncReason.Manual), DismissBanner);
 
         Dashboard = new DashboardViewModel(db, Navigate);
         Alerts = new AlertsViewModel(db, Navigate);
@@ -61,6 +61,7 @@ public partial class MainViewModel : ObservableObject
         BusinessTransactions = new TransactionsViewModel(db, "Business", OpenReceipt, OpenIncome);
         Settings = new SettingsViewModel(db, _auth);
         Settings.OnProfileChanged = ProfileChanged;
+        Settings.AlertSettings.OnChecked = Alerts.Load;
 
         var assets = new[] { new AssetsViewModel(db, "Personal"), new AssetsViewModel(db, "Business") };
         Records.OnAssetsChanged = () => { foreach (var a in assets) a.Refresh(); };
@@ -94,7 +95,7 @@ public partial class MainViewModel : ObservableObject
             new("BizAssets", "Assets", "Business", assets[1]),
 
             new("Export", "Export a statement", "Tools", new ExportStatementViewModel(db)),
-            new("Entities", "Entities and matching", "Tools", new MatchingSettingsViewModel(db)),
+            new("Entities", "Entities and matching", "Tools", Settings.Matching),
             new("Calculators", "Calculators", "Tools", new CalculatorsViewModel(db)),
             new("Education", "Learn", "Tools", new EducationViewModel(db)),
 
@@ -114,9 +115,16 @@ public partial class MainViewModel : ObservableObject
 
     public Db Db { get; }
 
-    /// <summary>A widget page, whose content tiles show the overview's cells in the page's scope.</summary>
-    private WidgetsViewModel Widgets(string pageKey) =>
-        new(Db, pageKey, new DashboardViewModel(Db, Navigate) { ScopeFilter = PageLayouts.ScopeFor(pageKey) });
+    /// <summary>A widget page, whose content tiles show the overview's cells in the page's scope; the Dashboard opens from them in that scope.</summary>
+    private WidgetsViewModel Widgets(string pageKey)
+    {
+        var scope = PageLayouts.ScopeFor(pageKey);
+        return new(Db, pageKey, new DashboardViewModel(Db, key =>
+        {
+            if (key == "Dashboard") Dashboard.ScopeFilter = scope;
+            Navigate(key);
+        }) { ScopeFilter = scope });
+    }
 
     public ObservableCollection<NavItem> Pages { get; }
     public DashboardViewModel Dashboard { get; }
@@ -143,7 +151,45 @@ public partial class MainViewModel : ObservableObject
 
     partial void OnSelectedPageChanged(NavItem? value)
     {
-        if (value != null) Current = value.Page;
+        if (value != null) Show(value);
+    }
+
+    /// <summary>Shows a page, which first reads the books again; what the user typed or queued stays.</summary>
+    private void Show(NavItem item)
+    {
+        Reload(item.Page);
+        Current = item.Page;
+    }
+
+    /// <summary>A page's own reload, so it shows what other pages, an import or a sync filed since.</summary>
+    private static void Reload(object page)
+    {
+        switch (page)
+        {
+            case DashboardViewModel dashboard: dashboard.Refresh(); break;
+            case WidgetsViewModel widgets: (widgets.Host as DashboardViewModel)?.Refresh(); widgets.Reload(); break;
+            case AlertsViewModel alerts: alerts.Refresh(); break;
+            case ImportViewModel import: import.RefreshRecent(); break;
+            case IncomeViewModel income: income.Refresh(); break;
+            case ReceiptsViewModel receipts: receipts.Refresh(); break;
+            case StatementsViewModel statements: statements.Refresh(); break;
+            case SubscriptionsViewModel subscriptions: subscriptions.Refresh(); break;
+            case ManageRecordsViewModel records: records.Reload(); break;
+            case TransactionsViewModel transactions: transactions.Refresh(); break;
+            case BudgetViewModel budget: budget.Refresh(); break;
+            case BillsViewModel bills: bills.Refresh(); break;
+            case GoalsViewModel goals: goals.Refresh(); break;
+            case AssetsViewModel assets: assets.Refresh(); break;
+            case CardsViewModel cards: cards.Refresh(); break;
+            case DebtViewModel debts: debts.Refresh(); break;
+            case MatchingSettingsViewModel matching: matching.Reload(); break;
+            case CalculatorsViewModel calculators: calculators.Refresh(); break;
+            case EducationViewModel education: education.Refresh(); break;
+            case ErrandsViewModel errands: errands.Refresh(); break;
+            case GasViewModel gas: gas.Refresh(); break;
+            case ShoppingViewModel shopping: _ = shopping.RefreshAsync(); break;
+            case SettingsViewModel settings: settings.RefreshProfile(); settings.Matching.Reload(); settings.AlertSettings.Reload(); break;
+        }
     }
 
     /// <summary>Shows the page with this route key; an unknown key changes nothing.</summary>
@@ -152,7 +198,7 @@ public partial class MainViewModel : ObservableObject
     {
         var page = Pages.FirstOrDefault(p => p.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
         if (page == null) return;
-        if (ReferenceEquals(page, SelectedPage)) Current = page.Page;
+        if (ReferenceEquals(page, SelectedPage)) Show(page);
         else SelectedPage = page;
     }
 
@@ -264,9 +310,21 @@ public partial class MainViewModel : ObservableObject
                 BooksBanner.Hide();
                 break;
             case BooksFreshness.Verdict.OpenSync:
-                await _ledger.SyncAsync(SyncReason.Open);
+                await SyncBooksAsync(SyncReason.Open);
                 break;
         }
+    }
+
+    /// <summary>A books run; when it succeeds, the pages read the books again, as after an import.</summary>
+    private async Task<LedgerSync.RunResult> SyncBooksAsync(SyncReason reason)
+    {
+        var result = await _ledger.SyncAsync(reason);
+        if (result.Succeeded)
+        {
+            RefreshDocumentPages();
+            if (SelectedPage != null && ReferenceEquals(Current, SelectedPage.Page)) Reload(Current);
+        }
+        return result;
     }
 
     /// <summary>Dismissed at this change: the banner stays down until the books move again.</summary>

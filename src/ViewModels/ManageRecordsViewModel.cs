@@ -268,7 +268,6 @@ public partial class ManageRecordsViewModel : ObservableObject
         DocView = new DocumentViewOptions(db, "AllDocuments", DocLayout.Details);
         // Kind starts as "Tags", so the first load shows the tag tree.
         Reload();
-        RefreshProofreadBadge();
     }
 
     /// <summary>The app wires this to refresh Assets: a statement's category
@@ -307,6 +306,7 @@ public partial class ManageRecordsViewModel : ObservableObject
 
     public void Reload()
     {
+        RefreshProofreadBadge();
         IsDocsKind = Kind == "Documents";
         // Document types and documents are flat, so the prompt and parent picker drop nesting.
         IsHierarchical = Kind is not ("DocTypes" or "Documents");

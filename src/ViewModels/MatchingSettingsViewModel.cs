@@ -95,6 +95,9 @@ public partial class MatchingSettingsViewModel : ObservableObject
         catch { }
     }
 
+    /// <summary>Reads the entities again, as the page opens, with the choices stored for them.</summary>
+    public void Reload() => LoadEntities(MatchingSettings.Load(_db));
+
     /// <summary>The settings as the controls describe them.</summary>
     private MatchingSettings Build()
     {

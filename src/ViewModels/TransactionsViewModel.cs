@@ -156,6 +156,7 @@ public partial class TransactionsViewModel : ObservableObject
         // to all categories first.
         RebuildCategoryOptions();
         ApplyFilter();
+        OnPropertyChanged(nameof(ProofreadBadge));
 
         if (keepSelection is not null)
         {

@@ -70,4 +70,29 @@ public class MainViewModelTests : IDisposable
         _t.Db.InsertReceipt(new Receipt { Store = "Shop", Total = 1m });
         Assert.False(main.WantsBooksCloseFlush());
     }
+
+    [Fact]
+    public void A_page_shows_what_was_filed_since_and_a_check_reaches_the_alerts_list()
+    {
+        var db = _t.Db;
+        var main = new MainViewModel(db);
+        db.SaveBill(new Bill { Name = "Rent", Amount = 1200m, AnchorDate = DateTime.Today.AddDays(3) });
+        db.SaveEntity(new Entity { Name = "Corner Shop" });
+        db.InsertReceipt(new Receipt { Store = "Corner Shop", Total = 8m, PurchasedAt = DateTime.Today });
+
+        main.Navigate("PerBills");
+        Assert.Contains(((BillsViewModel)main.Current!).Bills, b => b.Name == "Rent");
+        // Settings and Tools share one matching page, which lists the entity when it opens.
+        main.Navigate("Entities");
+        Assert.Same(main.Settings.Matching, main.Current);
+        Assert.Contains(main.Settings.Matching.Entities, e => e.Name == "Corner Shop");
+
+        main.Navigate("Receipts");
+        Assert.Single(main.Receipts.Tiles);
+
+        db.InsertAccount(new Account { Name = "Everyday", Kind = AccountKind.Checking, Balance = 20m });
+        main.Settings.AlertSettings.CheckNowCommand.Execute(null);
+        Assert.NotEmpty(main.Alerts.Rows);
+        Assert.Equal(main.Alerts.UnreadCount.ToString(), main.Pages.Single(p => p.Key == "Alerts").Badge);
+    }
 }

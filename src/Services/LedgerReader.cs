@@ -114,8 +114,9 @@ public static class LedgerReader
     }
 
     /// <summary>
-    /// Monthly totals per category for the scoped movements. The window is rounded out
-    /// to whole months so the last month is never dropped.
+    /// Monthly totals per category for the scoped movements. The end is rounded out to the
+    /// end of its month (movements are read before the next month's first day), so the last
+    /// month is never dropped.
     /// </summary>
     public static Dictionary<string, List<decimal>> MonthlyByCategory(Db db, string scope, DateTime start, DateTime end)
     {
@@ -123,7 +124,7 @@ public static class LedgerReader
         var index = months.Select((m, i) => (m, i)).ToDictionary(x => x.m, x => x.i);
         var matrix = new Dictionary<string, List<decimal>>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var m in Movements(db, scope, start, end))
+        foreach (var m in Movements(db, scope, start, new DateTime(end.Year, end.Month, 1).AddMonths(1)))
         {
             // Only spending enters this matrix; income is totalled by MonthlyIncome.
             if (m.IsIncome) continue;

@@ -30,10 +30,10 @@ public static class SpendingAnalytics
         foreach (var r in db.GetReceipts(start, end))
         {
             // A receipt with no items can only be attributed by its own scope and total, so it all
-            // lands in "Uncategorized".
+            // lands in "Uncategorised".
             if (r.Items.Count == 0) // receipts without items
             {
-                if (r.Scope == scope) Add("Uncategorized", r.Total);
+                if (r.Scope == scope) Add("Uncategorised", r.Total);
                 continue;
             }
             foreach (var it in r.Items)
@@ -50,7 +50,7 @@ public static class SpendingAnalytics
                 else category = it.Category;
 
                 // Blank or missing categories are grouped under "Other", distinct from
-                // "Uncategorized".
+                // "Uncategorised".
                 Add(string.IsNullOrWhiteSpace(category) ? "Other" : category, it.LineTotal);
             }
         }
@@ -75,9 +75,9 @@ public static class SpendingAnalytics
         // With no parentless definitions, every definition name is listed instead.
         if (names.Count == 0) names = defs.Select(d => d.Name).ToList();
         names.Sort(StringComparer.OrdinalIgnoreCase);
-        // "Uncategorized" is always present and, when added here, comes last rather than in sorted
+        // "Uncategorised" is always present and, when added here, comes last rather than in sorted
         // order.
-        if (!names.Contains("Uncategorized")) names.Add("Uncategorized");
+        if (!names.Contains("Uncategorised")) names.Add("Uncategorised");
         return names;
     }
 }

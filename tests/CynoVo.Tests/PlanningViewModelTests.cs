@@ -60,6 +60,23 @@ public class PlanningViewModelTests : IDisposable
     }
 
     [Fact]
+    public void A_suggestion_counts_the_last_day_of_last_month_and_an_uncategorised_budget_counts_blank_spending()
+    {
+        var month = new DateTime(Today.Year, Today.Month, 1);
+        Db.InsertLedgerEntry(MoneyServicesTests.Row(month.AddMonths(-2).AddDays(4), -100m, "DINER", "Dining"));
+        Db.InsertLedgerEntry(MoneyServicesTests.Row(month.AddMonths(-1).AddDays(4), -55m, "DINER", "Dining"));
+        Db.InsertLedgerEntry(MoneyServicesTests.Row(month.AddDays(-1), -45m, "DINER", "Dining"));
+        Db.InsertLedgerEntry(MoneyServicesTests.Row(Today, -25m, "KIOSK", ""));
+
+        var budget = new BudgetViewModel(Db, "Personal");
+        Assert.Equal(("Dining", 110m), (budget.Suggestions[0].Category, budget.Suggestions[0].Suggestion.Suggested));
+        budget.NewCategory = budget.CategoryChoices[^1];
+        budget.NewLimit = "50";
+        budget.AddBudgetCommand.Execute(null);
+        Assert.Equal(25m, Assert.Single(budget.Budgets).Spent);
+    }
+
+    [Fact]
     public void A_bill_added_is_due_on_its_calendar_day()
     {
         var bills = new BillsViewModel(Db, "Personal");

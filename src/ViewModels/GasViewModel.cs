@@ -28,8 +28,8 @@ public partial class GasViewModel : ObservableObject
     {
         _db = db;
         BrandNames = GasBrandCatalog.Brands.Select(b => b.Brand).ToArray();
-        // Assigning the field skips OnBrandChanged, so Program and DiscountText start empty. An
-        // empty catalog would throw here.
+        // Assigning the field skips OnBrandChanged, so Program and DiscountText start empty until
+        // ShowAddForm fills them. An empty catalog would throw here.
         _brand = BrandNames[0];
         Refresh();
     }
@@ -67,6 +67,8 @@ public partial class GasViewModel : ObservableObject
         _editingId = 0;
         StationName = StationZip = PriceText = "";
         Brand = BrandNames[0];
+        // The first brand may already be set, which raises no change, so its values are taken here.
+        OnBrandChanged(Brand);
         FormVisible = true;
     }
 

@@ -43,6 +43,20 @@ public class PlacesViewModelTests : IDisposable
     }
 
     [Fact]
+    public void The_add_form_takes_the_program_and_discount_of_the_brand_it_shows()
+    {
+        var gas = new GasViewModel(Db);
+        gas.ShowAddFormCommand.Execute(null);
+        gas.SaveStationCommand.Execute(null);       // Shell, saved as offered
+        gas.EditStationCommand.Execute(gas.Rows[0]);
+        gas.Program = "Own card";
+        gas.ShowAddFormCommand.Execute(null);
+
+        Assert.Equal(("Shell", "Fuel Rewards", 5m), (gas.Rows[0].Station.Brand, gas.Rows[0].Station.Program, gas.Rows[0].Station.DiscountCents));
+        Assert.Equal(("Fuel Rewards", "5"), (gas.Program, gas.DiscountText));
+    }
+
+    [Fact]
     public async Task Errand_stops_are_added_reordered_and_routed_from_home()
     {
         await using var host = await StubHost.StartAsync();

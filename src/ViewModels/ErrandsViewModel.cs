@@ -348,7 +348,8 @@ namespace CynoVo.ViewModels
         private void RenderRoute(RouteResult route, List<(GeoPoint Pt, string Name)> located,
                                  List<GeoPoint> waypoints, GeoPoint home, bool estimated)
         {
-            RouteLegs.Clear();
+            // The "Couldn't locate" lines of this build stay; only the legs are replaced.
+            foreach (var old in RouteLegs.Where(l => !l.StartsWith("⚠️")).ToList()) RouteLegs.Remove(old);
             // Traffic: scale the free-flow road minutes by the current time's congestion factor.
             // Distance stays free-flow.
             double tf = UseTraffic ? RouteService.TrafficFactor(DateTime.Now) : 1.0;

@@ -55,7 +55,7 @@ function renderRoute(p) {
 
     // Nearby stores, drawn with their brand logo (falls back to 🛒).
     // Each pin's popup has an ""Add to route"" button that adds it as an errand stop.
-    (p.groceries || []).forEach(function (g) {
+    (p.stores || []).forEach(function (g) {
         var inner = g.logo
             ? '<img src=""' + escapeAttr(g.logo) + '"" onerror=""this.style.display=\'none\';this.parentNode.innerHTML=\'🛒\'""/>'
             : '🛒';
@@ -88,7 +88,7 @@ function renderRoute(p) {
                   'width:26px;height:26px;text-align:center;line-height:24px;font-weight:bold;font-size:12px;' +
                   'box-shadow:0 1px 4px rgba(0,0,0,.6)"">' + (i + 1) + '</div>',
             className: '', iconSize: [26, 26], iconAnchor: [13, 13] })
-        }).addTo(layer).bindPopup(s.label);
+        }).addTo(layer).bindPopup(s.name);
         allBounds.push([s.lat, s.lon]);
     });
 

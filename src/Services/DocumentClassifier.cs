@@ -72,18 +72,18 @@ public class DocumentClassifier
             var score = SeedKeywords[type].Count(kw => upper.Contains(kw)) * 2.0;
 
             // Learned token statistics (Laplace-smoothed log-likelihood).
-            if (classTotals[type] > 0)
-                foreach (var tok in tokens)
-                {
-                    // Each learned term is 0.05·log((count+1)/(total+500)), which is always
-                    // negative, plus 0.15 when the token has been seen for this kind. With a total
-                    // of 500, an unseen token gives about −0.35 and one seen 10 times about −0.08.
-                    // A kind with no learned counts skips this loop and takes none of these terms.
-                    stats.TryGetValue(tok, out var counts);
-                    var count = counts != null && counts.TryGetValue(type, out var c) ? c : 0;
-                    score += Math.Log((count + 1.0) / (classTotals[type] + 500.0)) * 0.05
-                           + (count > 0 ? 0.15 : 0);
-                }
+            foreach (var tok in tokens)
+            {
+                // Each learned term is 0.05·log((count+1)/(total+500)), which is always
+                // negative, plus 0.15 when the token has been seen for this kind. With a total
+                // of 500, an unseen token gives about −0.35 and one seen 10 times about −0.08.
+                // Every kind takes these terms, one with no learned counts about −0.31 a token,
+                // so a token learned for a kind counts for it.
+                stats.TryGetValue(tok, out var counts);
+                var count = counts != null && counts.TryGetValue(type, out var c) ? c : 0;
+                score += Math.Log((count + 1.0) / (classTotals[type] + 500.0)) * 0.05
+                       + (count > 0 ? 0.15 : 0);
+            }
 
             if (score > bestScore) { bestScore = score; best = type; }
         }

@@ -90,6 +90,20 @@ public class ImportViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task A_receipt_is_still_filed_as_a_receipt_once_a_receipt_and_a_pay_stub_are_learned()
+    {
+        var vm = Vm();
+        await vm.AddFilesAsync(new[]
+        {
+            Write("till.txt", "CORNER MARKET\n04/12/2024\nBANANAS 1.29\nSUBTOTAL 1.29\nTOTAL 1.29\nTHANK YOU"),
+            Write("stub.txt", "ACME WIDGETS INC\nPay Date: 06/14/2024\nGross Pay 2000.00\nNet Pay 1820.00"),
+            Write("cafe.txt", "BLUE DOOR CAFE\nMAIN STREET\nOAT MILK LATTE 5.25\nALMOND CROISSANT 4.10\nSPARKLING WATER 2.00\n"
+                + "BLUEBERRY MUFFIN 3.40\nSUBTOTAL 14.75\nTOTAL 15.93\nVISA CARD\nTHANK YOU COME AGAIN"),
+        });
+        Assert.Equal(new[] { "Receipt", "Income", "Receipt" }, vm.Jobs.Select(j => j.FiledKind));
+    }
+
+    [Fact]
     public async Task Trades_file_is_committed_to_assets_with_its_cash_to_the_ledger()
     {
         var vm = Vm();

@@ -750,6 +750,7 @@ public partial class ImportViewModel : ObservableObject
         ReloadAccountChoices(statement);
 
         var read = StatementReader.Read(table, map, CynoVo.Services.Import.StatementAccounts.DedupeKey(statement));
+        DateByRows(statement, read.Rows.Select(r => r.PostedAt));
         foreach (var row in read.Rows)
         {
             var preview = new StatementRowViewModel(row);
@@ -821,6 +822,7 @@ public partial class ImportViewModel : ObservableObject
         IsTradePreview = true;
 
         var read = TradeReader.Read(table, map, HintScope, CynoVo.Services.Import.StatementAccounts.DedupeKey(statement));
+        DateByRows(statement, read.Trades.Select(t => t.At).Concat(read.Cash.Select(c => c.PostedAt)));
         foreach (var trade in read.Trades)
         {
             var preview = new TradeRowViewModel(trade);
@@ -900,6 +902,13 @@ public partial class ImportViewModel : ObservableObject
     /// </summary>
     private Statement BeginPreview(ImportJob job, TableData table, string text, string kindFallback)
     {
+        // A table without text (an Excel workbook, a Google Sheet) is read as the text it is stored
+        // as, so its period and account come from its cells.
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            text = CynoVo.Services.StatementReprocessor.Flatten(table, 5000);
+        }
+
         // A re-read keeps its own source file, scope and picture. Only its missing account digits
         // are looked for again in the stored text.
         var statement = _rereading ?? StatementParser.Parse(text, _db, InstitutionHint, kindFallback);
@@ -917,13 +926,6 @@ public partial class ImportViewModel : ObservableObject
             {
                 statement.AccountLabel = "•••• " + relatch;
             }
-        }
-
-        // Ensures every filed statement has some stored text, so a later re-read has something to
-        // work from.
-        if (string.IsNullOrWhiteSpace(statement.RawText))
-        {
-            statement.RawText = CynoVo.Services.StatementReprocessor.Flatten(table, 5000);
         }
 
         // These two fields are what ConfirmImport and CancelImport act on. Only one review can be
@@ -947,6 +949,23 @@ public partial class ImportViewModel : ObservableObject
         HasPreview = true;
         IsBusy = false;
         return statement;
+    }
+
+    /// <summary>
+    /// Where the text names no period, the statement covers its first to its last row, and is
+    /// dated by the last.
+    /// </summary>
+    private static void DateByRows(Statement statement, IEnumerable<DateTime> dates)
+    {
+        var sorted = dates.Order().ToList();
+        if (statement.PeriodStart is not null || statement.PeriodEnd is not null || sorted.Count == 0)
+        {
+            return;
+        }
+
+        statement.PeriodStart = sorted[0];
+        statement.PeriodEnd = sorted[^1];
+        statement.StatementDate = sorted[^1];
     }
 
     private void ShowRejected(IReadOnlyList<CynoVo.Services.Import.RejectedRow> rejected)

@@ -110,6 +110,14 @@ public class DocumentTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             GoogleSheets.FetchAsync("https://docs.google.com/spreadsheets/d/1NotSharedWithAnyone000000/edit"));
+
+        // Imported from the Import page, the sheet's statement carries the period of its rows.
+        var import = new CynoVo.ViewModels.ImportViewModel(Db, () => { }) { SheetUrl = link };
+        await import.ImportSheetCommand.ExecuteAsync(null);
+        await import.ConfirmImportCommand.ExecuteAsync(null);
+        var filed = Db.GetStatements().Single();
+        Assert.Equal((new DateTime(2024, 3, 1), new DateTime(2024, 3, 5), new DateTime(2024, 3, 5)),
+            (filed.PeriodStart, filed.PeriodEnd, filed.StatementDate));
         ConnectionCenter.Attach(null!);
     }
 

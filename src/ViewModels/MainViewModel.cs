@@ -171,6 +171,14 @@ public partial class MainViewModel : ObservableObject
     /// <summary>A statement's detail is the statement itself, which its view shows.</summary>
     private void OpenStatement(Statement statement) => Current = statement;
 
+    /// <summary>The statement detail's "Read transactions again": the Import page reviews its stored text.</summary>
+    [RelayCommand]
+    private void ReadStatementAgain(Statement statement)
+    {
+        Navigate("Scan");
+        Import.ReviewStoredStatement(statement);
+    }
+
     /// <summary>A receipt opens as the transaction it is evidence of: its picture, lines and matches.</summary>
     private void OpenReceipt(Receipt receipt)
     {

@@ -53,6 +53,10 @@ public class Statement
     public string Scope { get; set; } = "Personal";
     public string SourceFile { get; set; } = "";
     public string ImagePath { get; set; }
+
+    /// <summary>The local file of <see cref="ImagePath"/> (sync stores bare names), for the detail's picture.</summary>
+    public string? ImageFile => CynoVo.Services.AppPaths.ResolveImage(ImagePath);
+
     public string RawText { get; set; }
     public string Tags { get; set; } = "";
     public string CustomFields { get; set; } = "";

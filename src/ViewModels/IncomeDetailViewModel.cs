@@ -65,7 +65,7 @@ public partial class IncomeDetailViewModel : ObservableObject
         MedText = income.TaxMedicare?.ToString("0.00") ?? "";
         OtherText = income.TaxOther?.ToString("0.00") ?? "";
         Scope = income.Scope;
-        ImagePath = income.ImagePath;
+        ImagePath = AppPaths.ResolveImage(income.ImagePath);
         RawText = income.RawText ?? "";
 
         TagPicker = new TagPickerViewModel(db, "Tags", "Income");

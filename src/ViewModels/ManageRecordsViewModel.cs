@@ -457,7 +457,7 @@ public partial class ManageRecordsViewModel : ObservableObject
                 Subtitle = d.When.ToString("MMM d, yyyy"),
                 Detail = d.Kind,
                 When = d.When, Amount = d.Amount, AmountText = d.Amount.ToString("C"),
-                Scope = d.Scope, ImagePath = d.ImagePath,
+                Scope = d.Scope, ImagePath = AppPaths.ResolveImage(d.ImagePath),
                 AddedText = $"added {d.CreatedAt:MMM d, yyyy}",
             });
         }

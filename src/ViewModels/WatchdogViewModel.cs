@@ -177,7 +177,8 @@ public partial class WatchdogViewModel : ObservableObject
             var report = await WatchdogSender.RunAsync(_db, _client);
             Status = report.Summary + (report.LeftForLater > 0 ? $" {report.LeftForLater:N0} line(s) wait for the next send." : "");
         }
-        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException)
+        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException
+                                                or ConnectionBlockedException)
         {
             Status = "Couldn't send: " + error.Message;
         }
@@ -190,7 +191,8 @@ public partial class WatchdogViewModel : ObservableObject
     private async Task SendQuietlyAsync()
     {
         try { await WatchdogSender.RunAsync(_db, _client!); }
-        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException)
+        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException
+                                                or ConnectionBlockedException)
         { WatchdogMembership.NoteRun(_db, "couldn't send (" + error.Message + ")"); }
         // The refresh is posted to the UI dispatcher because the continuation may not run on it.
         // It is skipped when there is no Application.
@@ -228,7 +230,8 @@ public partial class WatchdogViewModel : ObservableObject
             Status = $"You've left the Watchdog Program. {deleted:N0} line(s) still waiting at headquarters were deleted, " +
                      "and the rest of what you sent is being erased there. Nothing more will be sent.";
         }
-        catch (Exception error) when (error is WatchdogException or InvalidOperationException or HttpRequestException or TaskCanceledException)
+        catch (Exception error) when (error is WatchdogException or InvalidOperationException or HttpRequestException or TaskCanceledException
+                                                or ConnectionBlockedException)
         {
             Status = "Couldn't reach headquarters, so nothing has been deleted yet and you're still a member: " + error.Message;
         }

@@ -71,6 +71,10 @@ public sealed class SupabaseAuth
             }
             return status < 300 ? Adopt(root, "Signed in.") : AuthResult.Fail(ErrorFrom(root, status));
         }
+        catch (ConnectionBlockedException ex)
+        {
+            return AuthResult.Fail(ex.Message);
+        }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
         {
             return AuthResult.Fail("Couldn't reach Soldeto Command: " + ex.Message);
@@ -84,7 +88,8 @@ public sealed class SupabaseAuth
         if (Session is { AccessToken.Length: > 0 } s)
         {
             try { await PostAsync("logout", new { }, s.AccessToken, ct); }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException) { }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
+                                       or ConnectionBlockedException) { }
         }
         Forget();
         SessionHasEnded = false;
@@ -113,6 +118,10 @@ public sealed class SupabaseAuth
             if (!root.TryGetProperty("access_token", out _))
                 return new AuthResult(true, "Check your inbox to confirm the address, then sign in.", null);
             return Adopt(root, "Signed in.");
+        }
+        catch (ConnectionBlockedException ex)
+        {
+            return AuthResult.Fail(ex.Message);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
         {

@@ -42,6 +42,8 @@ public partial class Db
             ["Bills"] = new NaturalKey(["Scope", "MatchKey"], SkipWhenEmpty: true),
             ["LedgerEntries"] = new NaturalKey(["SourceRef"]),
             ["AssetTransactions"] = new NaturalKey(["SourceRef"]),
+            // Each install seeds a page's default tiles, one per prefab; sections (no prefab) never merge.
+            ["WidgetTiles"] = new NaturalKey(["PageKey", "PrefabId"], SkipWhenEmpty: true),
         };
 
     private sealed record NaturalKey(string[] Columns, bool SkipWhenEmpty = false);

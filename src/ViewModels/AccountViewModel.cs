@@ -12,10 +12,12 @@ namespace CynoVo.ViewModels;
 /// </summary>
 public partial class AccountViewModel : ObservableObject
 {
+    private readonly Db _db;
     private MfaEnrollment? _enrolment;
 
     public AccountViewModel(Db db, SupabaseAuth? auth = null)
     {
+        _db = db;
         Auth = auth ?? new SupabaseAuth(db);
         Mfa = new MultiFactor(db, Auth);
     }
@@ -33,6 +35,8 @@ public partial class AccountViewModel : ObservableObject
     /// <summary>The new authenticator's secret and link, shown until it is verified.</summary>
     [ObservableProperty] private string _enrolSecret = "";
     [ObservableProperty] private string _enrolUri = "";
+    /// <summary>The new authenticator's QR code as the server drew it (drawn by TotpQr in the .Wpf part).</summary>
+    [ObservableProperty] private string _enrolQr = "";
 
     /// <summary>Set from the password box, which cannot bind.</summary>
     public string Password { get; set; } = "";
@@ -56,9 +60,24 @@ public partial class AccountViewModel : ObservableObject
         {
             var result = await send(Email, Password, default);
             Status = result.Message;
-            if (result.Success) await LoadFactorsAsync();
+            if (result.Success) await SignedInAsync();
         }
         finally { IsBusy = false; Announce(); }
+    }
+
+    /// <summary>At the start: signs back in with the refresh token a previous run kept.</summary>
+    public async Task ResumeAsync()
+    {
+        if (!(await Auth.RefreshAsync()).Success) return;
+        await SignedInAsync();
+        Announce();
+    }
+
+    /// <summary>After a sign-in: the authenticators, and the preferences the account keeps.</summary>
+    private async Task SignedInAsync()
+    {
+        await LoadFactorsAsync();
+        await new CloudSync(_db, Auth).SyncAsync();
     }
 
     [RelayCommand]
@@ -66,7 +85,7 @@ public partial class AccountViewModel : ObservableObject
     {
         await Auth.SignOutAsync();
         Factors.Clear();
-        EnrolSecret = EnrolUri = "";
+        EnrolSecret = EnrolUri = EnrolQr = "";
         _enrolment = null;
         Status = "Signed out.";
         Announce();
@@ -80,6 +99,7 @@ public partial class AccountViewModel : ObservableObject
             _enrolment = await Mfa.EnrollAsync();
             EnrolSecret = _enrolment.Secret;
             EnrolUri = _enrolment.Uri;
+            EnrolQr = _enrolment.QrSvg;
             Status = "Add this key to your authenticator app, then enter the code it shows.";
         }
         catch (Exception ex) { Status = "Couldn't start the authenticator: " + ex.Message; }
@@ -97,7 +117,7 @@ public partial class AccountViewModel : ObservableObject
         if (result.Success)
         {
             _enrolment = null;
-            EnrolSecret = EnrolUri = Code = "";
+            EnrolSecret = EnrolUri = EnrolQr = Code = "";
         }
         await LoadFactorsAsync();
         Announce();

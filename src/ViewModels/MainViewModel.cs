@@ -61,6 +61,7 @@ public partial class MainViewModel : ObservableObject
         BusinessTransactions = new TransactionsViewModel(db, "Business", OpenReceipt, OpenIncome);
         Settings = new SettingsViewModel(db, _auth);
         Settings.OnProfileChanged = ProfileChanged;
+        Resumed = Settings.Account.ResumeAsync();
 
         var assets = new[] { new AssetsViewModel(db, "Personal"), new AssetsViewModel(db, "Business") };
         Records.OnAssetsChanged = () => { foreach (var a in assets) a.Refresh(); };
@@ -131,6 +132,9 @@ public partial class MainViewModel : ObservableObject
     public TransactionsViewModel BusinessTransactions { get; }
     public SettingsViewModel Settings { get; }
     public BooksBannerViewModel BooksBanner { get; }
+
+    /// <summary>The start's sign-in with the refresh token a previous run kept (<see cref="SecureStore"/>).</summary>
+    public Task Resumed { get; }
 
     /// <summary>The page list's selection; choosing one shows its page.</summary>
     [ObservableProperty] private NavItem? _selectedPage;

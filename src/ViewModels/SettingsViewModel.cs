@@ -150,6 +150,10 @@ public partial class SettingsViewModel : ObservableObject
         BooksMode = LedgerSync.ParseMode(Db.GetSetting(LedgerSync.ModeSetting, ""));
     }
 
+    /// <summary>A manual run, the one a free account is allowed; its result shows as the status.</summary>
+    [RelayCommand]
+    private async Task SyncBooksAsync() => BooksStatus = (await Books.SyncAsync(SyncReason.Manual)).Message;
+
     [RelayCommand]
     private async Task SetBooksAutoSyncAsync(bool on)
     {

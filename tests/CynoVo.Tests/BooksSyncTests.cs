@@ -1,5 +1,6 @@
 using CynoVo.Data;
 using CynoVo.Models;
+using CynoVo.Services;
 using CynoVo.Services.Security;
 using CynoVo.Services.Supabase;
 using CynoVo.Stubs;
@@ -18,8 +19,9 @@ public class BooksSyncTests : IAsyncLifetime
         public Db Db => t.Db;
         public SupabaseAuth Auth => auth;
         public string Images => images;
-        public LedgerSync Ledger { get; } = new(t.Db, auth);
-        public FileSync Files { get; } = new(t.Db, auth, GatedHttp.Client(Connector.BooksSend, TimeSpan.FromSeconds(30)), images);
+        public LedgerSync Ledger { get; } = new(t.Db, auth)
+            { Files = new(t.Db, auth, GatedHttp.Client(Connector.BooksSend, TimeSpan.FromSeconds(30)), images) };
+        public FileSync Files => Ledger.Files;
         public CloudSync Prefs { get; } = new(t.Db, auth);
     }
 
@@ -112,21 +114,18 @@ public class BooksSyncTests : IAsyncLifetime
         var bytes = new byte[] { 0xFF, 0xD8, 0xFF, 1, 2, 3 };
         File.WriteAllBytes(Path.Combine(A.Images, "shop-1.jpg"), bytes);
 
-        await Synced(A);
-        Assert.Equal(1, (await A.Files.SyncAsync()).Uploaded);
+        // In Whole mode the file sync follows each books run.
+        Assert.EndsWith("Documents synced — sent 1.", (await A.Ledger.SyncAsync(SyncReason.Manual)).Message);
         await Synced(B);
-        Assert.Equal(1, (await B.Files.SyncAsync()).Downloaded);
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(B.Images, "shop-1.jpg")));
 
         A.Db.DeleteReceipt(receipt.Id);
         await Synced(A);
-        Assert.True((await A.Files.SyncAsync()).Ok);
         Assert.False(File.Exists(Path.Combine(A.Images, "shop-1.jpg")));
         Assert.Empty(Finance.Objects);
         Assert.Empty(FileRetirement.Queued(A.Db));
 
         await Synced(B);
-        Assert.True((await B.Files.SyncAsync()).Ok);
         Assert.False(File.Exists(Path.Combine(B.Images, "shop-1.jpg")));
     }
 
@@ -142,6 +141,52 @@ public class BooksSyncTests : IAsyncLifetime
         Assert.Equal("Applied 2 settings from your other devices.", await B.Prefs.SyncAsync());
         Assert.Equal(("Forest", "7.25"), (B.Db.GetSetting("UiPalette", ""), B.Db.GetSetting("SalesTaxPct", "")));
         Assert.Equal("Already up to date.", await B.Prefs.SyncAsync());
+    }
+
+    [Fact]
+    public async Task Preferences_travel_with_the_books_and_after_sign_in_and_a_new_install_adopts_the_accounts()
+    {
+        // Sync is off, so the books run is refused; the preferences go all the same.
+        A.Db.SetSetting("UiPalette", "Forest");
+        await A.Ledger.SyncAsync(SyncReason.Manual);
+        B.Db.SetSetting("UiPalette", "Ocean");   // chosen on B before its first sync
+        await B.Ledger.SyncAsync(SyncReason.Manual);
+        Assert.Equal("Forest", B.Db.GetSetting("UiPalette", ""));
+
+        B.Db.SetSetting("UiPalette", "Ocean");
+        await B.Ledger.SyncAsync(SyncReason.Manual);
+        using var c = new TempDb();
+        c.Db.SetSetting(SupabaseConfig.UrlSetting, _host.Url);
+        c.Db.SetSetting(SupabaseConfig.KeySetting, "stand-in-key");
+        c.Db.SetSetting("UiPalette", "Sand");
+        var account = new AccountViewModel(c.Db) { Email = "ada@example.com", Password = "correct horse" };
+        await account.SignInCommand.ExecuteAsync(null);
+        Assert.Equal("Ocean", c.Db.GetSetting("UiPalette", ""));
+    }
+
+    [Fact]
+    public async Task Settings_sync_now_sends_a_free_accounts_records()
+    {
+        var settings = new SettingsViewModel(A.Db, A.Auth);
+        await settings.SetBooksModeCommand.ExecuteAsync(SyncMode.Records);
+        A.Db.InsertReceipt(Groceries());
+        await settings.SyncBooksCommand.ExecuteAsync(null);
+        Assert.StartsWith("Synced — sent", settings.BooksStatus);
+        await Synced(B);
+        Assert.Equal("Corner Market", Assert.Single(B.Db.GetReceipts()).Store);
+    }
+
+    [Fact]
+    public async Task Each_installs_seeded_overview_tiles_are_kept_once()
+    {
+        Assert.True((await A.Ledger.SetModeAsync(SyncMode.Records)).Saved);
+        foreach (var install in new[] { A, B }) new WidgetsViewModel(install.Db, "PerOverview");
+        await Synced(A);
+        await Synced(B);
+        await Synced(A);
+        var once = PageLayouts.DefaultsFor("PerOverview").Select(t => t.PrefabId);
+        foreach (var install in new[] { A, B })
+            Assert.Equal(once.Order(), install.Db.GetWidgetTiles("PerOverview").Select(t => t.PrefabId).Order());
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using CynoVo.Services.Security;
 using CynoVo.Services.Supabase;
 using CynoVo.Services.Watchdog;
 using CynoVo.Stubs;
+using CynoVo.ViewModels;
 using Xunit;
 
 namespace CynoVo.Tests;
@@ -74,6 +75,39 @@ public class CloudAccountTests : IAsyncLifetime
         Assert.False(ada.IsSignedIn);
         Assert.False(ada.SessionHasEnded);
         Assert.Null(await ada.GetAccessTokenAsync());
+    }
+
+    [Fact]
+    public async Task A_restart_signs_back_in_with_the_kept_token()
+    {
+        await SignedUp();
+        // SecureStore keeps the token where DPAPI runs (Windows); elsewhere it keeps none and the start stays signed out.
+        var kept = SecureStore.LoadRefreshToken(Db) != null;
+        var restarted = new MainViewModel(Db);
+        await restarted.Resumed;
+        Assert.Equal(kept, restarted.Settings.Account.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task Working_offline_the_account_answers_with_a_message_and_signs_out_here()
+    {
+        var settings = new SettingsViewModel(Db);
+        var account = settings.Account;
+        account.Email = "ada@example.com";
+        account.Password = "correct horse";
+        await account.SignUpCommand.ExecuteAsync(null);
+        ConnectionCenter.Attach(Db);
+        settings.WorksOffline = true;
+        try
+        {
+            account.Auth.Session!.ExpiresAt = DateTimeOffset.UtcNow;
+            Assert.Null(await account.Auth.GetAccessTokenAsync());
+            await account.SignOutCommand.ExecuteAsync(null);
+            Assert.False(account.IsSignedIn);
+            await account.SignInCommand.ExecuteAsync(null);
+            Assert.StartsWith("CynoVo is set to work offline", account.Status);
+        }
+        finally { settings.WorksOffline = false; }
     }
 
     [Fact]

@@ -134,8 +134,10 @@ public class CloudSync
         var lastSync = DateTimeOffset.TryParse(_db.GetSetting(LastPushSetting, ""), out var ls)
             ? ls : DateTimeOffset.MinValue;
         // Timestamped sync + saved-here hash guard against clobbering changes
-        // made while this device was offline.
-        var changedHere = LocalHash() != _db.GetSetting(PrefsHashSetting, "");
+        // made while this device was offline. A hash never stored (a new install) counts as not
+        // changed here, so the account's preferences are adopted rather than overwritten.
+        var storedHash = _db.GetSetting(PrefsHashSetting, "");
+        var changedHere = storedHash.Length > 0 && LocalHash() != storedHash;
         var decision = Decide(remote != null, remoteAt, lastSync, changedHere);
         if (remote != null && decision == SyncDirection.Adopt)
         {
@@ -148,8 +150,8 @@ public class CloudSync
         }
         var pushed = await PushPreferencesAsync(token, userId, ct);
         // When nothing changed here the push still runs, refreshing the cloud copy, but reports no
-        // change.
-        return !changedHere ? "Already up to date."
+        // change unless the account had no copy yet.
+        return !changedHere && remote != null ? "Already up to date."
             : $"Sent {pushed} setting{(pushed == 1 ? "" : "s")} to your other devices.";
     }
 

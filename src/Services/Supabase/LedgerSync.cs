@@ -89,7 +89,11 @@ public partial class LedgerSync
         _db = db;
         _auth = auth;
         _http = http;
+        Files = new FileSync(db, auth);
     }
+
+    /// <summary>The documents' sync, which follows a books run in Whole mode.</summary>
+    internal FileSync Files { get; init; }
 
     internal string InstallId => new CloudSync(_db, _auth).InstallId;
 
@@ -522,7 +526,22 @@ public partial class LedgerSync
     // A sync run
     // ===================================================================
 
+    /// <summary>A books run; the preferences travel with it, and in Whole mode the documents follow it.</summary>
     public async Task<RunResult> SyncAsync(SyncReason reason, CancellationToken ct = default)
+    {
+        var run = await SyncBooksAsync(reason, ct);
+        if (!_auth.IsSignedIn) return run;
+        await new CloudSync(_db, _auth).SyncAsync(ct);
+        if (run.Succeeded && run.Mode == SyncMode.Whole)
+        {
+            var files = await Files.SyncAsync(run.LatestFileSeq, ct);
+            FileSync.NoteRunReached(_db, run.LatestFileSeq, ct.IsCancellationRequested);
+            run = run with { Message = run.Message + " " + files.Message };
+        }
+        return run;
+    }
+
+    private async Task<RunResult> SyncBooksAsync(SyncReason reason, CancellationToken ct)
     {
         if (!_auth.IsSignedIn) return NotSignedIn();
 

@@ -61,7 +61,9 @@ public partial class MainViewModel : ObservableObject
         BusinessTransactions = new TransactionsViewModel(db, "Business", OpenReceipt, OpenIncome);
         Settings = new SettingsViewModel(db, _auth);
         Settings.OnProfileChanged = ProfileChanged;
+        Settings.OnBooksSynced = BooksSynced;
         Settings.AlertSettings.OnChecked = Alerts.Load;
+        Resumed = Settings.Account.ResumeAsync();
 
         var assets = new[] { new AssetsViewModel(db, "Personal"), new AssetsViewModel(db, "Business") };
         Records.OnAssetsChanged = () => { foreach (var a in assets) a.Refresh(); };
@@ -139,6 +141,9 @@ public partial class MainViewModel : ObservableObject
     public TransactionsViewModel BusinessTransactions { get; }
     public SettingsViewModel Settings { get; }
     public BooksBannerViewModel BooksBanner { get; }
+
+    /// <summary>The start's sign-in with the refresh token a previous run kept (<see cref="SecureStore"/>).</summary>
+    public Task Resumed { get; }
 
     /// <summary>The page list's selection; choosing one shows its page.</summary>
     [ObservableProperty] private NavItem? _selectedPage;
@@ -323,16 +328,19 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>A books run; when it succeeds, the pages read the books again, as after an import.</summary>
+    /// <summary>A books run; when it succeeds, the pages read the books again.</summary>
     private async Task<LedgerSync.RunResult> SyncBooksAsync(SyncReason reason)
     {
         var result = await _ledger.SyncAsync(reason);
-        if (result.Succeeded)
-        {
-            RefreshDocumentPages();
-            if (SelectedPage != null && ReferenceEquals(Current, SelectedPage.Page)) Reload(Current);
-        }
+        if (result.Succeeded) BooksSynced();
         return result;
+    }
+
+    /// <summary>After a books run that succeeded: the pages read what it pulled, as after an import.</summary>
+    private void BooksSynced()
+    {
+        RefreshDocumentPages();
+        if (SelectedPage != null && ReferenceEquals(Current, SelectedPage.Page)) Reload(Current);
     }
 
     /// <summary>Dismissed at this change: the banner stays down until the books move again.</summary>

@@ -150,6 +150,18 @@ public partial class SettingsViewModel : ObservableObject
         BooksMode = LedgerSync.ParseMode(Db.GetSetting(LedgerSync.ModeSetting, ""));
     }
 
+    /// <summary>After a run here that succeeded, so the pages read what it pulled.</summary>
+    public Action? OnBooksSynced { get; set; }
+
+    /// <summary>A manual run, the one a free account is allowed; its result shows as the status.</summary>
+    [RelayCommand]
+    private async Task SyncBooksAsync()
+    {
+        var run = await Books.SyncAsync(SyncReason.Manual);
+        BooksStatus = run.Message;
+        if (run.Succeeded) OnBooksSynced?.Invoke();
+    }
+
     [RelayCommand]
     private async Task SetBooksAutoSyncAsync(bool on)
     {

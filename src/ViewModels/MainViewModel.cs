@@ -45,7 +45,6 @@ public partial class MainViewModel : ObservableObject
     {
         Db = db;
         _auth = new SupabaseAuth(db);
-        _ledger = new LedgerSync(db, _auth);
         BooksBanner = new BooksBannerViewModel(() => SyncBooksAsync(SyncReason.Manual), DismissBanner);
 
         Dashboard = new DashboardViewModel(db, Navigate);
@@ -60,6 +59,8 @@ public partial class MainViewModel : ObservableObject
         PersonalTransactions = new TransactionsViewModel(db, "Personal", OpenReceipt, OpenIncome);
         BusinessTransactions = new TransactionsViewModel(db, "Business", OpenReceipt, OpenIncome);
         Settings = new SettingsViewModel(db, _auth);
+        // One books sync serves the banner, the start, the close flush and Settings' own Sync now.
+        _ledger = Settings.Books;
         Settings.OnProfileChanged = ProfileChanged;
         Settings.OnBooksSynced = BooksSynced;
         Settings.AlertSettings.OnChecked = Alerts.Load;
@@ -112,7 +113,9 @@ public partial class MainViewModel : ObservableObject
 
         Alerts.OnCountChanged = UpdateAlertBadge;
         UpdateAlertBadge();
-        SelectedPage = Pages[0];
+        // Set through the field: the pages were just built, so the first one needs no reload.
+        _selectedPage = Pages[0];
+        Current = Dashboard;
     }
 
     public Db Db { get; }
@@ -340,7 +343,7 @@ public partial class MainViewModel : ObservableObject
     private void BooksSynced()
     {
         RefreshDocumentPages();
-        if (SelectedPage != null && ReferenceEquals(Current, SelectedPage.Page)) Reload(Current);
+        if (Current is { } shown) Reload(shown);
     }
 
     /// <summary>Dismissed at this change: the banner stays down until the books move again.</summary>

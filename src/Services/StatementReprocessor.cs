@@ -1,3 +1,4 @@
+using System.IO;
 using CynoVo.Data;
 using CynoVo.Models;
 using CynoVo.Services.Import;
@@ -69,18 +70,25 @@ public static class StatementReprocessor
     }
 
     /// <summary>
-    /// The table a statement's stored text reads as, or null when it has none: a table stored by
-    /// <see cref="Flatten"/> cell for cell, any other text the way a PDF's text is read.
+    /// The table a statement's stored text reads as, or null when it has none: the text of a table
+    /// (a delimited file's own, or one stored by <see cref="Flatten"/>) as that table, any other
+    /// text the way a PDF's text is read. The statement's source file says which it was; a source
+    /// without one is a table when every line holds a tab.
     /// </summary>
     public static TableData? ReadStoredTable(Statement statement)
     {
         var text = statement.RawText;
         if (string.IsNullOrWhiteSpace(text)) return null;
         var lines = text.Replace("\r", "").Split('\n').Where(l => l.Trim().Length > 0).ToList();
-        if (lines.Count >= 2 && lines.All(l => l.Contains('\t')))
-            return new TableData { Rows = DelimitedTable.Split(text, '\t'), Format = "Stored table", Text = text };
+        var source = statement.SourceFile ?? "";
+        if (TableSources.Contains(Path.GetExtension(source).ToLowerInvariant()) || source == "Google Sheet"
+            || lines.Count >= 2 && lines.All(l => l.Contains('\t')))
+            return new TableData { Rows = DelimitedTable.Parse(text).Rows, Format = "Stored table", Text = text };
         return PdfText.ReadText(text, "Stored text", "");
     }
+
+    /// <summary>The sources whose stored text is a table's: delimited files and workbooks.</summary>
+    private static readonly string[] TableSources = { ".csv", ".tsv", ".txt", ".xlsx", ".xlsm", ".xls" };
 
     /// <summary>
     /// A table as text, one row a line with tabs between cells, at most <paramref name="maxChars"/>

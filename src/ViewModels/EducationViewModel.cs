@@ -42,9 +42,12 @@ public partial class EducationViewModel : ObservableObject
 
     public void Refresh()
     {
+        var open = Selected?.Id;
         Lessons.Clear();
         foreach (var lesson in EducationLibrary.InCategory(Category)) Lessons.Add(lesson);
-        Selected = Lessons.FirstOrDefault();
+        // The lesson being read stays open where the list still holds it; its read mark reloads.
+        Selected = Lessons.FirstOrDefault(l => l.Id == open) ?? Lessons.FirstOrDefault();
+        OnSelectedChanged(Selected);
         ShowProgress();
     }
 

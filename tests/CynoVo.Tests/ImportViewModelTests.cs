@@ -71,6 +71,41 @@ public class ImportViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task A_csv_statement_and_a_workbook_with_a_title_row_read_again_as_they_were_imported()
+    {
+        var csv = Write("chase-march.csv", "Date,Description,Amount,Balance\n03/01/2024,CORNER GROCERY,-84.20,916.80\n"
+            + "03/02/2024,PAYROLL ACME CORP,2500.00,3416.80\n03/03/2024,COFFEE,-4.50,3412.30\n");
+        var xlsx = Path.Combine(_dir, "april.xlsx");
+        using (var zip = System.IO.Compression.ZipFile.Open(xlsx, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            void Part(string name, string xml)
+            {
+                using var w = new StreamWriter(zip.CreateEntry(name).Open());
+                w.Write(xml);
+            }
+            const string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
+            string Row(params string[] cells) => "<row>" + string.Concat(cells.Select(c => $"<c t=\"inlineStr\"><is><t>{c}</t></is></c>")) + "</row>";
+            Part("xl/workbook.xml", $"<workbook {ns}><sheets><sheet name=\"Activity\" sheetId=\"1\"/></sheets></workbook>");
+            Part("xl/worksheets/sheet1.xml", $"<worksheet {ns}><sheetData>" + Row("Statement period: 04/01/2024 - 04/30/2024")
+                + Row("Date", "Description", "Debit", "Credit") + Row("04/02/2024", "TRANSFER IN", "", "500.00")
+                + Row("04/03/2024", "ACE HARDWARE", "63.10", "") + "</sheetData></worksheet>");
+        }
+        var vm = Vm();
+        foreach (var (path, amounts) in new[] { (csv, new[] { -84.20m, 2500m, -4.50m }), (xlsx, new[] { 500m, -63.10m }) })
+        {
+            await vm.AddFilesAsync(new[] { path });
+            Assert.Equal(amounts, vm.PreviewRows.Select(r => r.SignedAmount));
+            await vm.ConfirmImportCommand.ExecuteAsync(null);
+
+            Assert.True(vm.ReviewStoredStatement(Db.GetStatements().Single(s => s.SourceFile == Path.GetFileName(path))));
+            Assert.Equal(amounts, vm.PreviewRows.Select(r => r.SignedAmount));
+            await vm.ConfirmImportCommand.ExecuteAsync(null);
+            Assert.Contains("already in the ledger", vm.Jobs.Last().Detail);
+        }
+        Assert.Equal(5, Db.GetLedgerEntries().Count);
+    }
+
+    [Fact]
     public async Task Receipt_text_is_filed_as_a_receipt_and_can_be_moved()
     {
         var vm = Vm();

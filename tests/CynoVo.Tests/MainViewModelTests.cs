@@ -80,6 +80,9 @@ public class MainViewModelTests : IDisposable
         db.SaveEntity(new Entity { Name = "Corner Shop" });
         db.InsertReceipt(new Receipt { Store = "Corner Shop", Total = 8m, PurchasedAt = DateTime.Today });
 
+        main.Navigate("Education");
+        var learn = (EducationViewModel)main.Current!;
+        var lesson = learn.Selected = learn.Lessons[1];
         main.Navigate("PerBills");
         Assert.Contains(((BillsViewModel)main.Current!).Bills, b => b.Name == "Rent");
         // Settings and Tools share one matching page, which lists the entity when it opens.
@@ -89,6 +92,9 @@ public class MainViewModelTests : IDisposable
 
         main.Navigate("Receipts");
         Assert.Single(main.Receipts.Tiles);
+        // The lesson being read is still open when Learn is shown again.
+        main.Navigate("Education");
+        Assert.Same(lesson, learn.Selected);
 
         db.InsertAccount(new Account { Name = "Everyday", Kind = AccountKind.Checking, Balance = 20m });
         main.Settings.AlertSettings.CheckNowCommand.Execute(null);

@@ -12,9 +12,11 @@ public static class DelimitedTable
 {
     private static readonly char[] Separators = { ',', ';', '\t', '|' };
 
-    public static TableData Read(string path)
+    public static TableData Read(string path) => Parse(ReadAllText(path));
+
+    /// <summary>Delimited text read as a table, with the separator that fits its lines best.</summary>
+    public static TableData Parse(string text)
     {
-        var text = ReadAllText(path);
         var separator = Guess(text);
         return new TableData
         {

@@ -173,7 +173,7 @@ VALUES ($s, $n, $i, $t, $sv, $td, $c, $why, $stakes, $plan); SELECT last_insert_
         {
             "Items", "DocTags", "DocFields", "DocVerifications", "DocumentLinks",
             "TransactionInstances", "AssetTransactions", "PhysicalAssets", "LedgerEntries", "Accounts",
-            "Receipts", "Incomes", "Statements", "Cards", "GoalCheckpoints", "FundLocations", "Goals", "Budgets", "MerchantRules", "LearnedItems",
+            "Receipts", "Incomes", "Statements", "Cards", "GoalCheckpoints", "FundLocations", "GoalContributions", "Goals", "Budgets", "MerchantRules", "LearnedItems",
             "VendorProfiles", "PriceObservations",
         };
 

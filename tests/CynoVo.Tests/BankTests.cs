@@ -153,12 +153,15 @@ public class BankTests : IAsyncLifetime
         var (auth, mfa, provider) = await Ready();
         var item = await Linked(auth, mfa, provider);
         await new BankSyncService(Db).ImportServerItemAsync(item, provider);
+        var goalId = Db.SaveGoal(new Goal { Name = "Trip", Target = 500m });
+        Db.AddGoalContribution(goalId, 50m, DateTime.Now);
 
         var report = await DataErasure.EraseFinancialDataAsync(Db, provider);
         Assert.True(report.Clean, report.Summary);
         Assert.Equal((4, 1), (report.LedgerRows, report.BanksRevoked));
         Assert.Empty(await provider.ListItemsAsync());
         Assert.Empty(Db.GetLedgerEntries());
+        Assert.Empty(Db.GetGoalContributions(goalId));
         Assert.False(ConsentLedger.HasConsent(Db, ConsentLedger.BankConnection));
     }
 }

@@ -54,6 +54,7 @@ namespace CynoVo.Data
                     var target = SyncReferences.TargetOfKind(row.GetValueOrDefault(polyRef.KindColumn) as string);
                     if (target is null)
                     {
+                        payload.Remove(polyRef.IdColumn);
                         continue;   // an unknown kind: carry nothing rather than a wrong id
                     }
                     payload[SyncReferences.RefKey(polyRef.IdColumn)] = Lookup(target, row.GetValueOrDefault(polyRef.IdColumn), uuidOf);

@@ -103,7 +103,7 @@ public static class Cadences
         // For example, an anchor of Jan 31 and a from of Apr 15 give 74 days / 30.44 = 2.43,
         // floored to step 2 (Mar 31); the walk then moves on to step 3 (Apr 30). Division puts the
         // guess near; the two loops make it exact.
-        int step = days > 0 ? (int)Math.Floor((from - anchor).TotalDays / days) : 0;
+        int step = days > 0 ? Math.Max(0, (int)Math.Floor((from - anchor).TotalDays / days)) : 0;
         while (Occurrence(anchor, cadence, step) < from) step++;
         while (step > 0 && Occurrence(anchor, cadence, step - 1) >= from) step--;
         // Steps never go below 0, so when anchor is after from, the anchor itself is returned.

@@ -50,7 +50,10 @@ public sealed class BankSyncService
 
         var data = BankVault.Load(_db);
         // Relinking the same item replaces its stored entry instead of adding a second one. A
-        // replaced entry's cursor and account map are not carried over.
+        // replaced entry's cursor is not carried over; its account map is.
+        var previous = data.Links.Find(l => l.ItemId == link.ItemId);
+        if (previous != null)
+            foreach (var pair in previous.AccountMap) link.AccountMap[pair.Key] = pair.Value;
         data.Links.RemoveAll(l => l.ItemId == link.ItemId);
         data.Links.Add(link);
         BankVault.Save(_db, data);

@@ -127,7 +127,7 @@ public sealed class MockBankProvider : IBankProvider
             // Paydays are the 15th and the month's last day, found via DaysInMonth so February and
             // 30-day months are handled. The three-decimal amount is kept as written.
             if (d.Day == 15 || d.Day == DateTime.DaysInMonth(d.Year, d.Month))
-                Add(CheckingId, d, 2841.663m, "DIRECT DEP PAYROLL NORTHWIND LLC",
+                Add(CheckingId, d, 2841.66m, "DIRECT DEP PAYROLL NORTHWIND LLC",
                     "Northwind", "Income");
             if (d.Day == 1)
                 Add(CheckingId, d, -1650m, "RENT PAYMENT CEDAR PROPERTY", "Cedar Property",

@@ -131,7 +131,7 @@ public sealed class MockBankProvider : IBankProvider
         {
             // Credits on the checking account, on the same fixed days every pass.
             if (day.Day == 15 || day.Day == DateTime.DaysInMonth(day.Year, day.Month))
-                Add(CheckingId, day, 2841.663m, "DIRECT DEP PAYROLL NORTHWIND LLC",
+                Add(CheckingId, day, 2841.66m, "DIRECT DEP PAYROLL NORTHWIND LLC",
                     "Northwind", "Income");
 
             if (day.Day == 1)

@@ -160,6 +160,7 @@ public sealed class PlaidBankProvider : IBankProvider
             // Sessions without item results are skipped, since they are still in progress or were
             // abandoned.
             if (session.TryGetProperty("results", out var results) &&
+                results.ValueKind == JsonValueKind.Object &&
                 results.TryGetProperty("item_add_results", out var adds) &&
                 adds.ValueKind == JsonValueKind.Array)
             {

@@ -221,7 +221,7 @@ public static class BudgetEstimator
         }
 
         var wantSpend = byCategory
-            .Where(kv => !EssentialCategories.Contains(kv.Key))
+            .Where(kv => !EssentialCategories.Contains(kv.Key) && !subscriptionBy.ContainsKey(kv.Key))
             .Sum(kv => kv.Value) / months;
 
         foreach (var (category, total) in byCategory.OrderByDescending(kv => kv.Value))

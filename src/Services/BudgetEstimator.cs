@@ -216,7 +216,7 @@ public static class BudgetEstimator
                 Basis: "Fixed by your recurring charges — this one is already decided."));
 
         decimal nonEssentialTotal = byCategory
-            .Where(kv => !EssentialCategories.Contains(kv.Key))
+            .Where(kv => !EssentialCategories.Contains(kv.Key) && !committedByCategory.ContainsKey(kv.Key))
             .Sum(kv => kv.Value) / months;
 
         foreach ((string category, decimal amount) in byCategory.OrderByDescending(kv => kv.Value))

@@ -212,10 +212,11 @@ public static class CardPayoffCalculator
         var months = 0;
         if (what.TargetDate is { } target && target.Date > today0)
         {
-            // 30.44 is the average number of days in a month. A target 90 days away gives 2.96,
-            // which rounds to 3 months; targets under about 15 days round to 0 and are lifted to
-            // 1.
-            months = Math.Max(1, (int)Math.Round((target.Date - today0).TotalDays / 30.44));
+            // Whole calendar months from today that end on or before the target, counted down so
+            // the last payment lands by the target; targets under a month count 0 and are lifted
+            // to 1.
+            months = Math.Max(1, (target.Year - today0.Year) * 12 + target.Month - today0.Month
+                - (target.Day < today0.Day ? 1 : 0));
             toClearBy = PaymentToClearBy(what, months, today0);
             if (toClearBy is null)
             {

@@ -236,7 +236,7 @@ public static class LoanCalculator
                 new CalcBreakdownRow("Interest", schedule.TotalInterest),
                 new CalcBreakdownRow("Mortgage insurance", Money.Round(pmiTotal)),
                 new CalcBreakdownRow("Tax & insurance over the term", Money.Round((tax + insurance) * schedule.PayoffMonths)),
-                new CalcBreakdownRow("Deposit and closing costs", Money.Round(what.DownPayment + what.ClosingCosts))
+                new CalcBreakdownRow("Deposit and closing costs", what.CashAtClosing)
             }, "Tax, insurance and HOA are held flat at today's figures — see the assumptions.")
         };
 
@@ -355,8 +355,8 @@ public static class LoanCalculator
         // Includes the extra payment. A negative value means a lower monthly outlay.
         var paymentDelta = Money.Round(move.ScheduledPayment + what.ExtraMonthly - stay.ScheduledPayment);
 
-        // Without closing costs, a missing break-even does not produce this caution.
-        if (breakEven is null && closing > 0m)
+        // A missing break-even always produces this caution.
+        if (breakEven is null)
         {
             issues.Add(CalcIssue.Caution(RefinanceInputs.KeyCosts, "This never catches up: over the whole term the new arrangement costs more than staying put, once the closing costs are counted."));
         }
@@ -371,7 +371,7 @@ public static class LoanCalculator
             issues.Add(CalcIssue.Caution(RefinanceInputs.KeyNewApr, "The new rate is higher than the current one."));
         }
 
-        var summary = new CalcSummary(breakEven is null ? (closing > 0m ? "Never breaks even at these figures" : "No closing costs, so it pays from month one") : $"Breaks even after {breakEven} month{(breakEven == 1 ? "" : "s")}", new[]
+        var summary = new CalcSummary(breakEven is null ? "Never breaks even at these figures" : $"Breaks even after {breakEven} month{(breakEven == 1 ? "" : "s")}", new[]
         {
             CalcFigure.Money("New monthly payment", Money.Round(move.ScheduledPayment + what.ExtraMonthly)),
             CalcFigure.Money("Payment change", paymentDelta),

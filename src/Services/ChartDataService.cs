@@ -143,7 +143,7 @@ public static class ChartDataService
     private static string Key(Movement movement, ChartDimension dimension) => dimension switch
     {
         ChartDimension.Month => movement.When.ToString("MMM yy", System.Globalization.CultureInfo.CurrentCulture),
-        ChartDimension.Week => $"W{ISOWeek(movement.When)}",
+        ChartDimension.Week => $"{System.Globalization.ISOWeek.GetYear(movement.When)}-W{ISOWeek(movement.When):00}",
         ChartDimension.DayOfWeek => movement.When.ToString("ddd", System.Globalization.CultureInfo.CurrentCulture),
         ChartDimension.HourOfDay => movement.When.ToString("HH:00", System.Globalization.CultureInfo.InvariantCulture),
         ChartDimension.Category => Or(movement.Category),
@@ -167,7 +167,7 @@ public static class ChartDataService
     {
         ChartDimension.Month => DateTime.TryParseExact(label, "MMM yy",
             System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var m) ? m.Ticks : 0,
-        ChartDimension.Week => int.TryParse(label.TrimStart('W'), out var w) ? w : 0,
+        ChartDimension.Week => int.TryParse(label.Replace("-W", ""), out var w) ? w : 0,
         ChartDimension.DayOfWeek =>
             Array.FindIndex(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames,
                 d => d.Equals(label, StringComparison.OrdinalIgnoreCase)) is var i && i >= 0 ? i : 99,

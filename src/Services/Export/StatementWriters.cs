@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -22,12 +23,12 @@ public static class StatementWriters
 			foreach (var line in section.Lines)
 			{
 				// Amounts use plain 0.00 without a currency symbol or grouping, so spreadsheets
-				// parse them as numbers. The decimal separator still follows the current culture.
-				sb.AppendLine($"{Quote(section.Title)},{Quote(line.Label)},{Quote(line.Detail)},{line.Amount:0.00}");
+				// parse them as numbers. The decimal separator is always a period.
+				sb.AppendLine($"{Quote(section.Title)},{Quote(line.Label)},{Quote(line.Detail)},{line.Amount.ToString("0.00", CultureInfo.InvariantCulture)}");
 			}
-			sb.AppendLine($"{Quote(section.Title)},{Quote("Subtotal — " + section.Title)},,{section.Subtotal:0.00}");
+			sb.AppendLine($"{Quote(section.Title)},{Quote("Subtotal — " + section.Title)},,{section.Subtotal.ToString("0.00", CultureInfo.InvariantCulture)}");
 		}
-		sb.AppendLine($",{Quote(doc.BottomLineLabel)},,{doc.BottomLine:0.00}");
+		sb.AppendLine($",{Quote(doc.BottomLineLabel)},,{doc.BottomLine.ToString("0.00", CultureInfo.InvariantCulture)}");
 		if (doc.Notes.Length > 0) { sb.AppendLine($",{Quote("Notes")},{Quote(doc.Notes)},"); }
 		// A UTF-8 BOM is written so spreadsheet programs detect the encoding of characters such as
 		// the em dash.

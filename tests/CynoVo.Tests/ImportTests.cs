@@ -108,6 +108,13 @@ public class ImportTests : IDisposable
         Assert.Equal(AmountConvention.TypeColumn, map.Convention);
         var rows = StatementReader.Read(table, map).Rows;
         Assert.Equal(new[] { ("Salary & bonus", 3000m), ("Power bill", -120.50m) }, rows.Select(r => (r.Description, r.Amount)));
+
+        // One "Debit/Credit" indicator column is a type column, and a received payment is money in.
+        table = TableExtractor.Read(Write("indicator.csv",
+            "Date,Description,Amount,Debit/Credit\n2024-04-02,Invoice 12,250.00,Payment received\n2024-04-05,Rent,900.00,Debit\n"));
+        map = StatementReader.DetectColumns(table);
+        Assert.Equal(AmountConvention.TypeColumn, map.Convention);
+        Assert.Equal(new[] { 250m, -900m }, StatementReader.Read(table, map).Rows.Select(r => r.Amount));
     }
 
     [Fact]

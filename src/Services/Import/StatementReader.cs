@@ -97,14 +97,18 @@ public static class StatementReader
         // "amount" (3) is not enough on its own.
         if (bestRow < 0 || bestScore < 5) return new ColumnMap();
 
+        // One combined indicator column ("debit/credit") is a type column, not a debit and a credit column.
+        int debitColumn = Find(best, DebitKeys), creditColumn = Find(best, CreditKeys);
+        if (debitColumn == creditColumn) { debitColumn = -1; creditColumn = -1; }
+
         var map = new ColumnMap
         {
             HeaderRow = bestRow,
             Date = Find(best, DateKeys),
             Description = Find(best, DescriptionKeys),
             Amount = Find(best, AmountKeys),
-            Debit = Find(best, DebitKeys),
-            Credit = Find(best, CreditKeys),
+            Debit = debitColumn,
+            Credit = creditColumn,
             Type = Find(best, TypeKeys),
             Category = Find(best, CategoryKeys),
             Balance = Find(best, BalanceKeys)
@@ -252,12 +256,12 @@ public static class StatementReader
                 decimal? magnitude = ParseMoney(table.Cell(row, map.Amount));
                 if (magnitude is null) return (null, 0, "");
                 string type = table.Cell(row, map.Type);
-                // The debit pattern is tried first. "payment received" starts with "payment", so
-                // it matches the debit pattern and never reaches the credit one.
-                if (DebitWords.IsMatch(type))
-                    return (-Math.Abs(magnitude.Value), 0.93, $"The type column says “{Shorten(type, 40)}”, so money out.");
+                // The credit pattern is tried first, so "payment received" is read as money in
+                // even though it also starts with the debit word "payment".
                 if (CreditWords.IsMatch(type))
                     return (Math.Abs(magnitude.Value), 0.93, $"The type column says “{Shorten(type, 40)}”, so money in.");
+                if (DebitWords.IsMatch(type))
+                    return (-Math.Abs(magnitude.Value), 0.93, $"The type column says “{Shorten(type, 40)}”, so money out.");
                 return Guess(magnitude.Value, description, $"The type column says “{Shorten(type, 40)}”, which doesn't clearly mean in or out.");
             }
 

@@ -99,7 +99,7 @@ public static class LedgerReader
                     // scope.
                     continue;
                 }
-                if (!e.Scope.Equals(scope, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(e.Scope, scope, StringComparison.OrdinalIgnoreCase)) continue;
                 // Kinds other than Income and Expense add nothing.
                 if (e.Kind == MoneyKind.Income)
                     result.Add(new Movement(e.PostedAt, e.Magnitude, "Income", e.Merchant, true));

@@ -225,7 +225,7 @@ public static class MerchantCategorizer
             // An ordinal comparison works only because Normalize upper-cases the name. Every
             // keyword in Knowledge must therefore be upper case with no punctuation, or it will
             // never match.
-            if (name.Contains(keyword, StringComparison.Ordinal))
+            if (name.Contains(" " + keyword, StringComparison.Ordinal))
                 return new CategorySuggestion(category, 0.8, $"{Pretty(keyword)} is usually {category.ToLowerInvariant()}.");
         }
 

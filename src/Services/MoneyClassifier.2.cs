@@ -50,10 +50,8 @@ public static class MoneyClassifier
     private static readonly TimeSpan TransferWindow = TimeSpan.FromDays(4);
 
     /// <summary>
-    /// Pairing runs before per-row rules so that rows already paired as transfers are skipped
-    /// below. Rows paired as debt or savings still carry a group, but they are reclassified by
-    /// Classify. Apply keeps their existing group in that case, because Classify never supplies
-    /// one.
+    /// Pairing runs before per-row rules so that rows already paired, whether as transfers, debt
+    /// or savings, are skipped below and keep the kind and group the pairing gave them.
     /// </summary>
     public static void ClassifyAll(IList<LedgerEntry> entries, IReadOnlyDictionary<long, Account> accounts)
     {
@@ -62,9 +60,9 @@ public static class MoneyClassifier
         foreach (var entry in entries)
         {
             if (entry.IsUserClassified) continue;                  // never overrule a human
-            // Only transfer-kind rows with a group are treated as settled. Debt and savings pairs
-            // fall through and are judged again one row at a time.
-            if (entry.Kind == MoneyKind.Transfer && entry.TransferGroup != null) continue;
+            // Any row with a group is treated as settled, whether it was paired as a transfer,
+            // debt or savings.
+            if (entry.TransferGroup != null) continue;
 
             Apply(entry, Classify(entry, accounts));
         }
@@ -296,11 +294,11 @@ public static class MoneyClassifier
 
     /// <summary>
     /// Cuts the text to max characters including the ellipsis. With the default of 40, a 50-char
-    /// description becomes 39 chars plus "…". A null description would throw here.
+    /// description becomes 39 chars plus "…". A null description becomes an empty string.
     /// </summary>
     private static string Trim(string text, int max = 40)
     {
-        text = text.Trim();
+        text = text?.Trim() ?? "";
         return text.Length <= max ? text : text[..(max - 1)] + "…";
     }
 

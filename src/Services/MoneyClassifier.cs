@@ -99,12 +99,19 @@ namespace CynoVo.Services
                         $"\"{Trim(entry.Description)}\" looks like a payment toward a card or loan, so it reduces debt rather than counting as spending.");
 
                 if (account?.IsDepository == true && SavingsWords.IsMatch(text))
-                    return new Classification(MoneyKind.Savings, 0.8,
-                        $"\"{Trim(entry.Description)}\" moves money into savings or investments — set aside, not spent.");
+                    return account.Kind == AccountKind.Savings
+                        ? new Classification(MoneyKind.Transfer, 0.7,
+                            $"Money leaving the savings account {account.Name} — a withdrawal rather than saving.")
+                        : new Classification(MoneyKind.Savings, 0.8,
+                            $"\"{Trim(entry.Description)}\" moves money into savings or investments — set aside, not spent.");
 
                 if (account?.Kind == AccountKind.Investment)
                     return new Classification(MoneyKind.Transfer, 0.7,
                         $"Money leaving the investment account {account.Name} — a withdrawal rather than spending.");
+
+                if (account?.IsDepository == true && TransferWords.IsMatch(text))
+                    return new Classification(MoneyKind.Transfer, 0.7,
+                        $"\"{Trim(entry.Description)}\" reads like a transfer out of {account.Name} — not counted as spending.");
 
                 // With no account, 0.55 falls below the review threshold, so these entries always
                 // surface for review.
@@ -138,6 +145,10 @@ namespace CynoVo.Services
                 if (PayrollWords.IsMatch(text))
                     return new Classification(MoneyKind.Income, 0.9,
                         $"\"{Trim(entry.Description)}\" matches how earnings are usually described.");
+
+                if (account?.IsDepository == true && TransferWords.IsMatch(text))
+                    return new Classification(MoneyKind.Transfer, 0.7,
+                        $"\"{Trim(entry.Description)}\" reads like a transfer into {account.Name} — not counted as income.");
 
                 return new Classification(MoneyKind.Income, ReviewThreshold,
                     $"Money arriving{(account == null ? "" : " in " + account.Name)} with no sign of being a transfer.");

@@ -194,6 +194,9 @@ public static class NetWorthHistory
             // the current balance; step back, undoing each day's movement.
             for (DateTime d = cursor; d > day; d = d.AddDays(-1))
             {
+                // A balance recorded on a day between samples is that day's closing figure.
+                var recorded = anchors.LastOrDefault(a => a.AsOf.Date == d);
+                if (recorded != null) running = recorded.Balance;
                 decimal move = movement.GetValueOrDefault((account.Id, d));
                 running = debt ? running + move : running - move;
             }
@@ -202,9 +205,9 @@ public static class NetWorthHistory
             // A recorded balance dated on this day REPLACES the walked
             // value.
             var anchor = anchors.LastOrDefault(a => a.AsOf.Date <= day);
-            // Only a balance dated exactly on a sampled day takes effect. Older days keep walking
+            // Here only a balance dated exactly on this sampled day takes effect. Older days keep walking
             // from the replaced value, so ledger gaps after it do not carry further back. Balances
-            // on days that are not sampled are never used.
+            // on days that are not sampled are applied while stepping back above.
             if (anchor != null && anchor.AsOf.Date == day)
                 running = anchor.Balance;
 

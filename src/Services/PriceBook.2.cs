@@ -42,7 +42,8 @@ public class PriceBook
                 // Any one test is enough: all query words present, the whole query present, or the
                 // observation contained in the query, e.g. "EGGS LARGE" still matches an
                 // observation normalized to "EGGS".
-                return words.All(item.Contains) || item.Contains(query) || query.Contains(item);
+                return words.All(item.Contains) || item.Contains(query)
+                    || (item.Length > 0 && query.Contains(item));
             })
             .GroupBy(o => o.Store)
             .Select(g =>

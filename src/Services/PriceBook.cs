@@ -38,7 +38,8 @@ public class PriceBook
                 var item = Normalize(o.Item);
                 // Match if every query word appears in the item, or either string contains the
                 // other. These are substring tests, so "MILK" also matches inside "BUTTERMILK".
-                return words.All(item.Contains) || item.Contains(query) || query.Contains(item);
+                return words.All(item.Contains) || item.Contains(query)
+                    || (item.Length > 0 && query.Contains(item));
             })
             .GroupBy(o => o.Store)
             .Select(g =>

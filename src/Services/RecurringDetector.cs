@@ -211,14 +211,13 @@ public static class RecurringDetector
         // the cap keeps it below certainty. The lowest that passes the filters is about 0.52.
         confidence = Math.Clamp(confidence, 0.0, 0.99);
 
-        // Stamping the scan date makes LooksInactive judge against the same day the prediction
-        // used.
+        // Stamping the scan date makes LooksInactive judge against the day of the scan.
         return new RecurringCharge(
             Tidy(merchant), matchKey, kind, cadence,
             typical, amounts[0], amounts[^1],
             AnnualCost: Math.Round(typical * Cadences.PerYear(cadence), 2),
             category, charges[0].Date, last,
-            NextExpected: Cadences.NextOnOrAfter(last, cadence, today),
+            NextExpected: Cadences.NextOnOrAfter(last, cadence, last.AddDays(1)),
             charges.Count, Math.Round(confidence, 2),
             AsOf: today.Date);
     }

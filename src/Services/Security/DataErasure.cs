@@ -77,6 +77,7 @@ public static class DataErasure
             // goes on.
             IReadOnlyList<ServerBankItem> items = Array.Empty<ServerBankItem>();
             try { items = await banks.ListItemsAsync(ct); }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 // Without the list, the ids cannot be named, so nothing can be revoked.
@@ -96,6 +97,7 @@ public static class DataErasure
                     await sync.UnlinkServerItemAsync(item, banks, deleteEntries: false, ct);
                     revoked++;
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     // Counted as still connected, which keeps the report from being Clean.

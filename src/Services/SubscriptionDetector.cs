@@ -131,15 +131,18 @@ public static class SubscriptionDetector
         if (maximumSwing > AmountTolerance)
         {
             // The series "swings" if it's compared as one big pile. What counts is
-            // what the two halves look like apart: the last two charges against
-            // everything before them. When each half is itself a tight band, it's
+            // what the two halves look like apart: the latest run of charges (at least
+            // two) against everything before them. When each half is itself a tight band, it's
             // a step, not scatter. A lone odd bill — a late fee, a credit — sits
             // outside its own cluster and so fails the "tight band" check rather
             // than being smuggled in.
-            var recent = charges.TakeLast(2).Select(c => c.Amount).ToList();
-            // Splitting off the last two always leaves at least one earlier charge once the
+            var split = Enumerable.Range(2, charges.Count - 2).FirstOrDefault(k =>
+                IsTightBand(charges.TakeLast(k).Select(c => c.Amount).ToList())
+                && IsTightBand(charges.SkipLast(k).Select(c => c.Amount).ToList()), 2);
+            var recent = charges.TakeLast(split).Select(c => c.Amount).ToList();
+            // Splitting off the recent run always leaves at least one earlier charge once the
             // three-charge floor holds. The check below guards direct calls.
-            var earlier = charges.SkipLast(2).Select(c => c.Amount).ToList();
+            var earlier = charges.SkipLast(split).Select(c => c.Amount).ToList();
             if (earlier.Count == 0) return null;
 
             var recentMedian = recent.OrderBy(a => a).ToList()[recent.Count / 2];
@@ -213,6 +216,13 @@ public static class SubscriptionDetector
             Confidence: Math.Round(confidence, 2),
             PriceIncrease: step,
             Charges: charges);
+    }
+
+    /// <summary>Whether every amount sits within tolerance of the upper median.</summary>
+    private static bool IsTightBand(List<decimal> amounts)
+    {
+        var mid = amounts.OrderBy(a => a).ToList()[amounts.Count / 2];
+        return mid > 0 && amounts.All(a => Math.Abs((double)((a - mid) / mid)) <= AmountTolerance);
     }
 
     /// <summary>Cadence from the median gap, with a margin for the odd bill

@@ -92,6 +92,10 @@ public class MoneyServicesTests : IDisposable
         Assert.True(sub.PriceWentUp);
         Assert.Equal((13m, 3m, Cadence.Monthly), (sub.TypicalAmount, sub.PriceIncrease, sub.Cadence));
         Assert.Equal(1, scan.WithPriceIncreases);
+
+        Charges("TUNESCO", 8m, 150, 120);
+        Charges("TUNESCO", 11m, 90, 60, 30);   // the rise came three charges ago
+        Assert.Equal(2, SubscriptionDetector.Scan(Db, "Personal").WithPriceIncreases);
     }
 
     [Fact]

@@ -193,14 +193,14 @@ public static class BooksFreshness
             return Verdict.HideBanner;
         // Auto Sync ignores dismissedSeq, so dismissing a banner never stops a download.
         if (autoSyncOn) return Verdict.OpenSync;
-        // Example: rows 40, files 52, dismissed 52 hides the banner. Rows moving to 53 show it
-        // again.
+        // Example: rows 40, files 52 give 92, and dismissed 92 hides the banner. Rows moving to
+        // 41 show it again.
         return BannerSeq(peek) > dismissedSeq ? Verdict.ShowBanner : Verdict.HideBanner;
     }
 
     /// <summary>The banner's watermark: rows and files live in different sequences, and any visible movement counts.</summary>
     public static long BannerSeq(LedgerSync.PeekAnswer peek) =>
-        Math.Max(peek.LatestRowSeq, peek.LatestFileSeq);
+        peek.LatestRowSeq + peek.LatestFileSeq;
 
     /// <summary>The banner's words.</summary>
     public static string BannerText(string label, string? platform,

@@ -113,6 +113,7 @@ public static class FileRetirement
 
         var named = Named(db);
         var removed = 0;
+        var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (Directory.Exists(imagesFolder))
         {
             // A name still referenced is never deleted, even though it was queued; the match
@@ -121,11 +122,16 @@ public static class FileRetirement
             {
                 var file = Path.Combine(imagesFolder, name);
                 // A file that is already gone is not counted as removed.
-                if (!File.Exists(file)) continue;
+                if (!File.Exists(file))
+                {
+                    done.Add(name);
+                    continue;
+                }
                 try
                 {
                     File.Delete(file);
                     removed++;
+                    done.Add(name);
                 }
                 catch
                 {
@@ -134,8 +140,8 @@ public static class FileRetirement
             }
         }
 
-        // Names the database still references leave the queue here.
-        Save(db, queued.Where(n => !named.Contains(n)));
+        // Names the database still references, and names whose file is now gone, leave the queue here.
+        Save(db, queued.Where(n => !named.Contains(n) && !done.Contains(n)));
         return removed;
     }
 }

@@ -591,6 +591,7 @@ public class FileSync
     private async Task<int> PullAsync(string token, string userId, CancellationToken ct)
     {
         var cursor = ReadCursor();
+        var named = FileRetirement.Named(_db);
         Directory.CreateDirectory(_images);
         int downloaded = 0;
 
@@ -617,7 +618,8 @@ public class FileSync
                 // A removed document frees its own copy.
                 if (row.Deleted)
                 {
-                    if (File.Exists(destination)) TryDelete(destination);
+                    // A name a local record uses again holds a fresh copy, which stays.
+                    if (File.Exists(destination) && !named.Contains(name)) TryDelete(destination);
 
                     // Best-effort and window-bounded: a recent mark also asks the server to drop
                     // the stored copy.

@@ -104,13 +104,13 @@ public static class BackendAuth
             }
         }));
 
-        app.MapPost("/auth/v1/factors/verify", (HttpRequest req) => Backend.Answer(async () =>
+        app.MapPost("/auth/v1/factors/{id}/verify", (HttpRequest req, string id) => Backend.Answer(async () =>
         {
             var caller = Require(store, req);
             var body = await Backend.Body(req);
             lock (store.Gate)
             {
-                var factor = OwnFactor(store, caller, Backend.Text(body["factor_id"]) ?? "");
+                var factor = OwnFactor(store, caller, id);
                 if (!store.Challenges.TryGetValue(Backend.Text(body["challenge_id"]) ?? "", out var challenged) || challenged != factor.Id)
                     throw BackendRefusal.Auth(404, "mfa_challenge_not_found", "Challenge not found");
                 if (!Totp.Verify(factor.Secret, Backend.Text(body["code"]) ?? "", DateTimeOffset.UtcNow))

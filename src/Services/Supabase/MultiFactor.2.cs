@@ -103,7 +103,7 @@ public sealed class MultiFactor
             var challengeId = Str(challenge.RootElement, "id") ?? "";
 
             using var verified = await SendAsync(HttpMethod.Post,
-                "/auth/v1/factors/verify",
+                $"/auth/v1/factors/{factorId}/verify",
                 new { factor_id = factorId, challenge_id = challengeId, code }, ct);
 
             // Adopt the session returned by the verify call, which carries the

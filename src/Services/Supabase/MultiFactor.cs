@@ -100,7 +100,7 @@ public sealed class MultiFactor
             // reject.
             string challengeId = Str(challenge.RootElement, "id") ?? "";
 
-            using JsonDocument verified = await SendAsync(HttpMethod.Post, "/auth/v1/factors/verify",
+            using JsonDocument verified = await SendAsync(HttpMethod.Post, $"/auth/v1/factors/{factorId}/verify",
                 new { factor_id = factorId, challenge_id = challengeId, code }, ct);
             // The verify response carries the new session; adopting it is what lifts Level to
             // AAL2.

@@ -120,12 +120,15 @@ public static class TagTree
 
         var result = new List<long>();
         var pending = new Stack<long>();
+        var visited = new HashSet<long>();
         // The starting id is always first in the result, even when no row has it.
         pending.Push(id);
 
         while (pending.Count > 0)
         {
             var current = pending.Pop();
+            if (!visited.Add(current))
+                continue;
             result.Add(current);
 
             // Children are pushed in list order, so they come out last-pushed first.

@@ -145,7 +145,7 @@ namespace CynoVo.Services
             SetBrush(app, "HoverBrush", p.Hover);
             SetBrush(app, "SelectedBrush", p.Selected);
             SetBrush(app, "SidebarBrush", p.Sidebar);
-            SetBrush(app, "NavHeaderBrush", p.NavHeader!);
+            SetBrush(app, "NavHeaderBrush", p.NavHeader ?? p.Sidebar);
             SetBrush(app, "AccentBrush", accent);
             SetBrush(app, "Accent2Brush", accent2);
             SetBrush(app, "TextBrush", Pick("UiText", p.Text));

@@ -215,6 +215,8 @@ public static class TransactionMatcher
             if (!(a.Origin == EvidenceOrigin.Scan && a.Kind == "Receipt" && b.Kind == "Receipt"
                   && settings.MatchDuplicateScans))
                 return null;
+        // With receipt matching off, receipts are here only for duplicate scans: receipt with receipt.
+        if (!settings.MatchReceipts && (a.Kind == "Receipt") != (b.Kind == "Receipt")) return null;
         // Scope comparison ignores case, so "Family" and "family" are one scope.
         if (!a.Scope.Equals(b.Scope, StringComparison.OrdinalIgnoreCase)) return null;
         if (a.IsMoneyIn != b.IsMoneyIn) return null;

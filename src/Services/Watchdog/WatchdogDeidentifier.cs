@@ -18,7 +18,7 @@ public static class WatchdogDeidentifier
 {
     // ordered longest first so "FL OZ" is not read as "OZ" with a stray "FL"
     private static readonly Regex Size = new(
-        @"(?<!\d)(\d+(?:\.\d+)?)\s*(FL\.?\s?OZ|OZ|LBS?|CT|PK|PACK|GAL|QT|PT|ML|KG|G|L)\b",
+        @"(?<![\d/])(\d+(?:\.\d+)?(?:/\d+)?)\s*(FL\.?\s?OZ|OZ|LBS?|CT|PK|PACK|GAL|QT|PT|ML|KG|G|L)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -186,7 +186,17 @@ public static class WatchdogDeidentifier
         var m = Size.Match(name ?? "");
         if (!m.Success) return (null, null);
 
-        if (!decimal.TryParse(m.Groups[1].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)) return (null, null);
+        var num = m.Groups[1].Value;
+        var slash = num.IndexOf('/');
+        decimal v;
+        if (slash >= 0)
+        {
+            if (!decimal.TryParse(num[..slash], NumberStyles.Number, CultureInfo.InvariantCulture, out var n)
+                || !decimal.TryParse(num[(slash + 1)..], NumberStyles.Number, CultureInfo.InvariantCulture, out var d)
+                || d == 0) return (null, null);
+            v = n / d;
+        }
+        else if (!decimal.TryParse(num, NumberStyles.Number, CultureInfo.InvariantCulture, out v)) return (null, null);
         if (v <= 0 || v > 100_000m) return (null, null);
 
         // Spaces and dots are dropped so "FL. OZ" and "fl oz" both become FLOZ.

@@ -493,6 +493,8 @@ public partial class AssetsViewModel : ObservableObject
         // when it is selected.
         LoadViews();
         SelectedPreset = name;
+        // Re-saving the selected view raises no change, so the chart is rebuilt explicitly.
+        BuildNetWorth();
         FormStatus = "Saved the \"" + name + "\" view.";
     }
 

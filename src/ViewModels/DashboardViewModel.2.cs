@@ -503,11 +503,11 @@ public partial class DashboardViewModel : ObservableObject
     {
         var byCategory = CategorySpending(start, end);
 
-        decimal total = byCategory.Values.Sum();
+        decimal total = byCategory.Values.Where(v => v > 0).Sum();
         HasCategoryData = total > 0;
         if (!HasCategoryData) { CategoryPieSeries = Array.Empty<ISeries>(); return; }
 
-        var rows = byCategory.OrderByDescending(kv => kv.Value).Select(kv => (Key: kv.Key, Amount: kv.Value)).ToList();
+        var rows = byCategory.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).Select(kv => (Key: kv.Key, Amount: kv.Value)).ToList();
         const int max = 9;
         if (rows.Count > max)
         {

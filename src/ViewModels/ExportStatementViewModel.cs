@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -132,9 +133,10 @@ namespace CynoVo.ViewModels
             foreach (var row in ManualRows)
             {
                 if (string.IsNullOrWhiteSpace(row.Label)) continue;   // committed blank — fine
-                // "$" and "," are stripped so pasted figures parse. For example, "$1,250.50"
-                // becomes 1250.50. A leading minus is accepted, so negative lines are allowed.
-                if (!decimal.TryParse(row.AmountText.Replace("$", "").Replace(",", "").Trim(), out var amount))
+                // "$" and the culture's group separator are stripped so pasted figures parse. For
+                // example, "$1,250.50" becomes 1250.50 in an en-US culture. A leading minus is
+                // accepted, so negative lines are allowed.
+                if (!decimal.TryParse(row.AmountText.Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim(), out var amount))
                 {
                     Status = $"\"{row.Label}\" needs a plain-number amount.";
                     return null;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using CynoVo.Data;
 using CynoVo.Models;
@@ -159,5 +160,5 @@ public partial class IncomeDetailViewModel : ObservableObject
     private partial bool Confirm(string message, string caption, bool warning);
 
     private static decimal? ParseMoney(string s)
-        => decimal.TryParse(s.Replace("$", "").Replace(",", ""), out var v) ? v : null;
+        => decimal.TryParse(s.Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""), out var v) ? v : null;
 }

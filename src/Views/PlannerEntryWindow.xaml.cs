@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using CynoVo.Data;
@@ -63,8 +64,9 @@ public partial class PlannerEntryWindow : Window
             Fail("Give the block a category — that is the row it lives on.");
             return;
         }
-        // "$" and "," are stripped first so "$1,250.00" parses as 1250.
-        if (!decimal.TryParse(AmountBox.Text.Replace("$", "").Replace(",", "").Trim(), out var amount)
+        // "$" and the culture's group separator are stripped first so "$1,250.00" parses as 1250
+        // in an en-US culture.
+        if (!decimal.TryParse(AmountBox.Text.Replace("$", "").Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, "").Trim(), out var amount)
             || amount <= 0)
         {
             Fail("Enter an amount above zero, like 25 or 12.50.");

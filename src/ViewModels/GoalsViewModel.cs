@@ -151,10 +151,12 @@ public partial class GoalsViewModel : ObservableObject
         if (!decimal.TryParse(row.ContributeText.Replace("$", "").Trim(), out var amount) || amount == 0)
         { FormStatus = "Enter an amount to add to that goal."; return; }
         var goal = row.Goal;
-        // A withdrawal larger than the balance floors Saved at 0, yet the full requested amount is
-        // still written to the contribution record. For example, removing 150 from a balance of
-        // 100 leaves Saved at 0 and records -150.
+        // A withdrawal larger than the balance floors Saved at 0, and only the amount actually
+        // removed is written to the contribution record. For example, removing 150 from a balance
+        // of 100 leaves Saved at 0 and records -100.
+        var before = goal.Saved;
         goal.Saved = Math.Max(0, goal.Saved + amount);
+        amount = goal.Saved - before;
         _db.SaveGoal(goal);
         _db.AddGoalContribution(goal.Id, amount, DateTime.Now);
         FormStatus = $"{(amount >= 0 ? "Added" : "Removed")} {Math.Abs(amount):C0} {(amount >= 0 ? "to" : "from")} \"{goal.Name}\".";

@@ -107,6 +107,10 @@ public class PlanningViewModelTests : IDisposable
         Assert.Equal(350m, goal.Saved);
         Assert.Equal([100m, 250m], Db.GetGoalContributions(goal.Goal.Id).Select(c => c.Amount));
         Assert.Equal([true, false, false, false], goal.Checkpoints.Select(c => c.Reached));
+        goal.ContributeText = "-500";   // more than is saved: only what was there comes out
+        goals.ContributeCommand.Execute(goal);
+        Assert.Equal([100m, 250m, -350m], Db.GetGoalContributions(goal.Goal.Id).Select(c => c.Amount));
+        goal = Assert.Single(goals.Goals);
 
         goals.EditFundsCommand.Execute(goal);
         goal.Locations[0].Name = "Ally";

@@ -32,6 +32,9 @@ public partial class ImportViewModel : ObservableObject
     /// person confirms the rows — the user's chance to check and respond.</summary>
     private ImportJob? _awaitingReview;
 
+    /// <summary>The filing started by RouteTable's text-layer fallback, awaited by the caller.</summary>
+    private Task? _filing;
+
     /// <summary>The document-level record for the file under review, so
     /// confirming or cancelling can file or discard the whole card rather than
     /// half of it.</summary>
@@ -259,6 +262,14 @@ public partial class ImportViewModel : ObservableObject
         {
             StatusMessage = "Asking Google for the sheet…";
             var table = await GoogleSheets.FetchAsync(url);
+            if (HasPreview)
+            {
+                job.Icon = "⚠️";
+                job.Status = "Finish the open review first";
+                job.Detail = "Confirm or cancel the review that's open, then import this sheet again.";
+                StatusMessage = job.Detail;
+                return;
+            }
             // A sheet has no text layer. If neither reader finds columns, it ends as ⚠️ and never
             // reaches the classifier.
             RouteTable(job, table, text: "");
@@ -342,7 +353,19 @@ public partial class ImportViewModel : ObservableObject
             }
 
             var table = await Task.Run(() => TableExtractor.Read(job.FilePath));
+            // Another review opened while this file was being read; wait for it to close.
+            if (HasPreview)
+            {
+                job.Icon = "⏳";
+                job.Status = "Waiting for the open review";
+                return;
+            }
             RouteTable(job, table, table.Text ?? "");
+            if (_filing is { } filing)
+            {
+                _filing = null;
+                await filing;
+            }
         }
         catch (Exception ex)
         {
@@ -388,7 +411,7 @@ public partial class ImportViewModel : ObservableObject
             // On this route, only a PDF's file is kept as the document image. Spreadsheet and HTML
             // sources are filed without one.
             var storeImage = Path.GetExtension(job.FilePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
-            FileDocumentAsync(job, text, storeImage);
+            _filing = FileDocumentAsync(job, text, storeImage);
             return;
         }
 

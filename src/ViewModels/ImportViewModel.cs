@@ -198,6 +198,12 @@ public partial class ImportViewModel : ObservableObject
             return;
         }
 
+        if (HasPreview || _running)
+        {
+            StatusMessage = "There's already an import in progress or waiting for review — finish that one first.";
+            return;
+        }
+
         var job = new ImportJob { FilePath = "Google Sheet", Icon = "🔍", Status = "Downloading…" };
         Jobs.Add(job);
         HasJobs = true;

@@ -54,10 +54,11 @@ public partial class StatementsViewModel : ObservableObject
         // value.
         Institutions.Add("All institutions");
         foreach (var name in records.Select(r => r.Institution).Distinct().OrderBy(n => n)) Institutions.Add(name);
-        // If the chosen institution is gone, assigning the sentinel fires
-        // OnSelectedInstitutionChanged, which filters. Otherwise the value is unchanged and no
-        // handler fires, so the filter runs here.
-        if (!Institutions.Contains(current)) SelectedInstitution = Institutions[0];
+        // The saved choice is restored, or the sentinel if the chosen institution is gone. If that
+        // changes the value, OnSelectedInstitutionChanged fires and filters. Otherwise no handler
+        // fires, so the filter runs here.
+        var target = Institutions.Contains(current) ? current : Institutions[0];
+        if (SelectedInstitution != target) SelectedInstitution = target;
         else ApplyFilter();
     }
 

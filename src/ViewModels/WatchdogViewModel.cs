@@ -151,8 +151,15 @@ public partial class WatchdogViewModel : ObservableObject
             Agreed = false;
             Refresh();
             Status = "You're a member. Sending your prices now…";
-            var report = await WatchdogSender.RunAsync(_db, _client);
-            Status = "You're a member. " + report.Summary;
+            try
+            {
+                var report = await WatchdogSender.RunAsync(_db, _client);
+                Status = "You're a member. " + report.Summary;
+            }
+            catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException)
+            {
+                Status = "You're a member, but your prices couldn't be sent yet: " + error.Message;
+            }
         }
         catch (Exception error) when (error is WatchdogException or InvalidOperationException
                                                 or HttpRequestException or TaskCanceledException)

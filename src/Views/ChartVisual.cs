@@ -876,7 +876,7 @@ public sealed class ChartVisual : WidgetVisual
             var figure = Text(frame.Format(series.At(index)), 9,
                               Resource("TextDimBrush", "#5E7A7B"), bold: false);
             // The value is held within the tile so the first and last figures are not cut off.
-            dc.DrawText(figure, new Point(Math.Clamp(cx - figure.Width / 2, area.X, area.Right - figure.Width), lineY + 6));
+            dc.DrawText(figure, new Point(Math.Clamp(cx - figure.Width / 2, area.X, Math.Max(area.X, area.Right - figure.Width)), lineY + 6));
         }
     }
 
@@ -1158,12 +1158,12 @@ public sealed class ChartVisual : WidgetVisual
             dc.DrawText(text, new Point(centreX - text.Width / 2, baselineY + 3));
     }
 
-    /// <summary>The label cut down until it fits, or null when even three letters will not.</summary>
+    /// <summary>The label cut down until it fits, or null when even three letters (or a shorter label whole) will not.</summary>
     private static FormattedText? Fit(string label, double room, Brush brush)
     {
         // Tries the full label (up to 14 characters) then one fewer each time; Shorten puts an
         // ellipsis in the last place, so max 5 gives four letters and "…".
-        for (var max = Math.Min(label.Length, 14); max >= 3; max--)
+        for (var max = Math.Min(label.Length, 14); max >= Math.Max(1, Math.Min(3, label.Length)); max--)
         {
             var fitted = Text(Shorten(label, max), 9.5, brush, bold: false);
             if (fitted.Width <= room) return fitted;

@@ -123,7 +123,7 @@ public partial class SankeyDiagram : UserControl
                 Fill = new SolidColorBrush(ParseColor(n.Color, 255)) });
             Canvas.SetLeft(Root.Children[^1], x); Canvas.SetTop(Root.Children[^1], y);
 
-            // Labels sit right of first- and last-column nodes; other labels go above the node.
+            // Labels sit right of first-column nodes and left of last-column nodes; other labels go above the node.
             bool toRight = n.Column == 0;
             bool onRight = n.Column == maxCol;
             var label = new TextBlock { Text = $"{n.Label}  {n.Value:C0}",
@@ -133,9 +133,9 @@ public partial class SankeyDiagram : UserControl
             label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             double textY = y + height / 2 - label.DesiredSize.Height / 2;
             Root.Children.Add(label);
-            // Last-column labels go right of the node. First-column labels do too when there is
+            // Last-column labels go left of the node. First-column labels go right of it when there is
             // more than one column. Otherwise the label goes above the node, 18 pixels up.
-            if (onRight && !toRight) Canvas.SetLeft(label, x + NodeWidth + 6);
+            if (onRight && !toRight) Canvas.SetLeft(label, x - 6 - label.DesiredSize.Width);
             else if (toRight && maxCol > 0) Canvas.SetLeft(label, x + NodeWidth + 6);
             else { Canvas.SetLeft(label, x - 4); textY = y - 18; }
             Canvas.SetTop(label, textY);

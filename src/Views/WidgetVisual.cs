@@ -223,7 +223,7 @@ namespace CynoVo.Views
             {
                 var slice = rows[i];
                 var top = i * rowHeight;
-                var bar = Math.Min(14.0, rowHeight - 6);
+                var bar = Math.Max(0, Math.Min(14.0, rowHeight - 6));
 
                 var label = Text(Truncate(slice.Label, 20), 11, track);
                 dc.DrawText(label, new Point(0, top + (rowHeight - label.Height) / 2));
@@ -403,13 +403,13 @@ namespace CynoVo.Views
             {
                 var slice = shown[i];
                 var top = i * rowHeight;
-                var bar = Math.Min(20.0, rowHeight - 4);
+                var bar = Math.Max(0, Math.Min(20.0, rowHeight - 4));
 
                 // A faint bar behind the row, in proportion to its value.
                 var color = Parse(slice.ColorHex);
                 dc.DrawRoundedRectangle(
                     new SolidColorBrush(color.Color) { Opacity = 0.22 }, null,
-                    new Rect(0, top + (rowHeight - bar) / 2, area.Width * ((double)slice.Value / largest), bar),
+                    new Rect(0, top + (rowHeight - bar) / 2, Math.Max(0, area.Width * ((double)slice.Value / largest)), bar),
                     4, 4);
 
                 var label = Text(slice.Label, 11.5, text);

@@ -36,6 +36,10 @@ namespace CynoVo.Views
             if (Img.Source == null || Img.ActualWidth < 1 || Img.ActualHeight < 1) return;
 
             var pointer = e.GetPosition(Img);
+            // Undo the current scale so the pointer is in the image's unscaled layout space.
+            var ox = Img.RenderTransformOrigin.X * Img.ActualWidth;
+            var oy = Img.RenderTransformOrigin.Y * Img.ActualHeight;
+            pointer = new Point(ox + (pointer.X - ox) * Zoom.ScaleX, oy + (pointer.Y - oy) * Zoom.ScaleY);
 
             // Scale about the pointer: the point under the cursor stays put
             // while the rest of the screen spreads out around it.

@@ -147,14 +147,10 @@ public static class SubscriptionDetector
 
             var recentMedian = recent.OrderBy(a => a).ToList()[recent.Count / 2];
             var earlierMedian = earlier.OrderBy(a => a).ToList()[earlier.Count / 2];
-            var earlierTight = earlierMedian > 0
-                && earlier.All(a => Math.Abs((double)((a - earlierMedian) / earlierMedian)) <= AmountTolerance);
-            var recentTight = recentMedian > 0
-                && recent.All(a => Math.Abs((double)((a - recentMedian) / recentMedian)) <= AmountTolerance);
 
             // Example: 10, 10, 10, 13, 13 swings 30% from the median of 10. The earlier 10s are
             // tight and the recent 13s are tight, so step is 3 and the price becomes 13.
-            if (!earlierTight || !recentTight) return null;
+            if (!IsTightBand(earlier) || !IsTightBand(recent)) return null;
 
             step = recentMedian - earlierMedian;
             // From here on the current price is the recent level, so annual cost reflects what is

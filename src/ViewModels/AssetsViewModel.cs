@@ -492,9 +492,9 @@ public partial class AssetsViewModel : ObservableObject
         // The views are reloaded before selecting, so the new name is already in PresetChoices
         // when it is selected.
         LoadViews();
-        SelectedPreset = name;
         // Re-saving the selected view raises no change, so the chart is rebuilt explicitly.
-        BuildNetWorth();
+        if (SelectedPreset == name) BuildNetWorth();
+        else SelectedPreset = name;
         FormStatus = "Saved the \"" + name + "\" view.";
     }
 

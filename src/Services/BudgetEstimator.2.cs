@@ -55,6 +55,7 @@ public static class BudgetEstimator
         catch { splits = new Dictionary<long, IReadOnlyList<ScopeShare>>(); }
 
         var byCategory = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var categoryOfMerchant = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         decimal spending = 0m;
         decimal income = 0m;
         DateTime? earliest = null;
@@ -152,7 +153,10 @@ public static class BudgetEstimator
                     if (entry.Kind == MoneyKind.Income)
                         income += entry.Magnitude;
                     else if (entry.Kind == MoneyKind.Expense)
+                    {
                         Spent(entry.Category, entry.Magnitude);
+                        categoryOfMerchant[SubscriptionDetector.NormalizeMerchant(string.IsNullOrWhiteSpace(entry.Merchant) ? entry.Description : entry.Merchant)] = entry.Category;
+                    }
                 }
             }
         }
@@ -174,9 +178,12 @@ public static class BudgetEstimator
             foreach (var sub in SubscriptionDetector.Scan(db, scope, 40).Active)
             {
                 subMonthly += sub.AnnualCost / 12m;
-                // The merchant name is matched against the essential category names. A match is
-                // filed under "Insurance & pensions" instead of Subscriptions.
-                string category = EssentialCategories.Contains(sub.Merchant) ? "Insurance & pensions" : "Subscriptions";
+                // The merchant name, and the category its charges were filed under, are matched
+                // against the essential category names. A match is filed under
+                // "Insurance & pensions" instead of Subscriptions.
+                string category = EssentialCategories.Contains(sub.Merchant)
+                    || EssentialCategories.Contains(categoryOfMerchant.GetValueOrDefault(SubscriptionDetector.NormalizeMerchant(sub.Merchant), ""))
+                    ? "Insurance & pensions" : "Subscriptions";
                 subscriptionBy[category] = subscriptionBy.GetValueOrDefault(category) + sub.AnnualCost / 12m;
             }
         }

@@ -64,6 +64,7 @@ public static class BudgetEstimator
         catch { splits = new Dictionary<long, IReadOnlyList<ScopeShare>>(); }
 
         var byCategory = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var categoryOfMerchant = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         decimal spending = 0, income = 0;
         DateTime? earliest = null, latest = null;
 
@@ -148,7 +149,11 @@ public static class BudgetEstimator
                 if (!e.Scope.Equals(scope, StringComparison.OrdinalIgnoreCase)) continue;
                 Note(e.PostedAt);
                 if (e.Kind == MoneyKind.Income) income += e.Magnitude;
-                else if (e.Kind == MoneyKind.Expense) Spend(e.Category, e.Magnitude);
+                else if (e.Kind == MoneyKind.Expense)
+                {
+                    Spend(e.Category, e.Magnitude);
+                    categoryOfMerchant[SubscriptionDetector.NormalizeMerchant(string.IsNullOrWhiteSpace(e.Merchant) ? e.Description : e.Merchant)] = e.Category;
+                }
             }
         }
         catch { }
@@ -172,9 +177,12 @@ public static class BudgetEstimator
             foreach (Subscription s in SubscriptionDetector.Scan(db, scope, 40).Active)
             {
                 committed += s.AnnualCost / 12;
-                // The merchant name is matched against the essential category names. A recurring
-                // charge from a merchant named like a need is filed as Insurance & pensions.
-                string bucket = EssentialCategories.Contains(s.Merchant) ? "Insurance & pensions" : "Subscriptions";
+                // The merchant name, and the category its charges were filed under, are matched
+                // against the essential category names. A recurring charge for a need is filed as
+                // Insurance & pensions.
+                string bucket = EssentialCategories.Contains(s.Merchant)
+                    || EssentialCategories.Contains(categoryOfMerchant.GetValueOrDefault(SubscriptionDetector.NormalizeMerchant(s.Merchant), ""))
+                    ? "Insurance & pensions" : "Subscriptions";
                 committedByCategory[bucket] = committedByCategory.GetValueOrDefault(bucket) + s.AnnualCost / 12;
             }
         }

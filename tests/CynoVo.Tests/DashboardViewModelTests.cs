@@ -32,6 +32,13 @@ public class DashboardViewModelTests : IDisposable
         dash.ScopeFilter = "Personal";
         Assert.True(dash.HasCashFlow);
         Assert.Equal($"{1000m:C0} in · {100m:C0} out · {900m:C0} left to save", dash.CashFlowCaption);
+
+        // A monthly insurance premium filed under Insurance is a need, so it leaves leisure whole.
+        foreach (var d in new[] { 1, 31, 62, 92 })
+            Db.InsertLedgerEntry(MoneyServicesTests.Row(Today.AddDays(-d), -100m, "STATE MUTUAL", "Insurance"));
+        dash.Refresh();
+        Assert.Equal(dash.WantsMonthly, dash.LeisureMonthly);
+        Assert.NotEqual(0m.ToString("C"), dash.LeisureMonthly);
     }
 
     [Fact]

@@ -198,6 +198,12 @@ public class CalculatorTests
         Assert.Equal(3, Assert.Single(page.Tables).Rows.Count);
         page.Tables[0].Rows[0].DeleteCommand.Execute(null);
         Assert.Equal(2, page.Breakdowns[0].Lines.Count);
+
+        // Three months of pay on file offer a month's pay, not a twelfth of three months'.
+        for (int m = 1; m <= 3; m++)
+            db.InsertIncome(new Income { Source = "ACME", Gross = 4_500m, Net = 3_400m, ReceivedAt = DateTime.Today.AddMonths(-m), Scope = "Personal" });
+        page.Selected = page.Calculators.Single(c => c.Kind == "mortgage");
+        Assert.Equal(4_500m, page.PrefillItems.Single(p => p.Suggestion.Field == "home.grossMonthlyIncome").Suggestion.Value);
     }
 
     private static CalcFieldViewModel Field(CalculatorsViewModel page, string key) =>

@@ -90,9 +90,9 @@ public static class ScenarioPrefill
             // filling in only where gross is missing. The label only calls the result take-home
             // when no gross was entered anywhere.
             var annual = incomes.Sum(p => grossKnown ? p.Gross ?? p.Net : p.Net);
-            // Example: 12 records summing to 54,000 give 4,500 a month. Dividing by 12 assumes the
-            // records cover one year, even when fewer months are on file.
-            var monthly = Money.Round(annual / 12m);
+            // Divided by the months the records fall in: 12 records summing to 54,000 give 4,500 a
+            // month, and so do 3 monthly records summing to 13,500.
+            var monthly = Money.Round(annual / incomes.Select(p => (p.ReceivedAt.Year, p.ReceivedAt.Month)).Distinct().Count());
             if (monthly > 0)
             {
                 suggestions.Add(new PrefillSuggestion(

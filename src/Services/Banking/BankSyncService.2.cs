@@ -212,8 +212,13 @@ public sealed class BankSyncService
         catch (BankProviderException) { /* already gone at the provider – still unlink locally */ }
 
         int removed = 0;
+        // Only this link's accounts are cleared: other institutions linked through the same
+        // provider share the reference prefix.
         if (deleteEntries)
-            removed = _db.DeleteLedgerEntriesBySourcePrefix(link.Provider + ":");
+            foreach (var entry in _db.GetLedgerEntries())
+                if (entry.SourceRef is { } reference && reference.StartsWith(link.Provider + ":")
+                    && entry.AccountId is { } id && link.AccountMap.ContainsValue(id))
+                    removed += _db.DeleteLedgerEntryBySourceRef(reference);
 
         var data = BankVault.Load(_db);
         data.Links.RemoveAll(l => l.ItemId == link.ItemId);
